@@ -1,0 +1,110 @@
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using ForgeCore;
+using ForgeOrdnance;
+using GTFO.API;
+using HarmonyLib;
+using UnityEngine;
+
+namespace ForgeOrdnanceArsenal;
+
+[BepInPlugin("EvtaNix.ForgeOrdnanceArsenal", "Forge Ordnance Arsenal", "1.0.1")]
+[BepInDependency("dev.gtfomodding.gtfo-api", ">=0.6.1")]
+[BepInDependency("EvtaNix.ForgeCore", ">=1.0.0")]
+[BepInDependency("EvtaNix.ForgeOrdnance", ">=1.0.1")]
+[BepInDependency("EvtaNix.ForgeUI", ">=1.0.0")]
+[BepInDependency("EvtaNix.ForgeAudio", ">=1.0.0")]
+[BepInDependency("EvtaNix.ForgeVisual", ">=1.0.0")]
+sealed class Plugin : BasePlugin
+{
+    internal const string Id = "EvtaNix.ForgeOrdnanceArsenal";
+    internal const string Version = "1.0.1";
+
+    internal static readonly ModLog Logger = ForgeCore.Log.For(Id);
+
+    public override void Load()
+    {
+        ArsenalKeys.Register();
+        // Record each refusal before deciding whether there is anything left to
+        // run. Types that were accepted are unaffected.
+        var registeredStrike = OrdnanceApi.RegisterPayload("arsenal.Strike", new StrikePayload());
+        var registeredWeapon = OrdnanceApi.RegisterPayload("arsenal.HeavyWeapon",
+            new HeavyWeaponPayload());
+        // Strike and heavy weapon are reported together; the deployable gets its own message.
+        if (!registeredStrike || !registeredWeapon)
+            Logger.ErrorOnce("Forge Ordnance refused Arsenal payload type(s): " +
+                (!registeredStrike ? "arsenal.Strike " : "") + (!registeredWeapon ? "arsenal.HeavyWeapon" : "") +
+                "; see its registration error. Accepted types remain available.");
+        var registeredDeployable = OrdnanceApi.RegisterPayload("arsenal.Deployable", new DeployablePayload());
+        if (!registeredDeployable)
+            Logger.ErrorOnce("Forge Ordnance refused Arsenal payload type arsenal.Deployable; see its registration error. The standing devices are not available.");
+        // Setup stops only when all three types were refused; any accepted type keeps the rest of
+        // setup running.
+        if (!registeredStrike && !registeredWeapon && !registeredDeployable) return;
+
+        ArsenalNetwork.Register();
+
+        // Created outside the try so the catch can undo its patches.
+        var harmony = new Harmony(Id);
+        try
+        {
+            ArsenalAudio.Register();
+            ArsenalArt.Register();
+            OrdnanceApi.DefinitionsReady += ArsenalText.NameHeavyWeapons;
+            harmony.PatchAll(typeof(Plugin).Assembly);
+            Items.Spawned += DeployableActions.OnItemSpawned;
+            HeavyWeapons.Subscribe();
+            LauncherFire.Subscribe();
+            WithheldBullet.Subscribe();
+            LauncherReload.Subscribe();
+            HomingFire.Subscribe();
+            Frame.OnUpdate(Id, Tick);
+            Frame.OnQuit(Id, ArsenalAudio.Dispose);
+            LevelAPI.OnBuildDone += ArsenalArt.Load;
+            LevelAPI.OnEnterLevel += StrikeBursts.EnterLevel;
+            GameEvents.LevelEnded += () => { StrikeBursts.LeaveLevel(); Void("level cleanup"); };
+            GameEvents.CheckpointReloaded += () => { StrikeVisuals.CloseReplay(); Void("checkpoint reload"); };
+            GameEvents.MasterChanged += HostChanged;
+            GameEvents.MasterMigrated += HostChanged;
+        }
+        catch (System.Exception e)
+        {
+            // On failure, audio is disposed and patches are removed, and the exception is rethrown
+            // so the loader sees it.
+            ArsenalAudio.Dispose();
+            Logger.ErrorOnce("Forge Ordnance Arsenal initialization failed: " + e);
+            harmony.UnpatchSelf();
+            throw;
+        }
+    }
+
+    public override bool Unload() => false;
+
+    static void Void(string why)
+    {
+        // One throw stops the clears after it. It is logged, not rethrown.
+        try
+        {
+            ArsenalNetwork.Clear();
+            Strikes.Clear(); StrikeVisuals.Clear(); HeavyWeapons.Clear(why); Grenades.Clear();
+            HomingFire.Clear(); ArsenalTurrets.Clear(); Deployables.Clear();
+        }
+        catch (System.Exception e) { Logger.ErrorOnce("Clearing the Arsenal state failed (" + why + "): " + e); }
+    }
+
+    // On a host change all Arsenal state is cleared.
+    internal static void HostChanged() => Void("host change");
+
+    internal static void Tick()
+    {
+        var now = Time.time;
+        // Network messages are pumped before the ticks, so this frame's updates see them.
+        ArsenalNetwork.Pump();
+        if (Session.IsHost) Strikes.Tick(now); // aerial drops run on the host alone
+        StrikeVisuals.Tick(now);
+        HeavyWeapons.Tick(now);
+        Grenades.Tick(now);
+        Deployables.Tick(now);
+        ArcTrails.Tick(); // playback only
+    }
+}
