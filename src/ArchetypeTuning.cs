@@ -58,6 +58,8 @@ public sealed class ArchetypeTuning
     /// <summary>Where the falloff is applied; both are NaN, or neither.</summary>
     public float FalloffStart { get => _v[10]; }
     public float FalloffEnd { get => _v[11]; }
+    /// <summary>One string per distinct set of values, NaN included; names a cached archetype copy.</summary>
+    public string Key => string.Join("|", Array.ConvertAll(_v, value => value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
     /// <summary>True when every value is NaN.</summary>
     public bool IsEmpty
     {

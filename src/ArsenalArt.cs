@@ -20,6 +20,8 @@ internal static class ArsenalArt
     internal static ModelHandle Bomblet;
     internal static ModelHandle Canister;
     internal static ModelHandle Emitter;
+    internal static ModelHandle Rocket;
+    internal static ModelHandle Grenade;
 
     internal static ForgeVisual.BundleHandle Bundle { get; private set; }
     internal static ArsenalSheets Sheets { get; private set; }
@@ -50,6 +52,8 @@ internal static class ArsenalArt
             Bomblet = cp("bomblet");
             Canister = cp("gas-canister");
             Emitter = cp("stasis-emitter");
+            Rocket = cp("rocket");
+            Grenade = cp("grenade");
             // Set only after every model resolved, so a partial model set never counts as
             // registered.
             _pack = pack;

@@ -1,5 +1,20 @@
 namespace ForgeOrdnanceArsenal;
 
+/// <summary>What one <see cref="BeamRoute.Step{T}"/> did.</summary>
+public enum RouteStep { Moving, Done, Blocked }
+
+/// <summary>Whether the straight segment from a to b is blocked.</summary>
+public interface IBlocker
+{
+    bool Blocked(float ax, float ay, float az, float bx, float by, float bz);
+}
+
+/// <summary>Whether the candidate at an index can be reached.</summary>
+public interface IReach
+{
+    bool Reaches(int index);
+}
+
 /// <summary>
 /// A bounded route of points, with the position it was created at.
 /// </summary>
@@ -37,5 +52,29 @@ public sealed class BeamRoute
         _z[_count] = z;
         _count++;
         return true;
+    }
+
+    /// <summary>
+    /// Walks X, Y and Z up to distance along the points added since Begin, setting Moved to the
+    /// distance covered. Stops short, without moving past, where the blocker reports the stretch it
+    /// would walk blocked; Done once the last point is reached.
+    /// </summary>
+    public RouteStep Step<T>(float distance, ref T blocker) where T : IBlocker
+    {
+        Moved = 0f;
+        for (; _next < _count; _next++)
+        {
+            float dx = _x[_next] - X, dy = _y[_next] - Y, dz = _z[_next] - Z;
+            float length = System.MathF.Sqrt(dx * dx + dy * dy + dz * dz);
+            // A part-walked segment is finished from where the route stands; only the stretch
+            // walked in this step is asked about.
+            float share = length <= distance - Moved ? 1f : (distance - Moved) / length;
+            if (length * share > 0f && blocker.Blocked(X, Y, Z, X + dx * share, Y + dy * share, Z + dz * share))
+                return RouteStep.Blocked;
+            X += dx * share; Y += dy * share; Z += dz * share;
+            Moved += length * share;
+            if (share < 1f) return RouteStep.Moving;
+        }
+        return RouteStep.Done;
     }
 }

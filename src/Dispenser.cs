@@ -121,7 +121,7 @@ internal static class Dispenser
                 // 4.
                 float range = Mathf.Sqrt(minRange2 + (maxRange2 - minRange2) * (float)u.Rng.NextDouble());
                 var here = u.Position + Quaternion.Euler(0f, heading2, 0f) * Vector3.forward * range;
-                if (!Level.FloorBelow(here + Vector3.up * 1.5f, 4f, ref floor))
+                if (!Level.FloorBelow(here + Vector3.up * 1.5f, 4f, out floor))
                 {
                     continue;
                 }

@@ -1,5 +1,8 @@
 namespace ForgeOrdnanceArsenal;
 
+/// <summary>How a loan ended; None while it runs.</summary>
+public enum LoanEnd { None = 0, Down, Dropped, Empty }
+
 /// <summary>
 /// A weapon lent to the client: it runs until the holder is down, drops
 /// it, or it is empty after settling from the pickup.
@@ -38,9 +41,10 @@ internal sealed class LauncherLoan
     private readonly float _interval;
     private float _nextShot;
     private uint _lastShot;
-    internal readonly System.Guid Identity = System.Guid.NewGuid();
+    internal readonly System.Guid Identity;
 
-    internal LauncherLoan(HeavyWeaponSpec spec, uint gearChecksum, int ammunition, float interval, float createdAt)
+    /// <summary>A new loan draws its identity; one adopted from a shot keeps the shot's.</summary>
+    internal LauncherLoan(HeavyWeaponSpec spec, uint gearChecksum, int ammunition, float interval, float createdAt, System.Guid identity = default)
     {
         if (spec.Grenade == null || ammunition <= 0 || !float.IsFinite(interval) || interval <= 0 || !float.IsFinite(createdAt)) throw new System.ArgumentException("Invalid host launcher budget or cadence.");
         Spec = spec;
@@ -48,6 +52,7 @@ internal sealed class LauncherLoan
         Remaining = ammunition;
         _interval = interval;
         _nextShot = createdAt;
+        Identity = identity == System.Guid.Empty ? System.Guid.NewGuid() : identity;
     }
 
     internal bool TrySchedule(System.Guid identity, uint sequence, float now, float originDistanceSquared, out float delay, out string reason)

@@ -4,6 +4,9 @@ using System.Globalization;
 
 namespace ForgeOrdnanceArsenal;
 
+/// <summary>The muzzle flash a heavy weapon's model shows.</summary>
+public enum HeavyMuzzle : byte { None, Mg, Amr }
+
 /// <summary>
 /// Which model a heavy weapon is to wear, identified by the FNV-1a hash
 /// of its id. The hash also names the weapon's marker. Two ids with the
@@ -14,6 +17,7 @@ public static class HeavyModels
     public const string MarkerPrefix = "Forge Heavy ";
     private static readonly Dictionary<uint, string> Known = new();
     private static readonly Dictionary<string, (uint Hash, string Id)> ByMarker = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, HeavyMuzzle> Muzzles = new(StringComparer.Ordinal);
 
     public static uint Hash(string id) => ForgeCore.Fnv.Hash32(id);
     public static string Marker(uint hash) => MarkerPrefix + hash.ToString("x8", CultureInfo.InvariantCulture);
@@ -48,16 +52,19 @@ public static class HeavyModels
 
     public static bool TryId(uint hash, out string id) => Known.TryGetValue(hash, out id!);
 
-    public static string? Register(string id)
+    public static string? Register(string id, HeavyMuzzle muzzle)
     {
         uint hash = Hash(id);
         // Only the first id to claim a hash gets a marker, so a refused id can never be found by
         // its marker.
-        if (Known.TryAdd(hash, id)) { ByMarker[Marker(hash)] = (hash, id); return null; }
+        if (Known.TryAdd(hash, id)) { ByMarker[Marker(hash)] = (hash, id); Muzzles[id] = muzzle; return null; }
         // Registering the same id again is not a collision.
-        if (Known[hash] == id) return null;
+        if (Known[hash] == id) { Muzzles[id] = muzzle; return null; }
         return $"its hash {hash.ToString("x8", CultureInfo.InvariantCulture)} is the same as the hash of the model {Known[hash]} ({id} is refused; rename one of them).";
     }
 
-    public static void Clear() { Known.Clear(); ByMarker.Clear(); }
+    /// <summary>The muzzle flash registered with a model; None for an unknown one.</summary>
+    public static HeavyMuzzle MuzzleOf(string id) => Muzzles.TryGetValue(id, out var muzzle) ? muzzle : HeavyMuzzle.None;
+
+    public static void Clear() { Known.Clear(); ByMarker.Clear(); Muzzles.Clear(); }
 }

@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using ForgeCore;
 using ForgeOrdnance;
@@ -22,9 +23,16 @@ sealed class Plugin : BasePlugin
 
     internal static readonly ModLog Logger = ForgeCore.Log.For(Id);
 
+    // Logs a failure at most once; see ModLog.ErrorOnce.
+    internal static void Error(string message) => Logger.ErrorOnce(message);
+
+    internal static ConfigEntry<bool> ExtraLights;
+
     public override void Load()
     {
         ArsenalKeys.Register();
+        ExtraLights = Config.Bind("Presentation", "Extra lights", true,
+            "Point lights on strike areas and beams, and shell impact flashes.");
         // Record each refusal before deciding whether there is anything left to
         // run. Types that were accepted are unaffected.
         var registeredStrike = OrdnanceApi.RegisterPayload("arsenal.Strike", new StrikePayload());
@@ -50,6 +58,7 @@ sealed class Plugin : BasePlugin
         {
             ArsenalAudio.Register();
             ArsenalArt.Register();
+            ArsenalFxSlots.Load();
             OrdnanceApi.DefinitionsReady += ArsenalText.NameHeavyWeapons;
             harmony.PatchAll(typeof(Plugin).Assembly);
             Items.Spawned += DeployableActions.OnItemSpawned;

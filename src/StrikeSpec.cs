@@ -54,7 +54,7 @@ public sealed class StrikeSpec
     }
 
     /// <summary>
-    /// The max argument exists so the orbital beam can allow up to 50000 damage while other kinds
+    /// The max argument exists so the hunter can allow up to 50000 damage while other kinds
     /// stop at 20000.
     /// </summary>
     static Field Damage_(double d, double max = 20000) => new("Damage", d, 0, max, (s, v) => s.Damage = (float)v);
@@ -64,7 +64,7 @@ public sealed class StrikeSpec
     static Field Spread_(double d) => new("Spread", d, 0, 60, (s, v) => s.Spread = (float)v);
     /// <summary>
     /// The min argument lets kinds that run a zone over time demand at least one second, while
-    /// shower and incendiary may use zero.
+    /// area and cluster may use zero.
     /// </summary>
     static Field Duration_(double d, double min = 0) => new("Duration", d, min, 120, (s, v) => s.Duration = (float)v);
     static Field Tick_(double d) => new("Tick", d, 0.1, 5, (s, v) => s.Tick = (float)v);
@@ -78,20 +78,20 @@ public sealed class StrikeSpec
     /// </summary>
     static readonly Dictionary<StrikeKind, Field[]> Fields = new()
     {
-        [StrikeKind.Cluster] = [Damage_(600, 20000), Blast(5), Force_(800)],
-        [StrikeKind.Shower] = [Damage_(180, 20000), Blast(4.5), Force_(500), Shells_(7), Spread_(15), Duration_(5)],
-        [StrikeKind.Napalm] =
+        [StrikeKind.Precision] = [Damage_(600, 20000), Blast(5), Force_(800)],
+        [StrikeKind.Area] = [Damage_(180, 20000), Blast(4.5), Force_(500), Shells_(7), Spread_(15), Duration_(5)],
+        [StrikeKind.Creeping] =
         [
             Damage_(160, 20000), Blast(4.5), Force_(500), Shells_(3),
             new("Rows", 5, 1, 12, (s, v) => s.Rows = (int)v, true), new("Length", 5, 1, 20, (s, v) => s.Length = (float)v),
             new("Width", 10, 0, 30, (s, v) => s.Width = (float)v), new("RowInterval", 1.2, 0.2, 10, (s, v) => s.RowInterval = (float)v),
         ],
-        [StrikeKind.Incendiary] = [Damage_(90, 20000), Blast(3.5), Force_(300), Shells_(10), Duration_(1.5), new("Length", 20, 1, 60, (s, v) => s.Length = (float)v)],
-        [StrikeKind.Firestorm] = [Damage_(80, 20000), Blast(3.5), Force_(300), Duration_(10, 1), Tick_(0.5), TickDamage_(3), Zone(6)],
-        [StrikeKind.Flamefield] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
+        [StrikeKind.Cluster] = [Damage_(90, 20000), Blast(3.5), Force_(300), Shells_(10), Duration_(1.5), new("Length", 20, 1, 60, (s, v) => s.Length = (float)v)],
+        [StrikeKind.Incendiary] = [Damage_(80, 20000), Blast(3.5), Force_(300), Duration_(10, 1), Tick_(0.5), TickDamage_(3), Zone(6)],
+        [StrikeKind.Gas] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
         [StrikeKind.Stasis] = [Duration_(20, 1), Zone(8), new("Slow", 0.35, 0.05, 0.95, (s, v) => s.Slow = (float)v)],
-        [StrikeKind.Flechette] = [Duration_(10, 1), Tick_(0.2), TickDamage_(6), Spread_(18), Speed_(4)],
-        [StrikeKind.OrbitalBeam] = [Damage_(2000, 50000), Blast(3.0), Force_(800), Spread_(25), TickDamage_(60)],
+        [StrikeKind.Beam] = [Duration_(10, 1), Tick_(0.2), TickDamage_(6), Spread_(18), Speed_(4)],
+        [StrikeKind.Hunter] = [Damage_(2000, 50000), Blast(3.0), Force_(800), Spread_(25), TickDamage_(60)],
     };
 
     static readonly string[] KindFields = { "Type", "Kind" };

@@ -13,7 +13,7 @@ public static class StrikeTiming
     public static float ZoneStartDelay(StrikeKind kind) =>
         kind switch
         {
-            StrikeKind.Firestorm or StrikeKind.Flamefield => 0.8f,
+            StrikeKind.Incendiary or StrikeKind.Gas => 0.8f,
             StrikeKind.Stasis => 1.0f,
             _ => 0f,
         };

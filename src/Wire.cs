@@ -65,10 +65,11 @@ public static class Wire
     public const int ZoneBytes = 1 + 4 * 6;
     public const int BeamBytes = 1 + 16 + 4 * 6;
     /// <summary>
-    /// Two uint32 headers then twenty floats (ammo ratio, three grenade values, position and yaw,
-    /// twelve tuning values): 8 + 80 = 88 bytes, followed by the id.
+    /// Two uint32 headers, twenty-four floats (ammo ratio, three grenade values, position and yaw,
+    /// twelve tuning values, recoil scale, homing angle and range, edge share) and three bytes
+    /// (count, muzzle, true damage): 8 + 96 + 3 = 107 bytes, followed by the id.
     /// </summary>
-    public const int RackBytes = 8 + 4 * 20;
+    public const int RackBytes = 8 + 4 * 24 + 3;
     public const int MaxDataBytes = 192;
 
     /// <summary>
@@ -143,9 +144,9 @@ public static class Wire
     /// along with the model hash.</summary>
     public static byte[] Rack(in RackRecord r)
     {
-        // A 104-byte id keeps the record at 88 + 104 = 192 bytes, exactly MaxDataBytes, so TryRack
+        // An 85-byte id keeps the record at 107 + 85 = 192 bytes, exactly MaxDataBytes, so TryRack
         // accepts every record Rack writes.
-        var id = Utf8Prefix(r.Id, 104);
+        var id = Utf8Prefix(r.Id, MaxDataBytes - RackBytes);
         var b = new byte[RackBytes + id.Length];
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(0, 4), r.Spec.ModelHash);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(4, 4), r.GearId);
@@ -156,6 +157,13 @@ public static class Wire
         Put(b.AsSpan(8), 4, r.X); Put(b.AsSpan(8), 5, r.Y); Put(b.AsSpan(8), 6, r.Z); Put(b.AsSpan(8), 7, r.Yaw);
         for (var i = 0; i < 12; i++)
             Put(b.AsSpan(8), 8 + i, r.Spec.Tuning[i]);
+        // No homing is written as a zero angle and range, like a missing grenade.
+        Put(b.AsSpan(8), 20, r.Spec.RecoilScale);
+        Put(b.AsSpan(8), 21, r.Spec.Homing?.Angle ?? 0f); Put(b.AsSpan(8), 22, r.Spec.Homing?.Range ?? 0f);
+        Put(b.AsSpan(8), 23, r.Spec.Grenade?.EdgeShare ?? 0f);
+        b[RackBytes - 3] = (byte)r.Spec.Count;
+        b[RackBytes - 2] = (byte)r.Spec.Muzzle;
+        b[RackBytes - 1] = (byte)(r.Spec.Grenade?.TrueDamage == true ? 1 : 0);
         id.CopyTo(b, RackBytes);
         return b;
     }
@@ -176,9 +184,12 @@ public static class Wire
         var grenadeDamage = F(s, 1); var grenadeRadius = F(s, 2); var grenadeSpeed = F(s, 3);
         // All three grenade values at zero is how Rack encodes a spec with no grenade, so this
         // restores null rather than a zero grenade.
+        if (b[RackBytes - 1] > 1) return false;
         GrenadeSpec grenade = grenadeDamage == 0 && grenadeRadius == 0 && grenadeSpeed == 0
-            ? null : new GrenadeSpec(grenadeDamage, grenadeRadius, grenadeSpeed);
-        var spec = HeavyWeaponSpec.Restore(model, gear, F(s, 0), grenade, ArchetypeTuning.FromWire(Tuned(s)));
+            ? null : new GrenadeSpec(grenadeDamage, grenadeRadius, grenadeSpeed, b[RackBytes - 1] == 1, F(s, 23));
+        var homing = F(s, 21) == 0 && F(s, 22) == 0 ? null : new HomingSpec(F(s, 21), F(s, 22));
+        var spec = HeavyWeaponSpec.Restore(model, gear, F(s, 0), grenade, ArchetypeTuning.FromWire(Tuned(s)),
+            b[RackBytes - 3], (HeavyMuzzle)b[RackBytes - 2], F(s, 20), homing);
         if (spec is null) return false;
         string id;
         // The strict decoder throws on malformed UTF-8, turning a bad id into a rejected record

@@ -1,0 +1,128 @@
+// Stand-in for ForgeVisual's point lights and ground markers; plain: it keeps each light's and marker's state and traces when one appears or goes.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace ForgeVisual;
+
+/// <summary>How a point light looks: colour, range, peak intensity, life in seconds (0 = held) and flicker.</summary>
+public partial struct PointLightSpec
+{
+    public Color Colour;
+    public float Range, Intensity, Life, Flicker;
+
+    public PointLightSpec(Color colour, float range, float intensity, float life, float flicker)
+    {
+        Colour = colour; Range = range; Intensity = intensity; Life = life; Flicker = flicker;
+    }
+}
+
+/// <summary>The renderer's point lights: flashes that fade over their life, and held lights kept under a key.</summary>
+public static partial class PointLights
+{
+    /// <summary>A held light: where it is and how bright, as of its last Hold.</summary>
+    public sealed class Held
+    {
+        public Vector3 Position;
+        public PointLightSpec Spec;
+        public float Strength, LastHeld;
+    }
+
+    /// <summary>A flash: where, how, and when it began (after its delay).</summary>
+    public readonly record struct Flashed(Vector3 Position, PointLightSpec Spec, float Start, float Strength);
+
+    static readonly Dictionary<int, Held> Lights = new();
+    static readonly List<Flashed> Flashes = new();
+    static int _nextKey;
+
+    /// <summary>Keeps a light on at a point: a key of 0 takes a new light and is set to its key.</summary>
+    public static void Hold(ref int key, Vector3 position, ref PointLightSpec spec, float now, float strength)
+    {
+        if (key == 0 || !Lights.ContainsKey(key))
+        {
+            key = ++_nextKey;
+            Lights[key] = new Held();
+            StandIn.Trace.Write($"light {key} on at {VisualLog.At(position)} range {VisualLog.N(spec.Range)}");
+        }
+        var light = Lights[key];
+        light.Position = position; light.Spec = spec; light.Strength = strength; light.LastHeld = now;
+    }
+
+    /// <summary>A light that peaks at once and fades out over the spec's life, starting after delay.</summary>
+    public static void Flash(Vector3 position, ref PointLightSpec spec, float now, float strength, float delay)
+    {
+        Flashes.RemoveAll(f => f.Start + f.Spec.Life < now);
+        Flashes.Add(new Flashed(position, spec, now + delay, strength));
+        StandIn.Trace.Write($"light flash at {VisualLog.At(position)} range {VisualLog.N(spec.Range)}");
+    }
+
+    /// <summary>Turns a held light off and clears its key.</summary>
+    public static void Release(ref int key)
+    {
+        if (key != 0 && Lights.Remove(key)) StandIn.Trace.Write($"light {key} off");
+        key = 0;
+    }
+
+    /// <summary>Host side: a held light by key.</summary>
+    public static Held? Get(int key) => Lights.TryGetValue(key, out var l) ? l : null;
+    /// <summary>Host side: held lights on now.</summary>
+    public static int HeldCount => Lights.Count;
+    /// <summary>Host side: flashes since the last reset (the spent ones are dropped at each new flash).</summary>
+    public static IReadOnlyList<Flashed> Recent => Flashes;
+    public static void Reset() { Lights.Clear(); Flashes.Clear(); }
+}
+
+public enum GroundMarkerStyle { Circle, Reticle, Indicator, Stain, IncendiaryStain }
+
+/// <summary>A mark laid on the ground: a circle, reticle, indicator or stain, until removed or its time is up.</summary>
+public sealed partial class GroundMarker
+{
+    static readonly List<GroundMarker> Placed = new();
+    const int MaxMarkers = 256;
+
+    public Vector3 Position { get; private set; }
+    public float Radius { get; }
+    public Color Colour { get; }
+    public GroundMarkerStyle Style { get; }
+    /// <summary>When it goes by itself; infinity for one that stays until removed.</summary>
+    public float ExpiresAt { get; }
+    public float Opacity { get; set; } = 1f;
+    bool _removed;
+
+    GroundMarker(Vector3 position, float radius, Color colour, GroundMarkerStyle style, float expiresAt)
+    {
+        Position = position; Radius = radius; Colour = colour; Style = style; ExpiresAt = expiresAt;
+    }
+
+    public bool Alive => !_removed && Time.time < ExpiresAt;
+
+    /// <summary>A marker that stays until removed.</summary>
+    public static GroundMarker? Place(Vector3 position, float radius, Color colour, GroundMarkerStyle style) =>
+        Place(position, radius, colour, style, float.NaN);
+
+    /// <summary>A marker that goes by itself after seconds (NaN or not positive: stays until removed). Null when the
+    /// radius is not positive or every marker is taken.</summary>
+    public static GroundMarker? Place(Vector3 position, float radius, Color colour, GroundMarkerStyle style, float seconds)
+    {
+        Placed.RemoveAll(m => !m.Alive);
+        if (!(radius > 0f)) { VisualLog.Error($"a ground marker of radius {radius} is refused"); return null; }
+        if (Placed.Count >= MaxMarkers) return null;
+        var marker = new GroundMarker(position, radius, colour, style, seconds > 0f ? Time.time + seconds : float.PositiveInfinity);
+        Placed.Add(marker);
+        StandIn.Trace.Write($"marker {style} placed at {VisualLog.At(position)} r {VisualLog.N(radius)}");
+        return marker;
+    }
+
+    public void Move(Vector3 position) { if (Alive) Position = position; }
+
+    public void Remove()
+    {
+        if (_removed) return;
+        _removed = true;
+        Placed.Remove(this);
+        StandIn.Trace.Write($"marker {Style} removed");
+    }
+
+    /// <summary>Host side: the markers on the ground now.</summary>
+    public static IReadOnlyList<GroundMarker> All { get { Placed.RemoveAll(m => !m.Alive); return Placed; } }
+    public static void Reset() => Placed.Clear();
+}

@@ -1,0 +1,277 @@
+// Stand-in for ForgeVisual's sprite renderer (sheets, the sprite pool, decal rings); plain: it keeps each sprite's state and counts emissions, it draws nothing.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+namespace ForgeVisual;
+
+public enum FxBlend { Alpha, Additive }
+
+public enum SpriteFace { Billboard, Camera, Decal, Face, Ground, Quad }
+
+/// <summary>Called when an emitted sprite ends, with where it ended and its EndScale.</summary>
+public delegate void SpriteEnd(Vector3 at, float scale);
+
+/// <summary>A registered sprite sheet: a texture cut into a grid of frames.</summary>
+public sealed partial class SpriteSheet
+{
+    static readonly Dictionary<string, SpriteSheet> Registered = new(StringComparer.Ordinal);
+
+    public string Id { get; }
+    public string Owner { get; }
+    public BundleTexture? Texture { get; }
+    public int Columns { get; }
+    public int Rows { get; }
+    public FxBlend Blend { get; }
+    /// <summary>True when the renderer may drop this sheet's sprites first under load.</summary>
+    public bool Sheddable { get; }
+    public int Frames => Columns * Rows;
+
+    SpriteSheet(string owner, string id, BundleTexture? texture, int columns, int rows, FxBlend blend, bool sheddable)
+    {
+        Owner = owner; Id = id; Texture = texture; Columns = columns; Rows = rows; Blend = blend; Sheddable = sheddable;
+    }
+
+    /// <summary>The renderer's own soft round dot, one frame.</summary>
+    public static SpriteSheet SoftDot { get; } = new("ForgeVisual", "ForgeVisual:soft-dot", null, 1, 1, FxBlend.Additive, false);
+
+    /// <summary>Registers a sheet under a global id. Refused (null, reason logged) for a missing texture, an empty
+    /// grid, or an id another owner holds; the same owner registering the id again replaces it.</summary>
+    public static SpriteSheet? Register(string owner, string id, BundleTexture? texture, int columns, int rows, FxBlend blend, bool sheddable)
+    {
+        if (string.IsNullOrEmpty(id)) return Refuse("a sprite sheet needs an id");
+        if (texture is null) return Refuse($"sprite sheet {id} has no texture");
+        if (columns < 1 || rows < 1) return Refuse($"sprite sheet {id} has a {columns}x{rows} grid");
+        if (Registered.TryGetValue(id, out var held) && held.Owner != owner)
+            return Refuse($"sprite sheet {id} is already registered by {held.Owner}");
+        return Registered[id] = new SpriteSheet(owner, id, texture, columns, rows, blend, sheddable);
+    }
+
+    /// <summary>Host side: a registered sheet by id.</summary>
+    public static SpriteSheet? Get(string id) => Registered.TryGetValue(id, out var s) ? s : null;
+
+    static SpriteSheet? Refuse(string reason) { VisualLog.Error(reason); return null; }
+}
+
+/// <summary>A handle to a sprite attached to the pool; <see cref="None"/> is no sprite.</summary>
+public readonly partial struct Sprite : IEquatable<Sprite>
+{
+    internal readonly int Id;
+    internal Sprite(int id) => Id = id;
+    public static Sprite None => default;
+    public bool Equals(Sprite other) => Id == other.Id;
+    public override bool Equals(object? obj) => obj is Sprite s && Equals(s);
+    public override int GetHashCode() => Id;
+}
+
+/// <summary>Everything one sprite is spawned with; built by <see cref="Of"/>, then adjusted field by field.</summary>
+public partial struct SpriteSpawn
+{
+    public SpriteSheet Sheet;
+    public SpriteFace Face;
+    public Vector3 Position;
+    public float Life, Size0, Size1;
+    public Color Colour0, Colour1;
+    public Vector3 Velocity;
+    public float Delay, Drag, Gravity, Spin;
+    public bool Flip;
+    public int FlipFrames;
+    public float FlipFps, FlipPhase;
+    public Vector3 Normal;
+    public float FadeIn, Hold, Stretch;
+    public SpriteEnd? OnEnd;
+    public float EndScale;
+    public int Cell;
+    public FxBlend Blend;
+    public float Rotation;
+
+    public static SpriteSpawn Of(SpriteSheet sheet, SpriteFace face, Vector3 position, float life, float size0, float size1, Color colour0, Color colour1) => new()
+    {
+        Sheet = sheet, Face = face, Position = position, Life = life, Size0 = size0, Size1 = size1,
+        Colour0 = colour0, Colour1 = colour1, Normal = Vector3.up, Blend = sheet?.Blend ?? FxBlend.Alpha, EndScale = 1f,
+    };
+
+    /// <summary>Where a free sprite is after t seconds of its life: its start velocity slowed by drag and pulled by gravity.</summary>
+    internal readonly Vector3 PositionAt(float t)
+    {
+        if (t <= 0f) return Position;
+        float travel = Drag > 0f ? (1f - MathF.Exp(-Drag * t)) / Drag : t;
+        return Position + Velocity * travel + Vector3.down * (0.5f * Gravity * t * t);
+    }
+}
+
+/// <summary>A ring of decal slots: each placement takes the oldest slot.</summary>
+public sealed partial class DecalRing
+{
+    readonly SpriteSpawn[] _slots;
+    int _next;
+
+    internal DecalRing(int size) => _slots = new SpriteSpawn[size];
+
+    public int Size => _slots.Length;
+    /// <summary>Decals placed since the ring was made.</summary>
+    public int Placed { get; private set; }
+
+    public void Place(ref SpriteSpawn spawn)
+    {
+        _slots[_next] = spawn;
+        _next = (_next + 1) % _slots.Length;
+        Placed++;
+        SpritePool.Decals++;
+    }
+
+    /// <summary>Host side: the decal in a slot (default when the slot is unused).</summary>
+    public SpriteSpawn this[int slot] => _slots[slot];
+}
+
+/// <summary>The shared sprite pool: free sprites that live out their life, attached sprites the caller moves,
+/// decal rings, and the pool's own random source.</summary>
+public static partial class SpritePool
+{
+    /// <summary>How many free sprites may be in flight at once; more are declined.</summary>
+    public const int Capacity = 4096;
+    public const int MaxDecalRing = 256;
+
+    sealed class Free { public SpriteSpawn Spawn; public float Born; }
+
+    /// <summary>A sprite held by its caller: where it is and how it looks now.</summary>
+    public sealed class Attached
+    {
+        public SpriteSpawn Spawn;
+        public Vector3 Position, Velocity;
+        public float Size, Aspect = 1f, Angle;
+        public Color Colour;
+    }
+
+    static readonly List<Free> Flying = new();
+    static readonly Dictionary<int, Attached> Held = new();
+    static readonly HashSet<SpriteSheet> WarmSheets = new();
+    static Random _random = new(0x5EED);
+    static int _nextId;
+    static bool _ending;
+
+    /// <summary>Free sprites emitted (each counted, none traced).</summary>
+    public static int Emitted { get; internal set; }
+    /// <summary>Emissions declined because the pool was full or the spawn had no sheet.</summary>
+    public static int Declined { get; private set; }
+    /// <summary>Decals placed in any ring.</summary>
+    public static int Decals { get; internal set; }
+    /// <summary>Free sprites still alive at the last step.</summary>
+    public static int Live => Flying.Count;
+    /// <summary>Attached sprites alive.</summary>
+    public static int AttachedCount => Held.Count;
+
+    public static float Rnd() => (float)_random.NextDouble();
+    public static float Range(float low, float high) => low + (high - low) * Rnd();
+
+    public static void Emit(ref SpriteSpawn spawn)
+    {
+        Step(Time.time);
+        if (spawn.Sheet is null || spawn.Life <= 0f || Flying.Count >= Capacity) { Declined++; return; }
+        Flying.Add(new Free { Spawn = spawn, Born = Time.time });
+        Emitted++;
+    }
+
+    /// <summary>A sprite that stays until <see cref="Kill"/>; <see cref="Sprite.None"/> when declined.</summary>
+    public static Sprite Attach(ref SpriteSpawn spawn)
+    {
+        if (spawn.Sheet is null) { Declined++; return Sprite.None; }
+        var id = ++_nextId;
+        Held[id] = new Attached
+        {
+            Spawn = spawn, Position = spawn.Position, Velocity = spawn.Velocity, Size = spawn.Size0,
+            Colour = spawn.Colour0, Angle = spawn.Rotation,
+        };
+        return new Sprite(id);
+    }
+
+    public static void Move(Sprite sprite, Vector3 position, Vector3 velocity)
+    {
+        if (Held.TryGetValue(sprite.Id, out var s)) { s.Position = position; s.Velocity = velocity; }
+    }
+
+    public static void Resize(Sprite sprite, float size, float aspect)
+    {
+        if (Held.TryGetValue(sprite.Id, out var s)) { s.Size = size; s.Aspect = aspect; }
+    }
+
+    public static void Recolour(Sprite sprite, Color colour)
+    {
+        if (Held.TryGetValue(sprite.Id, out var s)) s.Colour = colour;
+    }
+
+    public static void Turn(Sprite sprite, float radians)
+    {
+        if (Held.TryGetValue(sprite.Id, out var s)) s.Angle = radians;
+    }
+
+    public static void Kill(Sprite sprite) => Held.Remove(sprite.Id);
+
+    /// <summary>A ring of decal slots; null (reason logged) for a size outside 1..MaxDecalRing.</summary>
+    public static DecalRing? CreateDecals(int size)
+    {
+        if (size < 1 || size > MaxDecalRing) { VisualLog.Error($"a decal ring of {size} slots is refused (1 to {MaxDecalRing})"); return null; }
+        return new DecalRing(size);
+    }
+
+    /// <summary>Makes the sheets ready ahead of their first sprite, as seen from a point.</summary>
+    public static void Warm(Vector3 at, SpriteSheet[] sheets)
+    {
+        foreach (var sheet in sheets) if (sheet is not null) WarmSheets.Add(sheet);
+    }
+
+    /// <summary>Seats a point on the surface below (or just above) it; the surface's normal comes out.</summary>
+    public static Vector3 Settle(Vector3 at, out Vector3 normal)
+    {
+        if (Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out var hit, 50f, LayerManager.MASK_WORLD))
+        {
+            normal = hit.normal;
+            return hit.point;
+        }
+        normal = Vector3.up;
+        return at;
+    }
+
+    /// <summary>Host side: is the sheet warmed.</summary>
+    public static bool IsWarm(SpriteSheet sheet) => WarmSheets.Contains(sheet);
+
+    /// <summary>Host side: an attached sprite's state, or null once killed.</summary>
+    public static Attached? Get(Sprite sprite) => Held.TryGetValue(sprite.Id, out var s) ? s : null;
+
+    /// <summary>Host side, once a frame (each pool call also steps): ends free sprites whose life is over, calling
+    /// their OnEnd where they end.</summary>
+    public static void Step(float now)
+    {
+        if (_ending) return;
+        _ending = true;
+        try
+        {
+            for (int i = 0; i < Flying.Count; i++)
+            {
+                var f = Flying[i];
+                float age = now - f.Born - f.Spawn.Delay;
+                if (age < f.Spawn.Life) continue;
+                Flying.RemoveAt(i--);
+                f.Spawn.OnEnd?.Invoke(f.Spawn.PositionAt(f.Spawn.Life), f.Spawn.EndScale);
+            }
+        }
+        finally { _ending = false; }
+    }
+
+    /// <summary>Host side: forgets every sprite and count, and reseeds the random source.</summary>
+    public static void Reset()
+    {
+        Flying.Clear(); Held.Clear(); WarmSheets.Clear();
+        Emitted = Declined = Decals = 0;
+        _random = new Random(0x5EED);
+    }
+}
+
+/// <summary>The stand-in renderer's error log and number formatting.</summary>
+static class VisualLog
+{
+    internal static void Error(string reason) => StandIn.Trace.Write("ForgeVisual error: " + reason);
+    internal static string At(Vector3 v) => string.Create(CultureInfo.InvariantCulture, $"({v.x:0.##},{v.y:0.##},{v.z:0.##})");
+    internal static string N(float f) => f.ToString("0.##", CultureInfo.InvariantCulture);
+}
