@@ -43,9 +43,9 @@ public static class Host
         ForgeUI.UIKit.EndFrame();
     }
 
-    public static void Wait(float seconds)
+    public static void Wait(double seconds)
     {
-        for (int i = 0, n = (int)MathF.Round(seconds / FrameSeconds); i < n; i++) Frame();
+        for (int i = 0, n = (int)Math.Round(seconds / FrameSeconds); i < n; i++) Frame();
     }
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -60,6 +60,7 @@ public static class Host
         switch (a[0])
         {
             case "data": GameDataFile.Load(a[1]); World.Reset(); break;
+            case "bundle": ForgeVisual.Bundles.Register("Example", "Example", a[1]); break;
             case "pack": OrdnanceApi.LoadPack(a[1]); break;
             case "level": World.Reset(); LevelAPI.BuildDone(); LevelAPI.EnterLevel(); ForgeCore.Checkpoint.Save(); Frame(); break;
             case "enemy": World.AddEnemy(new Vector3(F(a[1]), 0f, F(a[2])), F(a[3])); break;

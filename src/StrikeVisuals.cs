@@ -354,12 +354,11 @@ internal static class StrikeVisuals
         {
             _top = new Vector3(r.OX, r.OY, r.OZ);
             _floor = new Vector3(r.TX, r.TY, r.TZ);
-            if (r.HasTarget && !_target)
-            {
-                _nextMark = now;
-                ArsenalAudio.Loop(ArsenalAudio.Cue.BeamCutting, _speaker, () => Live && _target);
-            }
+            bool gained = r.HasTarget && !_target;
             _target = r.HasTarget;
+            if (!gained) return;
+            _nextMark = now;
+            ArsenalAudio.Loop(ArsenalAudio.Cue.BeamCutting, _speaker, () => Live && _target);
         }
 
         internal override void Step(float now)

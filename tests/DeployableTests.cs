@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Example;
 using ForgeCore;
 using ForgeOrdnance;
 using ForgeVisual;
@@ -41,7 +42,7 @@ public sealed class DeployableTests
 
     public DeployableTests()
     {
-        if (Plugin.ExtraLights is null) new Plugin().Load(); // once per process, as the loader does
+        TestHost.Level();
         var dir = Path.Combine(Path.GetTempPath(), "deployable-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(dir);
         if (Models.Get("Dep:dispenser") is null)
@@ -49,40 +50,29 @@ public sealed class DeployableTests
             File.WriteAllText(Path.Combine(dir, "dep.bundle"), BundleJson);
             Assert.NotNull(Bundles.Register("DeployableTests", "Dep", Path.Combine(dir, "dep.bundle")));
         }
-        if (GameData.ItemDataBlock.GetBlock(117) is not { FogRepeller: true })
-            GameDataFile.LoadText("""{ "ItemDataBlock": [ { "persistentID": 117, "name": "fog repeller", "inventorySlot": "Consumable", "FogRepeller": true } ] }""");
         if (!OrdnanceApi.Definitions.Any(d => d.Id == "dep.flood"))
         {
             File.WriteAllText(Path.Combine(dir, "dep-pack.json"), PackJson);
             Assert.Equal(4, OrdnanceApi.LoadPack(Path.Combine(dir, "dep-pack.json")));
         }
-        OrdnanceApi.EndLevel();
-        Deployables.Clear();
-        World.Reset();
         Trace.Clear();
-        Time.time += 100f;
     }
 
-    static void Run(float seconds)
-    {
-        for (int i = 0, n = (int)(seconds * 60f); i < n; i++)
-        {
-            Time.time += 1f / 60f;
-            OrdnanceApi.Tick(Time.time);
-            Frame.Update();
-        }
-    }
+    static void Run(float seconds) => Host.Wait(seconds);
 
     static bool Traced(string part) => Trace.Lines.Any(l => l.Contains(part));
 
     [Fact]
     public void FloodlightStandsLightsAndFeedsTheFogRepellerUntilItsEnd()
     {
-        OrdnanceApi.Throw("dep.flood", new Vector3(3f, 0f, 3f));
+        // The game's fog repeller item comes from the example's game data.
+        Assert.True(GameData.ItemDataBlock.GetBlock(117) is { FogRepeller: true });
+        Host.Run("throw dep.flood 3 3");
         Run(5f); // beacon 1 s, fall 1.5 s, burrow 0.5 s, head 1.6 s
         var unit = Assert.Single(Deployables.All);
         Assert.True(Time.time >= unit.ReadyAt);
-        Assert.NotEqual(0, unit.Light);
+        int light = unit.Light;
+        Assert.NotNull(PointLights.Get(light));
         Assert.NotEqual(Quaternion.identity, unit.Moving[0].localRotation); // the fan turns
         Assert.NotNull(unit.FogItem);
         Assert.True(Traced("item 117 spawned"));
@@ -93,7 +83,7 @@ public sealed class DeployableTests
         Assert.Empty(Deployables.All);
         Assert.Empty(World.Items);
         Assert.True(Traced("item 117 despawned"));
-        Assert.True(Traced($"light {unit.Light} off") || PointLights.HeldCount == 0);
+        Assert.Null(PointLights.Get(light));
     }
 
     [Fact]
@@ -104,7 +94,7 @@ public sealed class DeployableTests
         var calm = World.AddEnemy(new Vector3(-5f, 0f, 5f), 100f);
         var far = World.AddEnemy(new Vector3(40f, 0f, 0f), 100f);
         far.Awake = true;
-        OrdnanceApi.Throw("dep.scan", Vector3.zero);
+        Host.Run("throw dep.scan 0 0");
         Run(5f);
         Assert.True(engaged.IsTagged);
         Assert.False(calm.IsTagged);
@@ -122,8 +112,8 @@ public sealed class DeployableTests
     public void DispenserThrowsArmedMinesThatAnEnemySetsOff()
     {
         var enemy = World.AddEnemy(new Vector3(40f, 0f, 40f), 500f);
-        OrdnanceApi.Throw("dep.mines", new Vector3(0f, 0f, 10f));
-        Run(5f);
+        Host.Run("throw dep.mines 0 10");
+        Run(5.5f); // stands at 4.6 s, throws from 5 s
         var unit = Assert.Single(Deployables.All);
         var field = unit.Field;
         Assert.NotNull(field);
@@ -135,9 +125,11 @@ public sealed class DeployableTests
             float range = Vector3.Distance(new Vector3(at.x, 0f, at.z), unit.Position);
             Assert.InRange(range, 2.99f, 4.01f);
         }
+        Assert.True(Traced("ExitOpening"));
         Assert.True(Traced("cue device.toss_one"));
 
         Run(2f); // all landed and armed
+        Assert.Equal(3, Trace.Lines.Count(l => l.StartsWith("fx mine.arm")));
         var spot = new Vector3(field.Positions[3], 0f, field.Positions[5]);
         enemy.Position = spot;
         Run(0.2f);
@@ -153,8 +145,8 @@ public sealed class DeployableTests
     public void GasMunitionSpraysGlueInsteadOfABlast()
     {
         var enemy = World.AddEnemy(new Vector3(40f, 0f, 40f), 500f);
-        OrdnanceApi.Throw("dep.glue", new Vector3(0f, 0f, 10f));
-        Run(7f);
+        Host.Run("throw dep.glue 0 10");
+        Run(8f);
         var field = Deployables.All[0].Field;
         enemy.Position = new Vector3(field.Positions[0], 0f, field.Positions[2]);
         Run(0.3f);

@@ -5,12 +5,29 @@ namespace ForgeOrdnanceArsenal.Tests;
 public class LoadTests
 {
     [Fact]
-    public void Load_registers_the_art_and_effect_slots_without_error()
+    public void Load_registers_the_payloads_art_and_effect_slots_without_error()
     {
         TestHost.Level();
         Assert.Equal("", ArsenalArt.Failure);
         Assert.NotNull(ArsenalFxSlots.BigBlast);
         Assert.NotNull(ArsenalKeys.Drop);
-        Assert.DoesNotContain(StandIn.Trace.Lines, l => l.Contains("error"));
+        // The example's pack holds every payload type: each definition parsed, none refused.
+        Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.Strike");
+        Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.HeavyWeapon");
+        Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.Deployable");
+        Assert.DoesNotContain(ForgeCore.Log.For(Plugin.Id).Lines, l => l.Contains("refused") || l.Contains("failed") || l.Contains("could not"));
+    }
+
+    [Theory]
+    [InlineData(true, 1)]
+    [InlineData(false, 0)]
+    public void Extra_lights_setting_gates_the_blast_flash(bool on, int flashes)
+    {
+        TestHost.Level();
+        Plugin.ExtraLights.Value = on;
+        try { TestHost.Level("enemy 4 6 1000", "throw precision 4 6", "wait 3"); }
+        finally { Plugin.ExtraLights.Value = true; }
+        Assert.Equal(flashes, TestHost.Count("light flash"));
+        Assert.Equal(1, TestHost.Count("cue strike.big_boom"));
     }
 }

@@ -25,9 +25,9 @@ static class TestHost
         {
             _loaded = true;
             Host.LoadPlugin();
-            if (File.Exists(Path.Combine(Root, "example", "gamedata.json")))
             {
                 Host.Run("data " + Path.Combine(Root, "example", "gamedata.json"));
+                Host.Run("bundle " + Path.Combine(Root, "example", "example.bundle"));
                 Host.Run("pack " + Path.Combine(Root, "example", "pack.json"));
             }
         }

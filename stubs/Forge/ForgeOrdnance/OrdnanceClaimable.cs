@@ -230,12 +230,12 @@ public static partial class OrdnanceApi
     public static bool UseNearest(Vector3 from, float reach)
     {
         OrdnanceClaimable? nearest = null;
-        float best = reach;
+        float best = 0f;
         foreach (var c in OrdnanceDelivery.Claimables)
         {
             if (!c.Usable) continue;
             float d = Vector3.Distance(from, c.Position);
-            if (d <= best) { best = d; nearest = c; }
+            if (nearest is null ? d <= reach : d < best) { best = d; nearest = c; }
         }
         if (nearest is null)
         {

@@ -7,8 +7,5 @@ namespace Agents
 
 namespace AIGraph
 {
-    public partial class AIG_CourseNode : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
-    {
-        public int NodeID { get; init; }
-    }
+    public partial class AIG_CourseNode : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase { }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the game's gear: the gear ID range (a weapon's JSON), bullet weapons and their part holder, with patch points.
 using System;
 using System.Collections.Generic;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using GameData;
 using StandIn;

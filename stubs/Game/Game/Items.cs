@@ -16,7 +16,7 @@ public partial class ItemEquippable : Item
     static readonly List<ItemEquippable> Reloading = new();
 
     public bool IsReloading { get; private set; }
-    public float ReloadDoneAt { get; private set; }
+    float ReloadDoneAt;
     public Player.PlayerAgent? Owner { get; set; }
     public GameData.ItemDataBlock? ItemDataBlock { get; set; }
     public Transform? MuzzleAlign { get; set; }

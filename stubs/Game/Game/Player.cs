@@ -35,7 +35,7 @@ namespace Player
         {
             if (!_agent.Backpack.TryGetBackpackItem(slot, out var item) || item.Instance is not ItemEquippable held ||
                 held.WasCollected) return;
-            if (_agent.Inventory is null) return;
+            if (_agent.Inventory is null || _agent.Inventory.WieldedItem == held) return;
             _agent.Inventory.WieldedItem = held;
             StandIn.Trace.Write($"{_agent.Owner.NickName} wields {slot} ({held.name})");
             if (held is Gear.BulletWeapon weapon) weapon.OnWield();
@@ -66,12 +66,7 @@ namespace Player
         public bool TryGetBackpackItem(InventorySlot slot, out BackpackItem item) =>
             _items.TryGetValue(slot, out item!);
 
-        /// <summary>Host side: puts an item in a slot (null empties it).</summary>
-        public void SetItem(InventorySlot slot, BackpackItem? item)
-        {
-            if (item is null) _items.Remove(slot);
-            else _items[slot] = item;
-        }
+        internal void SetItem(InventorySlot slot, BackpackItem item) => _items[slot] = item;
     }
 
     public partial class BackpackItem

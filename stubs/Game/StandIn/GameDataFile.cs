@@ -47,8 +47,8 @@ public static partial class GameDataFile
         foreach (var e in List(root, "GearCategoryDataBlock"))
             GearCategoryDataBlock.Add(Base(new GearCategoryDataBlock
             {
-                SemiArchetype = (uint)Num(e, "SemiArchetype"), BurstArchetype = (uint)Num(e, "BurstArchetype"),
-                AutoArchetype = (uint)Num(e, "AutoArchetype"), SemiBurstArchetype = (uint)Num(e, "SemiBurstArchetype"),
+                SemiArchetype = Id(e, "SemiArchetype"), BurstArchetype = Id(e, "BurstArchetype"),
+                AutoArchetype = Id(e, "AutoArchetype"), SemiBurstArchetype = Id(e, "SemiBurstArchetype"),
             }, e));
         foreach (var e in List(root, "ArchetypeDataBlock"))
         {
@@ -61,7 +61,7 @@ public static partial class GameDataFile
                 DefaultClipSize = (int)Num(e, "DefaultClipSize"), DefaultReloadTime = Num(e, "DefaultReloadTime"),
                 PrecisionDamageMulti = Num(e, "PrecisionDamageMulti"), StaggerDamageMulti = Num(e, "StaggerDamageMulti"),
                 PiercingBullets = Bool(e, "PiercingBullets"), PiercingDamageCountLimit = (int)Num(e, "PiercingDamageCountLimit"),
-                CostOfBullet = Num(e, "CostOfBullet"), DamageFalloff = falloff, RecoilDataID = (uint)Num(e, "RecoilDataID"),
+                CostOfBullet = Num(e, "CostOfBullet"), DamageFalloff = falloff, RecoilDataID = Id(e, "RecoilDataID"),
             }, e));
         }
         foreach (var e in List(root, "RecoilDataBlock"))
@@ -73,10 +73,11 @@ public static partial class GameDataFile
         root.TryGetProperty(name, out var list) ? list.EnumerateArray() : default;
     static T Base<T>(T block, JsonElement e) where T : GameDataBlockBase<T>
     {
-        block.persistentID = (uint)Num(e, "persistentID");
+        block.persistentID = Id(e, "persistentID");
         block.name = Str(e, "name");
         return block;
     }
+    static uint Id(JsonElement e, string key) => e.TryGetProperty(key, out var v) ? v.GetUInt32() : 0u;
     static float Num(JsonElement e, string key) => e.TryGetProperty(key, out var v) ? v.GetSingle() : 0f;
     static bool Bool(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.GetBoolean();
     static string Str(JsonElement e, string key, string fallback = "") => e.TryGetProperty(key, out var v) ? v.GetString() ?? fallback : fallback;

@@ -23,7 +23,7 @@ public static partial class World
     public static readonly List<ItemReplicator> Items = new();
     public static readonly List<SentryGunInstance> Sentries = new();
     /// <summary>The level's one course node.</summary>
-    public static AIGraph.AIG_CourseNode Node { get; private set; } = new() { NodeID = 1 };
+    public static AIGraph.AIG_CourseNode Node { get; private set; } = new();
     /// <summary>The player's own special gear (a PlayerOfflineGearDataBlock id; 0 = none), set by GameDataFile.</summary>
     public static uint OwnSpecialGear { get; set; }
     /// <summary>Raised after an item spawned, as the game's item spawn callback.</summary>
@@ -40,12 +40,14 @@ public static partial class World
         ItemEquippable.ClearReloads();
         InputMapper.EndFrame();
         _nextEnemy = _nextSentry = 0;
-        Node = new AIGraph.AIG_CourseNode { NodeID = 1 };
-        _local = AddPlayer(1, Vector3.zero, true);
+        Node = new AIGraph.AIG_CourseNode();
+        MakePlayer(1, Vector3.zero, true);
     }
 
-    /// <summary>Adds a player standing at a point (camera at eye height 1.6 looking along +z) with its own special weapon.</summary>
-    public static PlayerAgent AddPlayer(ulong lookup, Vector3 position, bool local = false)
+    /// <summary>Adds a remote player standing at a point (camera at eye height 1.6 looking along +z) with its own special weapon.</summary>
+    public static PlayerAgent AddPlayer(ulong lookup, Vector3 position) => MakePlayer(lookup, position, false);
+
+    static PlayerAgent MakePlayer(ulong lookup, Vector3 position, bool local)
     {
         var go = new GameObject($"player {lookup}");
         var agent = go.Attach(new PlayerAgent());
@@ -60,6 +62,8 @@ public static partial class World
         agent.FPSCamera = camera.Attach(new FPSCamera());
         go.transform.position = position;
         Players.Add(agent);
+        // Set before the weapon is built, so hooks that run meanwhile already find the local player.
+        if (local) _local = agent;
         if (OwnSpecialGear != 0 && PlayerOfflineGearDataBlock.GetBlock(OwnSpecialGear) is { } own)
         {
             EquipSpecial(agent, new GearIDRange(own.GearJSON));
@@ -73,9 +77,11 @@ public static partial class World
     {
         var weapon = MakeWeapon(gear, owner);
         var pack = owner.Backpack;
+        bool wielded = false;
         if (pack.TryGetBackpackItem(InventorySlot.GearSpecial, out var old) && old.Instance is { } previous)
         {
-            if (owner.Inventory?.WieldedItem == previous) owner.Inventory.WieldedItem = weapon;
+            wielded = owner.Inventory is { } inventory && inventory.WieldedItem == previous;
+            if (wielded) owner.Inventory!.WieldedItem = null;
             UnityEngine.Object.Remove(previous.gameObject);
         }
         pack.SetItem(InventorySlot.GearSpecial, new BackpackItem { Instance = weapon, IsLoaded = true, GearIDRange = gear });
@@ -86,6 +92,8 @@ public static partial class World
             if (ammo.AmmoMaxCap <= 0f) ammo.AmmoMaxCap = ammo.AmmoInPack = ammo.CostOfBullet * a.DefaultClipSize * 3;
         }
         Trace.Write($"{owner.Owner.NickName} special slot: {gear.PublicGearName}");
+        // A player holding the old weapon takes up the new one.
+        if (wielded) owner.Sync.WantsToWieldSlot(InventorySlot.GearSpecial, false);
         return weapon;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Color and UnityEngine.Mathf: plain value math.
+// Stand-in for UnityEngine.Color, UnityEngine.Mathf (plain value math) and UnityEngine.Time (a clock the host sets).
 using System;
 
 namespace UnityEngine;

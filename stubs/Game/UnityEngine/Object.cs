@@ -52,8 +52,8 @@ public partial class GameObject : Object
         Attach(c);
         return c;
     }
-    /// <summary>Host side: attaches an already made component to this object.</summary>
-    public T Attach<T>(T component) where T : Component
+    /// <summary>Attaches an already made component to this object.</summary>
+    internal T Attach<T>(T component) where T : Component
     {
         component.gameObject = this;
         _components.Add(component);

@@ -16,7 +16,7 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public static partial class Physics
 {
     /// <summary>The collider of the level's floor (world layer).</summary>
-    public static readonly Collider Floor = new GameObject("floor").AddComponent<Collider>();
+    internal static readonly Collider Floor = new GameObject("floor").AddComponent<Collider>();
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

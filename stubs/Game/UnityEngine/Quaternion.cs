@@ -74,5 +74,4 @@ public partial struct Quaternion
         return v + q.w * t + Vector3.Cross(u, t);
     }
 
-    public override string ToString() => $"({x:0.000}, {y:0.000}, {z:0.000}, {w:0.000})";
 }

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine;
 
-public partial struct Vector3 : IEquatable<Vector3>
+public partial struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -30,12 +30,6 @@ public partial struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-    public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
-    public override bool Equals(object? obj) => obj is Vector3 v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
 }
 
@@ -43,5 +37,4 @@ public partial struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public override string ToString() => $"({x:0.00}, {y:0.00})";
 }

@@ -1,0 +1,46 @@
+using ForgeOrdnance;
+using ForgeVisual;
+using Xunit;
+
+namespace ForgeOrdnanceArsenal.Tests;
+
+/// <summary>The jobs only the start reaches: sentry looks, and the clears at level end, checkpoint and host change.</summary>
+public class StartTests
+{
+    [Fact]
+    public void Arsenal_sentry_sounds_and_flashes_and_another_look_gets_nothing()
+    {
+        TestHost.Level("turret Arsenal:turret-burst 2 2", "wait 3", "fireturret", "expire");
+        Assert.Equal(1, TestHost.Count("cue turret.deploy"));
+        Assert.Equal(1, TestHost.Count("cue turret.idle sustained"));
+        Assert.Equal(1, TestHost.Count("fx turret.rapid.muzzle"));
+        Assert.Equal(1, TestHost.Count("cue turret.expire"));
+
+        OrdnanceTurrets.RegisterLook("Other:turret", Models.Get("Arsenal:turret-sniper")!, new TurretLookSpec());
+        TestHost.Level("turret Other:turret 2 2", "wait 3", "fireturret", "expire");
+        Assert.Equal(1, TestHost.Count("sentry 1 fired"));
+        Assert.Equal(0, TestHost.Count("cue turret."));
+        Assert.Equal(0, TestHost.Count("fx turret."));
+    }
+
+    [Theory]
+    [InlineData("levelend")]
+    [InlineData("checkpoint")]
+    [InlineData("hostchange")]
+    public void Each_clear_ends_strikes_zones_and_devices(string clear)
+    {
+        TestHost.Level("enemy 2 18 1000", "throw stasis 2 18", "throw gas 2 18", "wait 5");
+        Assert.True(StandIn.World.Enemies[0].Damage.Health < 1000f);
+        Assert.Equal(0.35f, StandIn.World.Enemies[0].Speed, 2);
+        StandIn.Trace.Clear();
+        Host(clear);
+        Example.Host.Wait(3);
+        var e = StandIn.World.Enemies[0];
+        Assert.Equal(1f, e.Speed);
+        float health = e.Damage.Health;
+        Example.Host.Wait(3);
+        Assert.Equal(health, e.Damage.Health);
+    }
+
+    static void Host(string line) => Example.Host.Run(line);
+}
