@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using ForgeCore;
 using ForgeOrdnance;
+using Field = ForgeOrdnanceArsenal.StrikeSpec.Field<ForgeOrdnanceArsenal.DeployableSpec>;
 
 namespace ForgeOrdnanceArsenal;
 
@@ -51,28 +52,6 @@ public sealed class DeployableSpec
     public float Force { get; internal set; }
     public int Spray { get; internal set; }
     public float SpraySpeed { get; internal set; }
-
-    /// <summary>One setting: its JSON name, fallback, inclusive range, setter, and whether it must be a
-    /// whole number.</summary>
-    readonly struct Field
-    {
-        internal readonly string Name;
-        internal readonly double Fallback;
-        internal readonly double Min;
-        internal readonly double Max;
-        internal readonly Action<DeployableSpec, double> Set;
-        internal readonly bool Integer;
-
-        internal Field(string name, double fallback, double min, double max, Action<DeployableSpec, double> set, bool integer = false)
-        {
-            Name = name;
-            Fallback = fallback;
-            Min = min;
-            Max = max;
-            Set = set;
-            Integer = integer;
-        }
-    }
 
     static Field Scale_() => new("Scale", 1, 0.25, 4, (s, v) => s.Scale = (float)v);
     static Field Work(double d) => new("WorkSeconds", d, 1, 600, (s, v) => s.WorkSeconds = (float)v);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using ForgeCore;
+using Field = ForgeOrdnanceArsenal.StrikeSpec.Field<ForgeOrdnanceArsenal.StrikeSpec>;
 
 namespace ForgeOrdnanceArsenal;
 
@@ -31,18 +32,18 @@ public sealed class StrikeSpec
 
     /// <summary>
     /// One setting: its JSON name, fallback, inclusive range, setter, and whether it must be a
-    /// whole number.
+    /// whole number. DeployableSpec reads its settings through the same struct.
     /// </summary>
-    readonly struct Field
+    internal readonly struct Field<TSpec>
     {
         internal readonly string Name;
         internal readonly double Fallback;
         internal readonly double Min;
         internal readonly double Max;
-        internal readonly Action<StrikeSpec, double> Set;
+        internal readonly Action<TSpec, double> Set;
         internal readonly bool Integer;
 
-        internal Field(string name, double fallback, double min, double max, Action<StrikeSpec, double> set, bool integer = false)
+        internal Field(string name, double fallback, double min, double max, Action<TSpec, double> set, bool integer = false)
         {
             Name = name;
             Fallback = fallback;

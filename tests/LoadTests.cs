@@ -5,7 +5,7 @@ namespace ForgeOrdnanceArsenal.Tests;
 public class LoadTests
 {
     [Fact]
-    public void Load_registers_the_payloads_art_and_effect_slots_without_error()
+    public void LoadRegistersThePayloadsArtAndEffectSlotsWithoutError()
     {
         TestHost.Level();
         Assert.Equal("", ArsenalArt.Failure);
@@ -21,7 +21,7 @@ public class LoadTests
     [Theory]
     [InlineData(true, 1)]
     [InlineData(false, 0)]
-    public void Extra_lights_setting_gates_the_blast_flash(bool on, int flashes)
+    public void ExtraLightsSettingGatesTheBlastFlash(bool on, int flashes)
     {
         TestHost.Level();
         Plugin.ExtraLights.Value = on;

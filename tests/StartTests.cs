@@ -8,7 +8,7 @@ namespace ForgeOrdnanceArsenal.Tests;
 public class StartTests
 {
     [Fact]
-    public void Arsenal_sentry_sounds_and_flashes_and_another_look_gets_nothing()
+    public void ArsenalSentrySoundsAndFlashesAndAnotherLookGetsNothing()
     {
         TestHost.Level("turret Arsenal:turret-burst 2 2", "wait 3", "fireturret", "expire");
         Assert.Equal(1, TestHost.Count("cue turret.deploy"));
@@ -27,7 +27,7 @@ public class StartTests
     [InlineData("levelend")]
     [InlineData("checkpoint")]
     [InlineData("hostchange")]
-    public void Each_clear_ends_strikes_zones_and_devices(string clear)
+    public void EachClearEndsStrikesZonesAndSlows(string clear)
     {
         TestHost.Level("enemy 2 18 1000", "throw stasis 2 18", "throw gas 2 18", "wait 5");
         Assert.True(StandIn.World.Enemies[0].Damage.Health < 1000f);

@@ -44,7 +44,7 @@ public class StrikeTests
     static Enemies.EnemyAgent Enemy(int id) => World.Enemies.Single(e => e.Id == id);
 
     [Fact]
-    public void Strikes_run_on_the_host_and_send_their_records()
+    public void StrikesRunOnTheHostAndSendTheirRecords()
     {
         Level("enemy 0 40 1000", "enemy 40 0 1000", "enemy 0 -40 1000", "enemy -40 0 1000",
               "enemy 80 8 3000", "enemy 80 -8 500", "enemy -80 5 1000",
@@ -90,7 +90,7 @@ public class StrikeTests
     static byte[] Beam(Guid generation, float x) => Wire.Beam(new BeamRecord(generation, x, 30, 0, x, 0, 0, true));
 
     [Fact]
-    public void Strike_records_are_drawn_and_heard_on_every_peer()
+    public void StrikeRecordsAreDrawnAndHeardOnEveryPeer()
     {
         Level("enemy 5 5 100");
         Send(DataTag.Shell, Wire.Shell(new ShellRecord(ShellLook.Canister, StrikeKind.Gas, 5, 0, 5, 30, 1f, 7)), 901);
@@ -125,7 +125,7 @@ public class StrikeTests
     }
 
     [Fact]
-    public void Visuals_check_the_generation_ignore_malformed_records_and_close_the_replay()
+    public void VisualsCheckTheGenerationIgnoreMalformedRecordsAndCloseTheReplay()
     {
         Level();
         var first = Guid.NewGuid();
@@ -168,7 +168,7 @@ public class StrikeTests
     static string Refused(string json) => Assert.Throws<StrictJsonException>(() => Parse(json)).Field;
 
     [Fact]
-    public void Spec_reads_each_kind_with_the_fields_its_code_reads_and_refuses_by_name()
+    public void SpecReadsEachKindWithTheFieldsItsCodeReadsAndRefusesByName()
     {
         Assert.Equal("Shells", Refused("""{ "Kind": "Precision", "Shells": 3 }"""));
         Assert.Equal("Damage", Refused("""{ "Kind": "Precision", "Damage": 50000 }"""));
@@ -192,7 +192,7 @@ public class StrikeTests
     }
 
     [Fact]
-    public void Plan_lays_each_barrage_out_from_its_seed()
+    public void PlanLaysEachBarrageOutFromItsSeed()
     {
         var area = Parse("""{ "Kind": "Area", "Shells": 6, "Spread": 10, "Duration": 4 }""");
         var shells = StrikePlan.Build(area, 42);
@@ -230,7 +230,7 @@ public class StrikeTests
     }
 
     [Fact]
-    public void Route_walks_its_points_and_stops_at_walls_and_targeting_keeps_its_edges()
+    public void RouteWalksItsPointsAndStopsAtWallsAndTargetingKeepsItsEdges()
     {
         var route = new BeamRoute(0, 0, 0);
         route.Add(4, 0, 0);
