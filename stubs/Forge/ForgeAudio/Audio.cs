@@ -58,7 +58,6 @@ public sealed partial class AudioSustain
 public sealed partial class AudioLibrary
 {
     internal readonly List<AudioSustain> Sustained = new();
-    readonly Dictionary<string, int> _plays = new(StringComparer.Ordinal);
 
     public string Owner { get; }
     public bool Disposed { get; private set; }
@@ -97,7 +96,6 @@ public sealed partial class AudioLibrary
         Sustained.RemoveAll(s => !s.IsActive);
         var sustain = new AudioSustain(this, cue, owner, keepWhile);
         Sustained.Add(sustain);
-        _plays[cue] = _plays.TryGetValue(cue, out var n) ? n + 1 : 1;
         StandIn.Trace.Write($"cue {cue} sustained on {owner.name} at {At(owner.transform.position)}");
         return sustain;
     }
@@ -113,15 +111,9 @@ public sealed partial class AudioLibrary
         StandIn.Trace.Write($"audio {Owner} unloaded");
     }
 
-    /// <summary>Host side: how often a cue was played or sustained.</summary>
-    public int Played(string cue) => _plays.TryGetValue(cue, out var n) ? n : 0;
-    /// <summary>Host side: sustained cues still sounding (each re-asked).</summary>
-    public int Sounding { get { Sustained.RemoveAll(s => !s.IsActive); return Sustained.Count; } }
-
     bool Count(string cue)
     {
         if (Disposed || string.IsNullOrEmpty(cue)) return false;
-        _plays[cue] = _plays.TryGetValue(cue, out var n) ? n + 1 : 1;
         return true;
     }
 
@@ -150,7 +142,4 @@ public static partial class AudioKit
     /// <summary>Posts one of the game's own sound events at a point.</summary>
     public static void PostGameEvent(string eventName, Vector3 position) =>
         StandIn.Trace.Write($"game sound {eventName} at {AudioLibrary.At(position)}");
-
-    /// <summary>Host side: a loaded library by owner.</summary>
-    public static AudioLibrary? Library(string owner) => Loaded.TryGetValue(owner, out var l) ? l : null;
 }

@@ -1,4 +1,4 @@
-// Stand-in for ForgeCore's Frame callbacks; the host's part drives them with Update and Quit.
+// Stand-in for ForgeCore's Frame callbacks; the host's part drives them with Update.
 using System;
 using System.Collections.Generic;
 
@@ -28,14 +28,6 @@ public static partial class Frame
     {
         Enemies.TickSlowZones();
         foreach (var (owner, run) in Updates.ToArray()) Call(owner, "update", run);
-    }
-
-    /// <summary>Host side: the game quits; every quit callback runs once.</summary>
-    public static void Quit()
-    {
-        var quits = Quits.ToArray();
-        Quits.Clear();
-        foreach (var (owner, run) in quits) Call(owner, "quit", run);
     }
 
     static void Call(string owner, string what, Action run)

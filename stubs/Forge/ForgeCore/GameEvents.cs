@@ -18,7 +18,4 @@ public static partial class GameEvents
 
     /// <summary>Host side: another player became the host.</summary>
     public static void RaiseMasterChanged() => MasterChanged?.Invoke();
-
-    /// <summary>Host side: the session moved to a new host after the old one left.</summary>
-    public static void RaiseMasterMigrated() => MasterMigrated?.Invoke();
 }

@@ -45,11 +45,4 @@ public sealed partial class ModLog
     {
         if (_once.Add(key)) Error(message);
     }
-
-    /// <summary>Host side: forgets the kept lines and the keys already logged.</summary>
-    public void Clear()
-    {
-        Lines.Clear();
-        _once.Clear();
-    }
 }

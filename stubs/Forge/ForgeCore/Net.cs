@@ -7,17 +7,12 @@ namespace ForgeCore;
 
 public static partial class Net
 {
-    static readonly Dictionary<string, NetChannel> Channels = new();
-
-    /// <summary>Opens a mod's channel; opening an id again replaces its channel.</summary>
+    /// <summary>Opens a mod's channel.</summary>
     public static NetChannel Open(string id, int inboxLimit)
     {
         if (inboxLimit < 1) throw new ArgumentOutOfRangeException(nameof(inboxLimit), inboxLimit, "must be at least 1.");
-        return Channels[id] = new NetChannel(id, inboxLimit);
+        return new NetChannel(id, inboxLimit);
     }
-
-    /// <summary>Host side: the open channel of an id, to inject messages from other peers.</summary>
-    public static NetChannel? Find(string id) => Channels.TryGetValue(id, out var channel) ? channel : null;
 }
 
 /// <summary>

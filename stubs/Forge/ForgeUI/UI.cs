@@ -140,14 +140,12 @@ public sealed partial class UITexts
     }
 
     public bool TryText(string key, out string text) => _texts.TryGetValue(key, out text!);
-    public int Count => _texts.Count;
 }
 
 public static partial class UIKit
 {
     static readonly Dictionary<string, UIKitMod> Mods = new(StringComparer.Ordinal);
     internal static readonly Dictionary<Assembly, UITexts> TablesByAssembly = new();
-    static readonly Dictionary<string, Func<string>> GearNames = new(StringComparer.Ordinal);
 
     /// <summary>The mod's face, made on first ask.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -176,21 +174,14 @@ public static partial class UIKit
 
     static void Name(string marker, Func<string> name)
     {
-        GearNames[marker] = name;
         StandIn.Trace.Write($"gear {marker} named {name()}");
     }
-
-    /// <summary>Host side: the shown name of gear with this marker, or null when nothing named it.</summary>
-    public static string? NameOfGear(string marker) => GearNames.TryGetValue(marker, out var f) ? f() : null;
 
     /// <summary>Host side: presses a key action by name (or bound key) for this frame.</summary>
     public static bool PressKey(string actionName) => KeyAction.Press(actionName);
 
     /// <summary>Host side, at the end of each frame: releases every pressed key.</summary>
     public static void EndFrame() => KeyAction.EndFrame();
-
-    /// <summary>Host side: forgets mods, tables, keys and names.</summary>
-    public static void Reset() { Mods.Clear(); TablesByAssembly.Clear(); GearNames.Clear(); KeyAction.All.Clear(); UIKitKeys.Bound.Clear(); }
 
     internal static T? Refuse<T>(string reason) where T : class
     {
@@ -206,7 +197,4 @@ public static partial class UIKitKeys
 
     /// <summary>The key bound to a game action, or fallback when the host bound none.</summary>
     public static string Binding(InputAction action, string fallback) => Bound.TryGetValue(action, out var key) ? key : fallback;
-
-    /// <summary>Host side: binds a game action to a key.</summary>
-    public static void Bind(InputAction action, string key) => Bound[action] = key;
 }

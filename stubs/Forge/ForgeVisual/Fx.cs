@@ -15,7 +15,6 @@ public sealed partial class FxHandle
     public string Pack { get; }
     public string Slot { get; }
     internal FxHandle(string pack, string slot) { Pack = pack; Slot = slot; }
-    public override string ToString() => Pack + ":" + Slot;
 }
 
 /// <summary>An effect laid over a circle, each point seated by the caller's function; it grows in over GrowSeconds.</summary>
@@ -36,15 +35,11 @@ public sealed partial class FxField
         Handle = handle; Centre = centre; Normal = normal; Radius = radius; Points = points; Started = Time.time;
     }
 
-    /// <summary>How far grown, 0 to 1.</summary>
-    public float Grown(float now) => GrowSeconds > 0f ? Mathf.Clamp01((now - Started) / GrowSeconds) : 1f;
-
     /// <summary>Takes the field away.</summary>
     public void End()
     {
         if (!Alive) return;
         Alive = false;
-        Fx.Fields.Remove(this);
         StandIn.Trace.Write($"fx field {Handle.Slot} ended");
     }
 }
@@ -66,16 +61,13 @@ public static partial class Fx
         public bool Live(float now) => now - LastLaid <= Lapse;
     }
 
-    internal static readonly List<FxField> Fields = new();
     static readonly Dictionary<int, Kept> Lines = new();
     static readonly Dictionary<int, Kept> Holds = new();
-    static readonly Dictionary<string, int> Plays = new(StringComparer.Ordinal);
     static int _nextKey;
 
     /// <summary>One shot of the slot's effect at a point along a direction; size NaN is the slot's own size.</summary>
     public static void Play(FxHandle fx, Vector3 at, Vector3 direction, float size, Color colour)
     {
-        Plays[fx.Slot] = Plays.TryGetValue(fx.Slot, out var n) ? n + 1 : 1;
         StandIn.Trace.Write($"fx {fx.Slot} at {VisualLog.At(at)}" + (float.IsNaN(size) ? "" : $" size {VisualLog.N(size)}"));
     }
 
@@ -90,7 +82,6 @@ public static partial class Fx
                 points.Add(seat(centre + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (radius * ring)));
             }
         var field = new FxField(fx, centre, normal, radius, points.ToArray());
-        Fields.Add(field);
         StandIn.Trace.Write($"fx field {fx.Slot} at {VisualLog.At(centre)} r {VisualLog.N(radius)}");
         return field;
     }
@@ -122,16 +113,6 @@ public static partial class Fx
         }
         held.From = held.To = at; held.LastLaid = now;
     }
-
-    /// <summary>Host side: how often a slot was played.</summary>
-    public static int Played(string slot) => Plays.TryGetValue(slot, out var n) ? n : 0;
-    /// <summary>Host side: the fields standing now.</summary>
-    public static IReadOnlyList<FxField> Standing => Fields;
-    /// <summary>Host side: a keyed line (null when never laid); its Live(now) tells whether it still shows.</summary>
-    public static Kept? LineOf(int key) => Lines.TryGetValue(key, out var k) ? k : null;
-    /// <summary>Host side: a keyed held effect (null when never held).</summary>
-    public static Kept? HeldOf(int key) => Holds.TryGetValue(key, out var k) ? k : null;
-    public static void Reset() { Fields.Clear(); Lines.Clear(); Holds.Clear(); Plays.Clear(); }
 }
 
 /// <summary>A pack's declared effect slots, read from a manifest inside a bundle file.</summary>
@@ -140,7 +121,6 @@ public sealed partial class FxSlots
     readonly Dictionary<string, FxHandle> _slots = new(StringComparer.Ordinal);
 
     public string Pack { get; }
-    public int Count => _slots.Count;
 
     FxSlots(string pack) => Pack = pack;
 

@@ -27,11 +27,7 @@ public static partial class PointLights
         public float Strength, LastHeld;
     }
 
-    /// <summary>A flash: where, how, and when it began (after its delay).</summary>
-    public readonly record struct Flashed(Vector3 Position, PointLightSpec Spec, float Start, float Strength);
-
     static readonly Dictionary<int, Held> Lights = new();
-    static readonly List<Flashed> Flashes = new();
     static int _nextKey;
 
     /// <summary>Keeps a light on at a point: a key of 0 takes a new light and is set to its key.</summary>
@@ -50,8 +46,6 @@ public static partial class PointLights
     /// <summary>A light that peaks at once and fades out over the spec's life, starting after delay.</summary>
     public static void Flash(Vector3 position, ref PointLightSpec spec, float now, float strength, float delay)
     {
-        Flashes.RemoveAll(f => f.Start + f.Spec.Life < now);
-        Flashes.Add(new Flashed(position, spec, now + delay, strength));
         StandIn.Trace.Write($"light flash at {VisualLog.At(position)} range {VisualLog.N(spec.Range)}");
     }
 
@@ -64,11 +58,6 @@ public static partial class PointLights
 
     /// <summary>Host side: a held light by key.</summary>
     public static Held? Get(int key) => Lights.TryGetValue(key, out var l) ? l : null;
-    /// <summary>Host side: held lights on now.</summary>
-    public static int HeldCount => Lights.Count;
-    /// <summary>Host side: flashes since the last reset (the spent ones are dropped at each new flash).</summary>
-    public static IReadOnlyList<Flashed> Recent => Flashes;
-    public static void Reset() { Lights.Clear(); Flashes.Clear(); }
 }
 
 public enum GroundMarkerStyle { Circle, Reticle, Indicator, Stain, IncendiaryStain }
@@ -121,8 +110,4 @@ public sealed partial class GroundMarker
         Placed.Remove(this);
         StandIn.Trace.Write($"marker {Style} removed");
     }
-
-    /// <summary>Host side: the markers on the ground now.</summary>
-    public static IReadOnlyList<GroundMarker> All { get { Placed.RemoveAll(m => !m.Alive); return Placed; } }
-    public static void Reset() => Placed.Clear();
 }

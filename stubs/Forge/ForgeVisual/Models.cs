@@ -24,7 +24,6 @@ public sealed partial class BundleTexture
     public string Pack { get; }
     public string Name { get; }
     internal BundleTexture(string pack, string name) { Pack = pack; Name = name; }
-    public override string ToString() => Pack + ":" + Name;
 }
 
 /// <summary>A registered model: its prefab tree, and clones of it spawned into the world.</summary>
@@ -85,9 +84,6 @@ public static partial class Models
         for (int i = 0; i < source.childCount; i++) Clone(source.GetChild(i), copy.transform);
         return copy;
     }
-
-    /// <summary>Host side: forgets every registered model.</summary>
-    public static void Reset() => Registered.Clear();
 }
 
 /// <summary>A registered bundle: its models and textures by bare id.</summary>
@@ -95,7 +91,6 @@ public sealed partial class BundleHandle
 {
     internal readonly Dictionary<string, ModelHandle> ModelsById = new(StringComparer.Ordinal);
     internal readonly Dictionary<string, BundleTexture> Textures = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, string> Files = new(StringComparer.Ordinal);
 
     public string Owner { get; }
     public string Pack { get; }
@@ -105,8 +100,6 @@ public sealed partial class BundleHandle
 
     public bool TryModel(string id, out ModelHandle model) => ModelsById.TryGetValue(id, out model!);
     public bool TryTexture(string id, out BundleTexture texture) => Textures.TryGetValue(id, out texture!);
-    /// <summary>Host side: a text file the bundle carries.</summary>
-    public bool TryFile(string name, out string text) => Files.TryGetValue(name, out text!);
 }
 
 public static partial class Bundles
@@ -157,7 +150,6 @@ public static partial class Bundles
                         foreach (var f in section.Value.EnumerateObject())
                         {
                             if (f.Value.ValueKind != JsonValueKind.String) return Refuse($"{owner}: {file}: file {f.Name} is not text");
-                            bundle.Files[f.Name] = f.Value.GetString()!;
                         }
                         break;
                     default:

@@ -48,21 +48,15 @@ public sealed partial class SpriteSheet
         return Registered[id] = new SpriteSheet(owner, id, texture, columns, rows, blend, sheddable);
     }
 
-    /// <summary>Host side: a registered sheet by id.</summary>
-    public static SpriteSheet? Get(string id) => Registered.TryGetValue(id, out var s) ? s : null;
-
     static SpriteSheet? Refuse(string reason) { VisualLog.Error(reason); return null; }
 }
 
 /// <summary>A handle to a sprite attached to the pool; <see cref="None"/> is no sprite.</summary>
-public readonly partial struct Sprite : IEquatable<Sprite>
+public readonly partial struct Sprite
 {
     internal readonly int Id;
     internal Sprite(int id) => Id = id;
     public static Sprite None => default;
-    public bool Equals(Sprite other) => Id == other.Id;
-    public override bool Equals(object? obj) => obj is Sprite s && Equals(s);
-    public override int GetHashCode() => Id;
 }
 
 /// <summary>Everything one sprite is spawned with; built by <see cref="Of"/>, then adjusted field by field.</summary>
@@ -109,7 +103,6 @@ public sealed partial class DecalRing
 
     internal DecalRing(int size) => _slots = new SpriteSpawn[size];
 
-    public int Size => _slots.Length;
     /// <summary>Decals placed since the ring was made.</summary>
     public int Placed { get; private set; }
 
@@ -120,9 +113,6 @@ public sealed partial class DecalRing
         Placed++;
         SpritePool.Decals++;
     }
-
-    /// <summary>Host side: the decal in a slot (default when the slot is unused).</summary>
-    public SpriteSpawn this[int slot] => _slots[slot];
 }
 
 /// <summary>The shared sprite pool: free sprites that live out their life, attached sprites the caller moves,
@@ -157,10 +147,6 @@ public static partial class SpritePool
     public static int Declined { get; private set; }
     /// <summary>Decals placed in any ring.</summary>
     public static int Decals { get; internal set; }
-    /// <summary>Free sprites still alive at the last step.</summary>
-    public static int Live => Flying.Count;
-    /// <summary>Attached sprites alive.</summary>
-    public static int AttachedCount => Held.Count;
 
     public static float Rnd() => (float)_random.NextDouble();
     public static float Range(float low, float high) => low + (high - low) * Rnd();
@@ -233,12 +219,6 @@ public static partial class SpritePool
         return at;
     }
 
-    /// <summary>Host side: is the sheet warmed.</summary>
-    public static bool IsWarm(SpriteSheet sheet) => WarmSheets.Contains(sheet);
-
-    /// <summary>Host side: an attached sprite's state, or null once killed.</summary>
-    public static Attached? Get(Sprite sprite) => Held.TryGetValue(sprite.Id, out var s) ? s : null;
-
     /// <summary>Host side, once a frame (each pool call also steps): ends free sprites whose life is over, calling
     /// their OnEnd where they end.</summary>
     public static void Step(float now)
@@ -257,14 +237,6 @@ public static partial class SpritePool
             }
         }
         finally { _ending = false; }
-    }
-
-    /// <summary>Host side: forgets every sprite and count, and reseeds the random source.</summary>
-    public static void Reset()
-    {
-        Flying.Clear(); Held.Clear(); WarmSheets.Clear();
-        Emitted = Declined = Decals = 0;
-        _random = new Random(0x5EED);
     }
 }
 

@@ -63,8 +63,6 @@ public sealed partial class Trail
     public bool Alive { get; private set; } = true;
     /// <summary>Puffs shed so far (emitted into the sprite pool when the style has a sheet).</summary>
     public int PuffsShed { get; private set; }
-    /// <summary>The ribbon's points, newest last, at most RibbonPoints.</summary>
-    public IReadOnlyList<Vector3> Ribbon => _ribbon;
 
     internal Trail(Vector3 at, TrailStyle style)
     {
@@ -128,10 +126,6 @@ public static partial class Trails
         StandIn.Trace.Write($"trail rented at {VisualLog.At(at)}");
         return trail;
     }
-
-    /// <summary>Host side: trails out now.</summary>
-    public static IReadOnlyList<Trail> Active => Out;
-    public static void Reset() => Out.Clear();
 }
 
 /// <summary>How a beam looks: a core and a glow, and whether it stands as a column.</summary>
@@ -162,9 +156,6 @@ public sealed partial class Beam
 
     internal Beam(Color colour, BeamStyle style) { Colour = colour; Hot = colour; Style = style; }
 
-    /// <summary>The core's width as drawn now: the style's core, widened per metre of length.</summary>
-    public float CoreWidthNow => (Style.CoreWidth + Style.CorePerMetre * Vector3.Distance(From, To)) * Width * CoreScale;
-
     public void Show(Vector3 from, Vector3 to)
     {
         if (Released) return;
@@ -194,8 +185,4 @@ public static partial class Beams
         StandIn.Trace.Write("beam created");
         return beam;
     }
-
-    /// <summary>Host side: beams not yet released.</summary>
-    public static IReadOnlyList<Beam> Active => Out;
-    public static void Reset() => Out.Clear();
 }

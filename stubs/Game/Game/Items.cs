@@ -88,4 +88,4 @@ public partial struct pItemData_Custom
     public float ammo;
 }
 
-public enum ItemMode { Pickup, Dropped }
+public enum ItemMode { Dropped }

@@ -9,7 +9,7 @@ public static partial class LayerManager
     public static readonly int MASK_ENEMY_DAMAGABLE = 1 << 1;
 }
 
-public enum eFocusState { None, FPS, Map }
+public enum eFocusState { FPS }
 
 public static partial class FocusStateManager
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Player
 {
     public enum InventorySlot { None, GearStandard, GearSpecial, Consumable }
-    public enum AmmoType { Standard, Special }
+    public enum AmmoType { Special }
 
     public partial class PlayerAgent : Agents.Agent
     {

@@ -16,7 +16,6 @@ public partial class SNetPlayer : Il2CppInterop.Runtime.InteropTypes.Il2CppObjec
 {
     public ulong Lookup { get; init; }
     public string NickName { get; init; } = "";
-    public override string ToString() => NickName;
 }
 
 /// <summary>The replicated side of a world object; items are despawned through it.</summary>

@@ -14,7 +14,6 @@ public partial struct Color
         t = Mathf.Clamp01(t);
         return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     }
-    public override string ToString() => $"RGBA({r:0.00}, {g:0.00}, {b:0.00}, {a:0.00})";
 }
 
 public static partial class Mathf

@@ -36,7 +36,6 @@ public partial class GameObject : Object
 {
     readonly List<Component> _components = new();
 
-    public GameObject() : this("GameObject") { }
     public GameObject(string name)
     {
         this.name = name;
