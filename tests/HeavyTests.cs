@@ -137,6 +137,17 @@ public sealed class HeavyTests
     }
 
     [Fact]
+    public void AHostChangeKeepsTheLoanAndACheckpointFromBeforeThePickupEndsIt()
+    {
+        var ownName = InSlot();
+        Run("throw ht.mg 0 3", "wait 6", "use", "wait 1", "hostchange", "wait 1");
+        Assert.Equal(Marker("HT:mg"), InSlot());
+        Run("checkpoint", "wait 1.5");
+        Assert.Equal(ownName, InSlot());
+        Assert.True(Traced("special slot freed by " + Plugin.Id));
+    }
+
+    [Fact]
     public void TheLoanEndsWhenTheGunIsEmptyOrItsHolderGoesDown()
     {
         // A throw's override leaves a pool of 5% (under one round at 20 a round): the magazine is all there is.
