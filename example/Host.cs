@@ -67,7 +67,7 @@ public static class Host
             case "aim": World.Aim(new Vector3(F(a[1]), F(a[2]), F(a[3]))); break;
             case "throw": OrdnanceApi.Throw(a[1], new Vector3(F(a[2]), 0f, F(a[3]))); break;
             case "wait": Wait(F(a[1])); break;
-            case "use": OrdnanceApi.UseNearest(player.transform.position, 40f); Frame(); break;
+            case "use": OrdnanceApi.UseNearest(player.transform.position, 5f); Frame(); break;
             case "fire":
                 for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++)
                 {
