@@ -193,8 +193,6 @@ public static partial class UIKit
 /// <summary>The game's key bindings as ForgeUI shows them.</summary>
 public static partial class UIKitKeys
 {
-    internal static readonly Dictionary<InputAction, string> Bound = new();
-
-    /// <summary>The key bound to a game action, or fallback when the host bound none.</summary>
-    public static string Binding(InputAction action, string fallback) => Bound.TryGetValue(action, out var key) ? key : fallback;
+    /// <summary>The key bound to a game action: no player rebinds keys here, so the game's default, fallback.</summary>
+    public static string Binding(InputAction action, string fallback) => fallback;
 }
