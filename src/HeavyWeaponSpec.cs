@@ -99,18 +99,18 @@ public sealed class HeavyWeaponSpec
 
     /// <summary>From what was recorded: the clients have no pack to parse the spec from.</summary>
     public static HeavyWeaponSpec? Restore(string model, uint gearId, float ammoRatio, GrenadeSpec? grenade, ArchetypeTuning tuning,
-        int count, HeavyMuzzle muzzle, float recoilScale, HomingSpec? homing)
+        int count, float recoilScale, HomingSpec? homing)
     {
         // This applies the parse-time bounds again, because the values come off the wire. The
         // negated comparisons also refuse a NaN ratio.
         if (!HeavyModels.IsId(model) || gearId == 0 || !(ammoRatio >= .05f) || !(ammoRatio <= 1f) || tuning == null || grenade != null && !grenade.Valid
-            || count is < 1 or > 2 || !Enum.IsDefined(muzzle) || !(recoilScale >= 0) || !(recoilScale <= RecoilMax) || homing != null && !homing.Valid) return null;
+            || count is < 1 or > 2 || !(recoilScale >= 0) || !(recoilScale <= RecoilMax) || homing != null && !homing.Valid) return null;
         var spec = WithModel(model);
         spec.GearId = gearId;
         spec.AmmoRatio = ammoRatio;
         spec.Grenade = grenade;
         spec.Tuning = tuning;
-        (spec.Count, spec.Muzzle, spec.RecoilScale, spec.Homing) = (count, muzzle, recoilScale, homing);
+        (spec.Count, spec.RecoilScale, spec.Homing) = (count, recoilScale, homing);
         return spec;
     }
 

@@ -26,7 +26,7 @@ internal static class StrikeVisuals
     private static readonly List<Area> Zones = new();
     private static readonly List<Cutter> Beams = new();
     private static readonly List<(float At, string Cue, Vector3 Where)> Cues = new();
-    private static readonly List<(int Key, Vector3 Where, float Ends)> Charges = new();
+    private static readonly List<(int Key, ulong Summoner, uint ThrowId, Vector3 Where, float Ends)> Charges = new();
     // Set by CloseReplay: state replayed after a checkpoint reload belongs to strikes that no
     // longer run, so it is not drawn until the next level is built.
     private static bool _replayClosed;
@@ -55,7 +55,7 @@ internal static class StrikeVisuals
         if (presentation.Parameters is not StrikeSpec { Kind: StrikeKind.Beam }) return;
         float now = Time.time;
         StrikeBursts.BeamCharge(presentation.Position, StrikeEffects.BeamColour, now);
-        Charges.Add((Fx.NewKey(), presentation.Position, now + StrikeTiming.BeamChargeSeconds));
+        Charges.Add((Fx.NewKey(), presentation.SummonerLookup, presentation.ThrowId, presentation.Position, now + StrikeTiming.BeamChargeSeconds));
     }
 
     internal static void Receive(OrdnancePayloadData data)
@@ -110,7 +110,7 @@ internal static class StrikeVisuals
         for (int i = Charges.Count - 1; i >= 0; i--)
         {
             if (now >= Charges[i].Ends) { Charges.RemoveAt(i); continue; }
-            Fx.Hold(ArsenalFxSlots.BeamCharge, Charges[i].Key, Charges[i].Where);
+            if (ArsenalFxSlots.BeamCharge != null) Fx.Hold(ArsenalFxSlots.BeamCharge, Charges[i].Key, Charges[i].Where);
         }
         for (int i = Cues.Count - 1; i >= 0; i--)
         {
@@ -174,6 +174,10 @@ internal static class StrikeVisuals
     private static void Drop(List<Area> zones, OrdnancePayloadData data)
         => Release(zones, z => z.Summoner == data.SummonerLookup && z.ThrowId == data.ThrowId);
 
+    /// <summary>True while the throw's beam charge is held.</summary>
+    private static bool Charging(ulong summoner, uint throwId, float now)
+        => Charges.Exists(c => c.Summoner == summoner && c.ThrowId == throwId && now < c.Ends);
+
     private static void Later(float delay, string cue, Vector3 where) => Cues.Add((Time.time + delay, cue, where));
 
     /// <summary>An empty object that carries a looping cue.</summary>
@@ -192,6 +196,7 @@ internal static class StrikeVisuals
         private readonly float _start, _lands;
         private GameObject _model;
         private int _trail;
+        private readonly int _hunterTrail = Fx.NewKey();
         private TargetLaser _laser;
         private bool _split;
 
@@ -207,7 +212,9 @@ internal static class StrikeVisuals
             ArsenalAudio.PlayAt(ArsenalAudio.Cue.Incoming, _impact);
             if (r.Kind != StrikeKind.Hunter) return;
             // The hunter's lock closes on its target over the fall.
-            _laser = TargetLaser.Create(HunterColour, new TargetLaserStyle { Ring = ArsenalArt.Sheets?.Ring });
+            TargetLaserStyle style = new TargetLaserStyle { Ring = ArsenalArt.Sheets?.Ring };
+            if (!Plugin.ExtraLights.Value) style.LightRange = 0f;
+            _laser = TargetLaser.Create(HunterColour, style);
             _laser?.Aim(r.Top, _impact, r.Y, Vector3.zero);
             ArsenalAudio.PlayAt(ArsenalAudio.Cue.HunterLock, _impact);
         }
@@ -219,6 +226,9 @@ internal static class StrikeVisuals
             if (_model != null) _model.transform.position = at;
             StrikeBursts.MoveTrail(_trail, at, progress, now);
             if (_laser != null) { _laser.Lock = progress; _laser.Draw(now); }
+            // The hunter's own trail, held while it falls.
+            if (_r.Kind == StrikeKind.Hunter && now < _lands && ArsenalFxSlots.HunterTrail != null)
+                Fx.Hold(ArsenalFxSlots.HunterTrail, _hunterTrail, at);
             if (_r.Kind == StrikeKind.Cluster && !_split && now >= _lands - SplitSeconds)
             {
                 // The bomblet splits in the air; its fragments fly the rest of the way.
@@ -329,11 +339,11 @@ internal static class StrikeVisuals
     private sealed class Cutter : Drawn
     {
         internal readonly Guid Generation;
-        private readonly StrikeEffects.Beam _line;
         private readonly int _key = Fx.NewKey();
-        private readonly GameObject _speaker;
+        private StrikeEffects.Beam _line;
+        private GameObject _speaker;
         private Vector3 _top, _floor, _shownTop;
-        private bool _target;
+        private bool _target, _lit;
         private float _last, _nextMark;
 
         internal Vector3 Floor;
@@ -344,10 +354,23 @@ internal static class StrikeVisuals
             _shownTop = new Vector3(r.OX, r.OY, r.OZ);
             Floor = new Vector3(r.TX, r.TY, r.TZ);
             _last = now;
+        }
+
+        /// <summary>The beam's line and sounds, once its charge has ended.</summary>
+        private void Light(float now)
+        {
+            _lit = true;
             _line = StrikeEffects.CreateBeam(StrikeEffects.BeamColour, now);
             _speaker = Speaker(Floor);
             ArsenalAudio.PlayAt(ArsenalAudio.Cue.BeamStart, Floor);
             ArsenalAudio.Loop(ArsenalAudio.Cue.BeamLoop, _speaker, () => Live);
+            if (_target) Cut(now);
+        }
+
+        private void Cut(float now)
+        {
+            _nextMark = now;
+            ArsenalAudio.Loop(ArsenalAudio.Cue.BeamCutting, _speaker, () => Live && _target);
         }
 
         internal void Update(in BeamRecord r, float now)
@@ -356,13 +379,20 @@ internal static class StrikeVisuals
             _floor = new Vector3(r.TX, r.TY, r.TZ);
             bool gained = r.HasTarget && !_target;
             _target = r.HasTarget;
-            if (!gained) return;
-            _nextMark = now;
-            ArsenalAudio.Loop(ArsenalAudio.Cue.BeamCutting, _speaker, () => Live && _target);
+            if (gained && _lit) Cut(now);
         }
 
         internal override void Step(float now)
         {
+            if (!_lit)
+            {
+                // Records that come during the charge only move where the beam will light.
+                _shownTop = _top;
+                Floor = _floor;
+                _last = now;
+                if (Charging(Summoner, ThrowId, now)) return;
+                Light(now);
+            }
             // The same capped step as the host's walk, so a stalled frame does not jump the beam.
             float ease = Mathf.Min(1f, Mathf.Clamp(now - _last, 0f, 0.1f) * BeamFollow);
             _last = now;
@@ -380,7 +410,7 @@ internal static class StrikeVisuals
         protected override void Free()
         {
             _line?.Release();
-            UnityEngine.Object.Destroy(_speaker);
+            if (_speaker != null) UnityEngine.Object.Destroy(_speaker);
         }
     }
 }

@@ -66,10 +66,10 @@ public static class Wire
     public const int BeamBytes = 1 + 16 + 4 * 6;
     /// <summary>
     /// Two uint32 headers, twenty-four floats (ammo ratio, three grenade values, position and yaw,
-    /// twelve tuning values, recoil scale, homing angle and range, edge share) and three bytes
-    /// (count, muzzle, true damage): 8 + 96 + 3 = 107 bytes, followed by the id.
+    /// twelve tuning values, recoil scale, homing angle and range, edge share) and two bytes
+    /// (count, true damage): 8 + 96 + 2 = 106 bytes, followed by the id.
     /// </summary>
-    public const int RackBytes = 8 + 4 * 24 + 3;
+    public const int RackBytes = 8 + 4 * 24 + 2;
     public const int MaxDataBytes = 192;
 
     /// <summary>
@@ -144,7 +144,7 @@ public static class Wire
     /// along with the model hash.</summary>
     public static byte[] Rack(in RackRecord r)
     {
-        // An 85-byte id keeps the record at 107 + 85 = 192 bytes, exactly MaxDataBytes, so TryRack
+        // An 86-byte id keeps the record at 106 + 86 = 192 bytes, exactly MaxDataBytes, so TryRack
         // accepts every record Rack writes.
         var id = Utf8Prefix(r.Id, MaxDataBytes - RackBytes);
         var b = new byte[RackBytes + id.Length];
@@ -161,8 +161,7 @@ public static class Wire
         Put(b.AsSpan(8), 20, r.Spec.RecoilScale);
         Put(b.AsSpan(8), 21, r.Spec.Homing?.Angle ?? 0f); Put(b.AsSpan(8), 22, r.Spec.Homing?.Range ?? 0f);
         Put(b.AsSpan(8), 23, r.Spec.Grenade?.EdgeShare ?? 0f);
-        b[RackBytes - 3] = (byte)r.Spec.Count;
-        b[RackBytes - 2] = (byte)r.Spec.Muzzle;
+        b[RackBytes - 2] = (byte)r.Spec.Count;
         b[RackBytes - 1] = (byte)(r.Spec.Grenade?.TrueDamage == true ? 1 : 0);
         id.CopyTo(b, RackBytes);
         return b;
@@ -182,14 +181,14 @@ public static class Wire
         if (!HeavyModels.TryId(BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(0, 4)), out var model)) return false;
         var gear = BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(4, 4));
         var grenadeDamage = F(s, 1); var grenadeRadius = F(s, 2); var grenadeSpeed = F(s, 3);
+        if (b[RackBytes - 1] > 1) return false;
         // All three grenade values at zero is how Rack encodes a spec with no grenade, so this
         // restores null rather than a zero grenade.
-        if (b[RackBytes - 1] > 1) return false;
         GrenadeSpec grenade = grenadeDamage == 0 && grenadeRadius == 0 && grenadeSpeed == 0
             ? null : new GrenadeSpec(grenadeDamage, grenadeRadius, grenadeSpeed, b[RackBytes - 1] == 1, F(s, 23));
         var homing = F(s, 21) == 0 && F(s, 22) == 0 ? null : new HomingSpec(F(s, 21), F(s, 22));
         var spec = HeavyWeaponSpec.Restore(model, gear, F(s, 0), grenade, ArchetypeTuning.FromWire(Tuned(s)),
-            b[RackBytes - 3], (HeavyMuzzle)b[RackBytes - 2], F(s, 20), homing);
+            b[RackBytes - 2], F(s, 20), homing);
         if (spec is null) return false;
         string id;
         // The strict decoder throws on malformed UTF-8, turning a bad id into a rejected record

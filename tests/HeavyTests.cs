@@ -271,18 +271,18 @@ public sealed class HeavyTests
     public void ARackRecordRestoresTheSpecTheHostParsedAndRefusesBadBytes()
     {
         var spec = HeavyWeaponSpec.Parse(Json("""
-            { "Model": "HT:gl", "Gear": 922, "Count": 2, "Muzzle": "Mg", "RecoilScale": 1.5, "Magazine": 8, "FalloffStart": 5, "FalloffEnd": 9,
+            { "Model": "HT:gl", "Gear": 922, "Count": 2, "RecoilScale": 1.5, "Magazine": 8, "FalloffStart": 5, "FalloffEnd": 9,
               "Homing": { "Angle": 7, "Range": 30 }, "Grenade": { "Damage": 50, "TrueDamage": true, "EdgeShare": 0.3 } }
             """)).WithAmmo(0.01f, null, 3f);
         var bytes = Wire.Rack(new RackRecord(spec, 22, 1, 2, 3, 90, new string('r', 200)));
         Assert.Equal(Wire.MaxDataBytes, bytes.Length);
         Assert.True(Wire.TryRack(bytes, out var back));
         var r = back.Spec;
-        Assert.Equal((spec.ModelHash, 2, HeavyMuzzle.Mg, 1.5f, spec.Homing, spec.Grenade, .05f),
-            (r.ModelHash, r.Count, r.Muzzle, r.RecoilScale, r.Homing, r.Grenade, r.AmmoRatio));
+        Assert.Equal((spec.ModelHash, 2, 1.5f, spec.Homing, spec.Grenade, .05f),
+            (r.ModelHash, r.Count, r.RecoilScale, r.Homing, r.Grenade, r.AmmoRatio));
         Assert.True(r.Tuning.SameAs(spec.Tuning));
         Assert.Equal((8f, 3f), (r.Tuning.Magazine, r.Tuning.AmmoCost));
-        foreach (var (at, value) in new[] { (Wire.RackBytes - 3, 3), (Wire.RackBytes - 2, 9), (Wire.RackBytes - 1, 2), (0, 0x55) })
+        foreach (var (at, value) in new[] { (Wire.RackBytes - 2, 3), (Wire.RackBytes - 1, 2), (0, 0x55) })
         {
             var bad = (byte[])bytes.Clone();
             bad[at] = (byte)value;

@@ -21,13 +21,14 @@ public class LoadTests
     [Theory]
     [InlineData(true, 1)]
     [InlineData(false, 0)]
-    public void ExtraLightsSettingGatesTheBlastFlash(bool on, int flashes)
+    public void ExtraLightsSettingGatesTheBlastFlashAndTheHuntersLight(bool on, int lights)
     {
         TestHost.Level();
         Plugin.ExtraLights.Value = on;
-        try { TestHost.Level("enemy 4 6 1000", "throw precision 4 6", "wait 3"); }
+        try { TestHost.Level("enemy 4 6 1000", "throw hunter 4 6", "wait 3"); }
         finally { Plugin.ExtraLights.Value = true; }
-        Assert.Equal(flashes, TestHost.Count("light flash"));
+        Assert.Equal(lights, TestHost.Count("light flash"));
+        Assert.Equal(lights, TestHost.Count(" on at "));
         Assert.Equal(1, TestHost.Count("cue strike.big_boom"));
     }
 }

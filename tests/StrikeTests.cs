@@ -99,7 +99,7 @@ public class StrikeTests
         Assert.Equal(2, TestHost.Count("cue strike.incoming_shell"));
         Assert.Equal(1, TestHost.Count("cue strike.hunter_lock"));
         Host.Wait(1.1f);
-        foreach (var line in new[] { "trail ended", "destroyed gas-canister", "fx strike.gas.burst at (5,0,5)",
+        foreach (var line in new[] { "trail ended", "fx strike.hunter held at (-5,", "destroyed gas-canister", "fx strike.gas.burst at (5,0,5)",
                      "cue strike.gas_release", "fx strike.big at (-5,0,5)", "cue strike.big_boom", "beam released at (-5,0,5)" })
             Assert.Contains(Trace.Lines, l => l.Contains(line));
 
@@ -108,13 +108,22 @@ public class StrikeTests
         Assert.Equal(1, TestHost.Count("fx field strike.stasis.field at (5,0,5) r 7"));
         Assert.Equal(1, TestHost.Count("cue strike.stasis_loop sustained"));
         Assert.Equal(0.5f, Enemy(1).Speed);
+        // The charge shows alone; the beam lights and cuts when it ends, where the newest record puts it.
         var generation = Guid.NewGuid();
+        StrikeVisuals.AdmitBeam(new OrdnancePresentation { Definition = OrdnanceApi.Definitions.Single(d => d.Id == "test.beam"), SummonerLookup = 1, ThrowId = 904 });
         Send(DataTag.Beam, Beam(generation, 0), 904);
+        Host.Wait(1.4f);
+        Send(DataTag.Beam, Beam(generation, 2), 904);
+        Assert.Equal(0, TestHost.Count("cue strike.beam_start"));
+        Host.Wait(0.2f);
+        int start = Trace.Lines.FindIndex(l => l.Contains("cue strike.beam_start"));
+        Assert.InRange(Trace.Lines.FindIndex(l => l.Contains("fx strike.beam.charge held")), 0, start);
+        Assert.EndsWith("fx strike.beam.burn at (2,0,0)", Trace.Lines.Find(l => l.Contains("strike.beam.burn")));
         Send(DataTag.Beam, Beam(generation, 4), 904);
         Host.Wait(1.5f);
         Assert.Equal(1, TestHost.Count("cue strike.beam_start"));
         Assert.Equal(1, TestHost.Count("cue strike.beam_cutting sustained"));
-        // The beam eases from its first record to the newest, scorching as it goes.
+        // The beam eases to the newest record, scorching as it goes.
         Assert.EndsWith("fx strike.beam.burn at (4,0,0)", Trace.Lines.Last(l => l.Contains("strike.beam.burn")));
         Send(DataTag.ZoneEnd, Array.Empty<byte>(), 903);
         Assert.Equal(1f, Enemy(1).Speed);
@@ -130,6 +139,7 @@ public class StrikeTests
         Level();
         var first = Guid.NewGuid();
         Send(DataTag.Beam, Beam(first, 0), 910);
+        Host.Wait(0.1f);
         Send(DataTag.BeamEnd, Guid.NewGuid().ToByteArray(), 910);
         Assert.Equal(0, TestHost.Count("beam released"));
         Send(DataTag.Beam, Beam(Guid.NewGuid(), 0), 910);
@@ -137,6 +147,7 @@ public class StrikeTests
         Send(DataTag.BeamEnd, first.ToByteArray(), 910);
         Assert.Equal(1, TestHost.Count("beam released"));
 
+        Host.Wait(0.1f);
         Trace.Clear();
         var badLook = Wire.Shell(new ShellRecord(ShellLook.Shell, StrikeKind.Area, 0, 0, 0, 30, 1, 4));
         badLook[0] = 9;
@@ -155,6 +166,7 @@ public class StrikeTests
         Assert.Equal(0, TestHost.Count("fx field strike.fire ended"));
         Send(DataTag.Zone, Zone(StrikeKind.Gas, 20), 914, replayed: true);
         Send(DataTag.Beam, Beam(Guid.NewGuid(), 0), 915, replayed: true);
+        Host.Wait(0.1f);
         Assert.Equal(1, TestHost.Count("fx field strike.gas.cloud at"));
         Assert.Equal(0, TestHost.Count("beam created"));
     }
