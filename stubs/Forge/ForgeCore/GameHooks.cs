@@ -100,7 +100,7 @@ public sealed partial class SkippableHook<T>
         if (!_hooked.Add(before)) return;
         _point.Prefixes.Add(instance =>
         {
-            var call = new HookCall<T>(instance);
+            var call = new HookCall<T>();
             before(call);
             return !call.Skipped;
         });
@@ -110,9 +110,8 @@ public sealed partial class SkippableHook<T>
 /// <summary>One call of a hooked method, as a Before hook sees it.</summary>
 public sealed partial class HookCall<T>
 {
-    internal HookCall(T instance) => Instance = instance;
+    internal HookCall() { }
 
-    internal T Instance { get; }
     internal bool Skipped { get; private set; }
 
     /// <summary>Skips the method. The game stand-in's skipped call always returns false, whatever the result.</summary>

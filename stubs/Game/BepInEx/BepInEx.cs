@@ -7,22 +7,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string VersionRange)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.VersionRange = VersionRange;
-        }
-        public string DependencyGUID { get; }
-        public string VersionRange { get; }
+        public BepInDependency(string DependencyGUID, string VersionRange) { }
     }
 }
 
@@ -37,7 +29,7 @@ namespace BepInEx.Configuration
         {
             if (_entries.TryGetValue((section, key), out var found))
                 return found as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is bound with another type");
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             _entries[(section, key)] = entry;
             return entry;
         }
@@ -45,14 +37,7 @@ namespace BepInEx.Configuration
 
     public partial class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-        {
-            Section = section; Key = key; DefaultValue = defaultValue; Description = description; Value = defaultValue;
-        }
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
+        internal ConfigEntry(T defaultValue) => Value = defaultValue;
         public T Value { get; set; }
     }
 }

@@ -85,7 +85,7 @@ namespace Gear
             Trace.Write($"{name} fired (clip {Clip})");
             if (Physics.Raycast(eye, dir, out var hit, 300f, LayerManager.MASK_WORLD | LayerManager.MASK_ENEMY_DAMAGABLE)
                 && hit.collider.GetComponentInParent<Enemies.EnemyAgent>() is { } enemy)
-                BulletHit(new BulletHitCall { Weapon = this, Enemy = enemy, Point = hit.point, Damage = ArchetypeData?.Damage ?? 0f });
+                BulletHit(new BulletHitCall { Enemy = enemy, Damage = ArchetypeData?.Damage ?? 0f });
             return true;
         }
 

@@ -77,11 +77,7 @@ public partial class ItemReplicator : SNetwork.IReplicator
 }
 
 /// <summary>What the game sends when an item spawns.</summary>
-public partial struct pItemSpawnData
-{
-    public uint itemID;
-    public Vector3 position;
-}
+public partial struct pItemSpawnData { }
 
 public partial struct pItemData_Custom
 {

@@ -58,9 +58,8 @@ namespace Player
     public partial class PlayerBackpack
     {
         readonly Dictionary<InventorySlot, BackpackItem> _items = new();
-        internal PlayerBackpack(SNetwork.SNetPlayer owner) { Owner = owner; AmmoStorage = new PlayerAmmoStorage(); }
+        internal PlayerBackpack() => AmmoStorage = new PlayerAmmoStorage();
 
-        public SNetwork.SNetPlayer Owner { get; }
         public PlayerAmmoStorage AmmoStorage { get; }
 
         public bool TryGetBackpackItem(InventorySlot slot, out BackpackItem item) =>

@@ -1,7 +1,6 @@
 // Host side: a game method's patch point, where a Harmony prefix/postfix would attach; also the bullet-hit call record.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace StandIn;
 
@@ -30,8 +29,6 @@ public sealed partial class PatchPoint<T>
 /// <summary>One bullet's hit on an enemy, as the game's BulletHit receives it.</summary>
 public sealed partial class BulletHitCall
 {
-    public Gear.BulletWeapon? Weapon;
     public Enemies.EnemyAgent Enemy = null!;
-    public Vector3 Point;
     public float Damage;
 }

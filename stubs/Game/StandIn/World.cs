@@ -55,7 +55,7 @@ public static partial class World
         agent.IsLocallyOwned = local;
         agent.Inventory = new PlayerInventory();
         agent.Sync = new PlayerSync(agent);
-        agent.Backpack = new PlayerBackpack(agent.Owner);
+        agent.Backpack = new PlayerBackpack();
         var camera = new GameObject($"camera {lookup}");
         camera.transform.SetParent(go.transform, false);
         camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -189,7 +189,7 @@ public static partial class World
         replicator.Item = item;
         Items.Add(replicator);
         Trace.Write($"item {itemId} spawned at {position}");
-        ItemSpawned?.Invoke(new pItemSpawnData { itemID = itemId, position = position }, replicator);
+        ItemSpawned?.Invoke(new pItemSpawnData(), replicator);
         return replicator;
     }
 
