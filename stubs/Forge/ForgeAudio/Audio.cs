@@ -61,18 +61,11 @@ public sealed partial class AudioLibrary
 
     public string Owner { get; }
     public bool Disposed { get; private set; }
-    /// <summary>True once Prewarm has run on the loaded library.</summary>
-    public bool Prewarmed { get; private set; }
 
     internal AudioLibrary(string owner) => Owner = owner;
 
     /// <summary>Pays the cues' first-play cost; true once the library is loaded (false after Dispose).</summary>
-    public bool Prewarm()
-    {
-        if (Disposed) return false;
-        Prewarmed = true;
-        return true;
-    }
+    public bool Prewarm() => !Disposed;
 
     public void Play(string cue, Vector3 position, PlayOptions? options = null)
     {

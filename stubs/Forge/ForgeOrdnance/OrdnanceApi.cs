@@ -190,15 +190,15 @@ public static partial class OrdnanceApi
         var from = summoner.EyePosition;
         float yaw = MathF.Atan2(at.x - from.x, at.z - from.z) * (180f / MathF.PI);
         float now = Time.time;
-        var kind = payload.GetShellAppearance(definition) is null ? OrdnanceArrivalKind.Pod : OrdnanceArrivalKind.Shell;
+        bool shell = payload.GetShellAppearance(definition) is not null;
         float beacon = now + OrdnanceDelivery.BeaconSeconds;
         var execution = new OrdnanceExecution
         {
             Definition = definition, Summoner = summoner, SummonerLookup = summoner.Owner.Lookup,
             ThrowId = ++_lastThrowId, Position = at, Rotation = Quaternion.Euler(0f, yaw, 0f),
             CourseNode = StandIn.World.Node, Overrides = accepted,
-            Arrival = new OrdnanceArrival(kind, now, beacon, beacon +
-                (kind == OrdnanceArrivalKind.Shell ? OrdnanceDelivery.ShellFallSeconds : OrdnanceDelivery.PodFallSeconds)),
+            Arrival = new OrdnanceArrival(beacon +
+                (shell ? OrdnanceDelivery.ShellFallSeconds : OrdnanceDelivery.PodFallSeconds)),
         };
         StandIn.Trace.Write($"ordnance {definition.Id} thrown at {at} (throw {execution.ThrowId})");
         OrdnanceDelivery.At(beacon, () => BeaconLanded(payload, execution));
@@ -217,15 +217,7 @@ public static partial class OrdnanceApi
         if (StandIn.World.IsHost) Guard(e, "Execute", () => payload.Execute(e));
         var shown = Presentation(e);
         Guard(e, "OnBeaconLanded", () => payload.OnBeaconLanded(shown));
-        OrdnanceDelivery.At(e.Arrival.LandsAt, () =>
-        {
-            if (!payload.HasOwnArrival)
-            {
-                if (e.Arrival.Kind == OrdnanceArrivalKind.Shell) OrdnanceDelivery.StartShell(shown);
-                else OrdnanceDelivery.StartPod(shown);
-            }
-            Guard(e, "OnArrived", () => payload.OnArrived(shown));
-        });
+        OrdnanceDelivery.At(e.Arrival.LandsAt, () => Guard(e, "OnArrived", () => payload.OnArrived(shown)));
     }
 
     static OrdnancePresentation Presentation(OrdnanceExecution e) => new()

@@ -66,7 +66,7 @@ public static partial class OrdnanceDelivery
         var key = (p.SummonerLookup, p.ThrowId);
         if (PodsGone.Contains(key)) return null;
         if (Pods.TryGetValue(key, out var pod)) return pod;
-        Pods[key] = pod = new OrdnancePod(p.SummonerLookup, p.ThrowId, p.Position, p.Rotation, p.Arrival.LandsAt,
+        Pods[key] = pod = new OrdnancePod(p.SummonerLookup, p.ThrowId, p.Position, p.Rotation,
             p.Arrival.LandsAt + PodOpenSeconds);
         StandIn.Trace.Write($"pod landed at {p.Position} (throw {p.ThrowId}, {pod.WeaponBayCount} bays)");
         return pod;
@@ -173,21 +173,17 @@ public sealed partial class OrdnancePod
 
     readonly OrdnanceWeaponBay[] _bays;
 
-    internal OrdnancePod(ulong summoner, uint throwId, Vector3 position, Quaternion rotation, float landedAt, float opensAt)
+    internal OrdnancePod(ulong summoner, uint throwId, Vector3 position, Quaternion rotation, float opensAt)
     {
-        Summoner = summoner; ThrowId = throwId; Position = position; Rotation = rotation;
-        LandedAt = landedAt; OpensAt = opensAt;
+        Summoner = summoner; ThrowId = throwId; OpensAt = opensAt;
         _bays = new OrdnanceWeaponBay[Bays];
         for (int i = 0; i < Bays; i++)
-            _bays[i] = new OrdnanceWeaponBay(i, position + rotation * Vector3.right * ((i - (Bays - 1) * 0.5f) * BaySpacing)
+            _bays[i] = new OrdnanceWeaponBay(position + rotation * Vector3.right * ((i - (Bays - 1) * 0.5f) * BaySpacing)
                 + Vector3.up * BayHeight, rotation);
     }
 
     public ulong Summoner { get; }
     public uint ThrowId { get; }
-    public Vector3 Position { get; }
-    public Quaternion Rotation { get; }
-    public float LandedAt { get; }
     public float OpensAt { get; }
     public bool BaysOpen { get; private set; }
     public int WeaponBayCount => _bays.Length;
@@ -213,16 +209,13 @@ public sealed partial class OrdnancePod
 /// <summary>One weapon bay of a pod: where its content is shown.</summary>
 public sealed partial class OrdnanceWeaponBay
 {
-    internal OrdnanceWeaponBay(int index, Vector3 position, Quaternion rotation)
+    internal OrdnanceWeaponBay(Vector3 position, Quaternion rotation)
     {
-        Index = index; Position = position; Rotation = rotation;
+        Position = position; Rotation = rotation;
     }
 
-    public int Index { get; }
     public Vector3 Position { get; }
     public Quaternion Rotation { get; }
-    /// <summary>The look last fitted in the bay.</summary>
-    public GameObject? Held { get; private set; }
 
     /// <summary>Puts a look in the bay, its front turned by <paramref name="front"/>; gives the pose it took.</summary>
     public GameObject Fit(GameObject look, Quaternion front, out Vector3 position, out Quaternion rotation)
@@ -230,7 +223,6 @@ public sealed partial class OrdnanceWeaponBay
         position = Position;
         rotation = Rotation * front;
         look.transform.SetPositionAndRotation(position, rotation);
-        Held = look;
         return look;
     }
 }

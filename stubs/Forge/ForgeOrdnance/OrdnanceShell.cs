@@ -47,7 +47,7 @@ public sealed partial class OrdnanceShell
 {
     internal OrdnanceShell(OrdnancePresentation p, OrdnanceShellAppearance appearance, float riseAt)
     {
-        Summoner = p.SummonerLookup; ThrowId = p.ThrowId; Position = p.Position; Rotation = p.Rotation;
+        ThrowId = p.ThrowId; Position = p.Position; Rotation = p.Rotation;
         Appearance = appearance;
         var burrow = appearance.Burrow;
         RiseAt = riseAt;
@@ -59,7 +59,6 @@ public sealed partial class OrdnanceShell
         StandIn.Trace.Write($"shell landed at {Position} (throw {ThrowId}, burrow x{burrow.BaseScale:0.##})");
     }
 
-    public ulong Summoner { get; }
     public uint ThrowId { get; }
     public Vector3 Position { get; }
     public Quaternion Rotation { get; }

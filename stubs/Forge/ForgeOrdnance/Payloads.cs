@@ -14,7 +14,8 @@ namespace ForgeOrdnance;
 public partial interface IOrdnancePayload
 {
     /// <summary>True when the payload starts its own pod or shell in <see cref="OnArrived"/>; otherwise the
-    /// framework starts it before calling <see cref="OnArrived"/>.</summary>
+    /// framework starts it before calling <see cref="OnArrived"/>. Every payload of this plug-in starts its own, so
+    /// this stand-in leaves the framework's start out.</summary>
     bool HasOwnArrival { get; }
 
     /// <summary>Host: the throw's work.</summary>

@@ -23,21 +23,12 @@ public sealed partial class OrdnanceDefinition
     public object Parameters { get; }
 }
 
-/// <summary>How a throw's ordnance comes down.</summary>
-public enum OrdnanceArrivalKind { Pod, Shell }
-
-/// <summary>A throw's timeline (game seconds, <see cref="Time.time"/>): thrown, beacon landed, pod or shell
-/// landed. Delays asked of <see cref="OrdnanceDelivery"/> count from it, so they agree whenever they are asked.</summary>
+/// <summary>A throw's arrival: when its pod or shell lands (game seconds, <see cref="Time.time"/>). Delays asked of
+/// <see cref="OrdnanceDelivery"/> count from it, so they agree whenever they are asked.</summary>
 public sealed partial class OrdnanceArrival
 {
-    internal OrdnanceArrival(OrdnanceArrivalKind kind, float thrownAt, float beaconAt, float landsAt)
-    {
-        Kind = kind; ThrownAt = thrownAt; BeaconAt = beaconAt; LandsAt = landsAt;
-    }
+    internal OrdnanceArrival(float landsAt) => LandsAt = landsAt;
 
-    public OrdnanceArrivalKind Kind { get; }
-    public float ThrownAt { get; }
-    public float BeaconAt { get; }
     public float LandsAt { get; }
 }
 

@@ -21,36 +21,14 @@ public sealed partial class KeyAction
 
     public string Owner { get; }
     public string Name { get; }
-    public string LabelKey { get; internal set; }
-    public string GroupKey { get; internal set; }
     /// <summary>The key it is bound to (its default until the host rebinds it).</summary>
     public string Key { get; set; }
-    public KeyMode Mode { get; internal set; }
-    public string Context { get; internal set; }
-    public KeyModes Modes { get; internal set; }
-    public bool Pressed { get; private set; }
+    public bool Pressed { get; internal set; }
 
-    internal KeyAction(string owner, string name, string labelKey, string groupKey, string key, KeyMode mode, string context, KeyModes modes)
+    internal KeyAction(string owner, string name, string key)
     {
-        Owner = owner; Name = name; LabelKey = labelKey; GroupKey = groupKey; Key = key; Mode = mode; Context = context; Modes = modes;
+        Owner = owner; Name = name; Key = key;
     }
-
-    /// <summary>Host side: presses every action of that name (or bound to that key) for this frame; false when none.</summary>
-    public static bool Press(string name)
-    {
-        bool any = false;
-        foreach (var a in All)
-            if (string.Equals(a.Name, name, StringComparison.Ordinal) || string.Equals(a.Key, name, StringComparison.OrdinalIgnoreCase))
-            {
-                a.Pressed = true;
-                any = true;
-                StandIn.Trace.Write($"key {a.Key} pressed ({a.Name})");
-            }
-        return any;
-    }
-
-    /// <summary>Host side, at the end of each frame: releases every pressed action.</summary>
-    public static void EndFrame() { foreach (var a in All) a.Pressed = false; }
 }
 
 /// <summary>One mod's face in ForgeUI: its key actions and its language table.</summary>
@@ -63,7 +41,7 @@ public sealed partial class UIKitMod
     internal UIKitMod(string owner, Assembly assembly) { Owner = owner; _assembly = assembly; }
 
     /// <summary>Registers a key action. Null (reason logged) when the name, label or default key is empty, or another
-    /// mod holds the name; the same mod registering the name again gets its action back, updated.</summary>
+    /// mod holds the name; the same mod registering the name again gets its action back.</summary>
     public KeyAction? AddKeyAction(string name, string labelKey, string groupKey, string defaultKey, KeyMode mode, string context, KeyModes modes)
     {
         if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(labelKey) || string.IsNullOrWhiteSpace(defaultKey))
@@ -72,10 +50,9 @@ public sealed partial class UIKitMod
             if (held.Name == name)
             {
                 if (held.Owner != Owner) return UIKit.Refuse<KeyAction>($"{Owner}: key action {name} is held by {held.Owner}");
-                held.LabelKey = labelKey; held.GroupKey = groupKey; held.Mode = mode; held.Context = context; held.Modes = modes;
                 return held;
             }
-        var action = new KeyAction(Owner, name, labelKey, groupKey, defaultKey, mode, context, modes);
+        var action = new KeyAction(Owner, name, defaultKey);
         KeyAction.All.Add(action);
         return action;
     }
@@ -115,11 +92,8 @@ public sealed partial class UITexts
     /// <summary>Bumped each time any table is read, so cached texts know to refresh.</summary>
     public static int Version { get; private set; }
 
-    public string Folder { get; }
-
     internal UITexts(string folder)
     {
-        Folder = folder;
         var file = Path.Combine(folder, DefaultLanguage + ".json");
         try
         {
@@ -177,11 +151,22 @@ public static partial class UIKit
         StandIn.Trace.Write($"gear {marker} named {name()}");
     }
 
-    /// <summary>Host side: presses a key action by name (or bound key) for this frame.</summary>
-    public static bool PressKey(string actionName) => KeyAction.Press(actionName);
+    /// <summary>Host side: presses every key action of that name (or bound to that key) for this frame; false when none.</summary>
+    public static bool PressKey(string actionName)
+    {
+        bool any = false;
+        foreach (var a in KeyAction.All)
+            if (string.Equals(a.Name, actionName, StringComparison.Ordinal) || string.Equals(a.Key, actionName, StringComparison.OrdinalIgnoreCase))
+            {
+                a.Pressed = true;
+                any = true;
+                StandIn.Trace.Write($"key {a.Key} pressed ({a.Name})");
+            }
+        return any;
+    }
 
     /// <summary>Host side, at the end of each frame: releases every pressed key.</summary>
-    public static void EndFrame() => KeyAction.EndFrame();
+    public static void EndFrame() { foreach (var a in KeyAction.All) a.Pressed = false; }
 
     internal static T? Refuse<T>(string reason) where T : class
     {
