@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's effect slots (FxSlots, FxHandle, Fx, FxField); plain: a slot is a name, playing one traces it, held effects keep their state.
+// Stand-in for ForgeVisual's effect slots (FxSlots, FxHandle, Fx, FxField); plain: a slot is a name, playing one traces it, lines and held effects are kept under their key until they lapse.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,28 +12,18 @@ namespace ForgeVisual;
 /// <summary>One declared effect slot of a pack.</summary>
 public sealed partial class FxHandle
 {
-    public string Pack { get; }
     public string Slot { get; }
-    internal FxHandle(string pack, string slot) { Pack = pack; Slot = slot; }
+    internal FxHandle(string slot) => Slot = slot;
 }
 
 /// <summary>An effect laid over a circle, each point seated by the caller's function; it grows in over GrowSeconds.</summary>
 public sealed partial class FxField
 {
     public FxHandle Handle { get; }
-    public Vector3 Centre { get; }
-    public Vector3 Normal { get; }
-    public float Radius { get; }
-    /// <summary>The seated points: the centre first, then two rings.</summary>
-    public Vector3[] Points { get; }
-    public float Started { get; }
     public float GrowSeconds { get; set; }
     public bool Alive { get; private set; } = true;
 
-    internal FxField(FxHandle handle, Vector3 centre, Vector3 normal, float radius, Vector3[] points)
-    {
-        Handle = handle; Centre = centre; Normal = normal; Radius = radius; Points = points; Started = Time.time;
-    }
+    internal FxField(FxHandle handle) => Handle = handle;
 
     /// <summary>Takes the field away.</summary>
     public void End()
@@ -50,13 +40,10 @@ public static partial class Fx
     /// <summary>A line or held effect not renewed for this long is gone.</summary>
     public const float Lapse = 0.25f;
 
-    /// <summary>A keyed line or held effect as last laid.</summary>
+    /// <summary>A keyed line or held effect: its slot and when it was last laid.</summary>
     public sealed class Kept
     {
         public FxHandle Handle = null!;
-        public Vector3 From, To;
-        public Color Colour;
-        public bool Glow;
         public float LastLaid;
         public bool Live(float now) => now - LastLaid <= Lapse;
     }
@@ -71,17 +58,18 @@ public static partial class Fx
         StandIn.Trace.Write($"fx {fx.Slot} at {VisualLog.At(at)}" + (float.IsNaN(size) ? "" : $" size {VisualLog.N(size)}"));
     }
 
-    /// <summary>The slot's effect laid over a circle round centre; seat places each point.</summary>
+    /// <summary>The slot's effect laid over a circle round centre; seat places each point (the centre first, then
+    /// two rings; where they land is not kept).</summary>
     public static FxField Field(FxHandle fx, Vector3 centre, Vector3 normal, float radius, Func<Vector3, Vector3> seat)
     {
-        var points = new List<Vector3> { seat(centre) };
+        seat(centre);
         foreach (var (ring, count) in new[] { (0.5f, 6), (1f, 12) })
             for (int i = 0; i < count; i++)
             {
                 float a = i * 2f * Mathf.PI / count;
-                points.Add(seat(centre + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (radius * ring)));
+                seat(centre + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (radius * ring));
             }
-        var field = new FxField(fx, centre, normal, radius, points.ToArray());
+        var field = new FxField(fx);
         StandIn.Trace.Write($"fx field {fx.Slot} at {VisualLog.At(centre)} r {VisualLog.N(radius)}");
         return field;
     }
@@ -95,7 +83,7 @@ public static partial class Fx
             Lines[key] = line = new Kept { Handle = fx };
             StandIn.Trace.Write($"fx line {fx.Slot} laid {VisualLog.At(from)} to {VisualLog.At(to)}");
         }
-        line.From = from; line.To = to; line.Glow = glow; line.Colour = colour; line.LastLaid = now;
+        line.LastLaid = now;
     }
 
     /// <summary>A key for a line or held effect.</summary>
@@ -108,10 +96,10 @@ public static partial class Fx
         var now = Time.time;
         if (!Holds.TryGetValue(key, out var held) || !held.Live(now) || held.Handle != fx)
         {
-            Holds[key] = held = new Kept { Handle = fx, Colour = Color.white };
+            Holds[key] = held = new Kept { Handle = fx };
             StandIn.Trace.Write($"fx {fx.Slot} held at {VisualLog.At(at)}");
         }
-        held.From = held.To = at; held.LastLaid = now;
+        held.LastLaid = now;
     }
 }
 
@@ -120,12 +108,10 @@ public sealed partial class FxSlots
 {
     readonly Dictionary<string, FxHandle> _slots = new(StringComparer.Ordinal);
 
-    public string Pack { get; }
-
-    FxSlots(string pack) => Pack = pack;
+    FxSlots() { }
 
     /// <summary>No slots: every Find is null.</summary>
-    public static FxSlots Empty { get; } = new("");
+    public static FxSlots Empty { get; } = new();
 
     public FxHandle? Find(string slot) => _slots.TryGetValue(slot, out var h) ? h : null;
 
@@ -151,11 +137,11 @@ public sealed partial class FxSlots
         {
             return Refuse($"{owner}: {bundleFile} cannot be read: {e.Message}");
         }
-        var set = new FxSlots(pack);
+        var set = new FxSlots();
         foreach (var raw in text.Split('\n'))
         {
             var name = raw.Trim();
-            if (name.Length > 0) set._slots[name] = new FxHandle(pack, name);
+            if (name.Length > 0) set._slots[name] = new FxHandle(name);
         }
         return set;
     }

@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's point lights and ground markers; plain: it keeps each light's and marker's state and traces when one appears or goes.
+// Stand-in for ForgeVisual's point lights and ground markers; plain: it keeps which lights are held and each marker's style and time, and traces when one appears or goes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,13 +19,8 @@ public partial struct PointLightSpec
 /// <summary>The renderer's point lights: flashes that fade over their life, and held lights kept under a key.</summary>
 public static partial class PointLights
 {
-    /// <summary>A held light: where it is and how bright, as of its last Hold.</summary>
-    public sealed class Held
-    {
-        public Vector3 Position;
-        public PointLightSpec Spec;
-        public float Strength, LastHeld;
-    }
+    /// <summary>A held light, on until released.</summary>
+    public sealed class Held { }
 
     static readonly Dictionary<int, Held> Lights = new();
     static int _nextKey;
@@ -39,8 +34,6 @@ public static partial class PointLights
             Lights[key] = new Held();
             StandIn.Trace.Write($"light {key} on at {VisualLog.At(position)} range {VisualLog.N(spec.Range)}");
         }
-        var light = Lights[key];
-        light.Position = position; light.Spec = spec; light.Strength = strength; light.LastHeld = now;
     }
 
     /// <summary>A light that peaks at once and fades out over the spec's life, starting after delay.</summary>
@@ -68,18 +61,15 @@ public sealed partial class GroundMarker
     static readonly List<GroundMarker> Placed = new();
     const int MaxMarkers = 256;
 
-    public Vector3 Position { get; private set; }
-    public float Radius { get; }
-    public Color Colour { get; }
     public GroundMarkerStyle Style { get; }
     /// <summary>When it goes by itself; infinity for one that stays until removed.</summary>
     public float ExpiresAt { get; }
     public float Opacity { get; set; } = 1f;
     bool _removed;
 
-    GroundMarker(Vector3 position, float radius, Color colour, GroundMarkerStyle style, float expiresAt)
+    GroundMarker(GroundMarkerStyle style, float expiresAt)
     {
-        Position = position; Radius = radius; Colour = colour; Style = style; ExpiresAt = expiresAt;
+        Style = style; ExpiresAt = expiresAt;
     }
 
     public bool Alive => !_removed && Time.time < ExpiresAt;
@@ -95,13 +85,13 @@ public sealed partial class GroundMarker
         Placed.RemoveAll(m => !m.Alive);
         if (!(radius > 0f)) { VisualLog.Error($"a ground marker of radius {radius} is refused"); return null; }
         if (Placed.Count >= MaxMarkers) return null;
-        var marker = new GroundMarker(position, radius, colour, style, seconds > 0f ? Time.time + seconds : float.PositiveInfinity);
+        var marker = new GroundMarker(style, seconds > 0f ? Time.time + seconds : float.PositiveInfinity);
         Placed.Add(marker);
         StandIn.Trace.Write($"marker {style} placed at {VisualLog.At(position)} r {VisualLog.N(radius)}");
         return marker;
     }
 
-    public void Move(Vector3 position) { if (Alive) Position = position; }
+    public void Move(Vector3 position) { }
 
     public void Remove()
     {

@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's bundles and models: reads the JSON bundle file (format below), builds each model as a GameObject tree, spawns clones into the world with a trace line.
+// Stand-in for ForgeVisual's bundles and models: reads the JSON bundle file (format below), builds each model as a GameObject tree, spawns clones into the world with a trace line; also the heavy round's blast (HeavyBlast).
 //
 // Bundle file format (JSON):
 //   { "models":   { "<id>": ["part", "part/child", "part/child@x,y,z", ...], ... },
@@ -18,12 +18,10 @@ using UnityEngine;
 
 namespace ForgeVisual;
 
-/// <summary>A texture a bundle carries (the stand-in keeps its name only).</summary>
+/// <summary>A texture a bundle carries, known by its name in the bundle (the stand-in keeps nothing of it).</summary>
 public sealed partial class BundleTexture
 {
-    public string Pack { get; }
-    public string Name { get; }
-    internal BundleTexture(string pack, string name) { Pack = pack; Name = name; }
+    internal BundleTexture() { }
 }
 
 /// <summary>A registered model: its prefab tree, and clones of it spawned into the world.</summary>
@@ -34,8 +32,6 @@ public sealed partial class ModelHandle
     public GameObject Prefab { get; }
     /// <summary>True while the prefab is there to clone.</summary>
     public bool Ready => !Prefab.WasCollected;
-    /// <summary>Clones spawned so far.</summary>
-    public int Spawned { get; private set; }
 
     internal ModelHandle(string id, GameObject prefab) { Id = id; Prefab = prefab; }
 
@@ -47,7 +43,6 @@ public sealed partial class ModelHandle
         var clone = Models.Clone(Prefab.transform, null);
         clone.transform.SetPositionAndRotation(position, rotation);
         if (parent is not null) clone.transform.SetParent(parent, true);
-        Spawned++;
         StandIn.Trace.Write($"model {Id} spawned at {VisualLog.At(position)}");
         return clone;
     }
@@ -92,11 +87,7 @@ public sealed partial class BundleHandle
     internal readonly Dictionary<string, ModelHandle> ModelsById = new(StringComparer.Ordinal);
     internal readonly Dictionary<string, BundleTexture> Textures = new(StringComparer.Ordinal);
 
-    public string Owner { get; }
-    public string Pack { get; }
-    public string File { get; }
-
-    internal BundleHandle(string owner, string pack, string file) { Owner = owner; Pack = pack; File = file; }
+    internal BundleHandle() { }
 
     public bool TryModel(string id, out ModelHandle model) => ModelsById.TryGetValue(id, out model!);
     public bool TryTexture(string id, out BundleTexture texture) => Textures.TryGetValue(id, out texture!);
@@ -113,7 +104,7 @@ public static partial class Bundles
         var path = Path.IsPathRooted(file) ? file : FxSlots.Beside(Assembly.GetCallingAssembly(), file) ?? file;
         if (string.IsNullOrEmpty(pack) || pack.Contains(':')) return Refuse($"{owner}: the pack name \"{pack}\" is not usable");
         if (!System.IO.File.Exists(path)) return Refuse($"{owner}: bundle {file} not found");
-        var bundle = new BundleHandle(owner, pack, path);
+        var bundle = new BundleHandle();
         try
         {
             using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(path));
@@ -142,7 +133,7 @@ public static partial class Bundles
                         foreach (var t in section.Value.EnumerateArray())
                         {
                             if (t.ValueKind != JsonValueKind.String || t.GetString()!.Length == 0) return Refuse($"{owner}: {file}: texture {t} is not a name");
-                            bundle.Textures[t.GetString()!] = new BundleTexture(pack, t.GetString()!);
+                            bundle.Textures[t.GetString()!] = new BundleTexture();
                         }
                         break;
                     case "files":
@@ -209,12 +200,5 @@ public static partial class Bundles
 /// <summary>The heavy round's blast: one big explosion look at a point.</summary>
 public static partial class HeavyBlast
 {
-    /// <summary>Blasts played so far.</summary>
-    public static int Played { get; private set; }
-
-    public static void Play(Vector3 at)
-    {
-        Played++;
-        StandIn.Trace.Write($"heavy blast at {VisualLog.At(at)}");
-    }
+    public static void Play(Vector3 at) => StandIn.Trace.Write($"heavy blast at {VisualLog.At(at)}");
 }

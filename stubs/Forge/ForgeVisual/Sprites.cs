@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's sprite renderer (sheets, the sprite pool, decal rings); plain: it keeps each sprite's state and counts emissions, it draws nothing.
+// Stand-in for ForgeVisual's sprite renderer (sheets, the sprite pool, decal rings); plain: free sprites live out their life and end with their OnEnd, it draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,23 +18,19 @@ public sealed partial class SpriteSheet
 {
     static readonly Dictionary<string, SpriteSheet> Registered = new(StringComparer.Ordinal);
 
-    public string Id { get; }
     public string Owner { get; }
-    public BundleTexture? Texture { get; }
     public int Columns { get; }
     public int Rows { get; }
     public FxBlend Blend { get; }
-    /// <summary>True when the renderer may drop this sheet's sprites first under load.</summary>
-    public bool Sheddable { get; }
     public int Frames => Columns * Rows;
 
-    SpriteSheet(string owner, string id, BundleTexture? texture, int columns, int rows, FxBlend blend, bool sheddable)
+    SpriteSheet(string owner, int columns, int rows, FxBlend blend)
     {
-        Owner = owner; Id = id; Texture = texture; Columns = columns; Rows = rows; Blend = blend; Sheddable = sheddable;
+        Owner = owner; Columns = columns; Rows = rows; Blend = blend;
     }
 
     /// <summary>The renderer's own soft round dot, one frame.</summary>
-    public static SpriteSheet SoftDot { get; } = new("ForgeVisual", "ForgeVisual:soft-dot", null, 1, 1, FxBlend.Additive, false);
+    public static SpriteSheet SoftDot { get; } = new("ForgeVisual", 1, 1, FxBlend.Additive);
 
     /// <summary>Registers a sheet under a global id. Refused (null, reason logged) for a missing texture, an empty
     /// grid, or an id another owner holds; the same owner registering the id again replaces it.</summary>
@@ -45,7 +41,7 @@ public sealed partial class SpriteSheet
         if (columns < 1 || rows < 1) return Refuse($"sprite sheet {id} has a {columns}x{rows} grid");
         if (Registered.TryGetValue(id, out var held) && held.Owner != owner)
             return Refuse($"sprite sheet {id} is already registered by {held.Owner}");
-        return Registered[id] = new SpriteSheet(owner, id, texture, columns, rows, blend, sheddable);
+        return Registered[id] = new SpriteSheet(owner, columns, rows, blend);
     }
 
     static SpriteSheet? Refuse(string reason) { VisualLog.Error(reason); return null; }
@@ -103,15 +99,10 @@ public sealed partial class DecalRing
 
     internal DecalRing(int size) => _slots = new SpriteSpawn[size];
 
-    /// <summary>Decals placed since the ring was made.</summary>
-    public int Placed { get; private set; }
-
     public void Place(ref SpriteSpawn spawn)
     {
         _slots[_next] = spawn;
         _next = (_next + 1) % _slots.Length;
-        Placed++;
-        SpritePool.Decals++;
     }
 }
 
@@ -125,28 +116,11 @@ public static partial class SpritePool
 
     sealed class Free { public SpriteSpawn Spawn; public float Born; }
 
-    /// <summary>A sprite held by its caller: where it is and how it looks now.</summary>
-    public sealed class Attached
-    {
-        public SpriteSpawn Spawn;
-        public Vector3 Position, Velocity;
-        public float Size, Aspect = 1f, Angle;
-        public Color Colour;
-    }
-
     static readonly List<Free> Flying = new();
-    static readonly Dictionary<int, Attached> Held = new();
     static readonly HashSet<SpriteSheet> WarmSheets = new();
     static Random _random = new(0x5EED);
     static int _nextId;
     static bool _ending;
-
-    /// <summary>Free sprites emitted (each counted, none traced).</summary>
-    public static int Emitted { get; internal set; }
-    /// <summary>Emissions declined because the pool was full or the spawn had no sheet.</summary>
-    public static int Declined { get; private set; }
-    /// <summary>Decals placed in any ring.</summary>
-    public static int Decals { get; internal set; }
 
     public static float Rnd() => (float)_random.NextDouble();
     public static float Range(float low, float high) => low + (high - low) * Rnd();
@@ -154,45 +128,23 @@ public static partial class SpritePool
     public static void Emit(ref SpriteSpawn spawn)
     {
         Step(Time.time);
-        if (spawn.Sheet is null || spawn.Life <= 0f || Flying.Count >= Capacity) { Declined++; return; }
+        if (spawn.Sheet is null || spawn.Life <= 0f || Flying.Count >= Capacity) return;
         Flying.Add(new Free { Spawn = spawn, Born = Time.time });
-        Emitted++;
     }
 
-    /// <summary>A sprite that stays until <see cref="Kill"/>; <see cref="Sprite.None"/> when declined.</summary>
-    public static Sprite Attach(ref SpriteSpawn spawn)
-    {
-        if (spawn.Sheet is null) { Declined++; return Sprite.None; }
-        var id = ++_nextId;
-        Held[id] = new Attached
-        {
-            Spawn = spawn, Position = spawn.Position, Velocity = spawn.Velocity, Size = spawn.Size0,
-            Colour = spawn.Colour0, Angle = spawn.Rotation,
-        };
-        return new Sprite(id);
-    }
+    /// <summary>A sprite that stays until <see cref="Kill"/>; <see cref="Sprite.None"/> when declined (no sheet). The
+    /// stand-in keeps nothing of it, so Move, Resize, Recolour, Turn and Kill have nothing to change.</summary>
+    public static Sprite Attach(ref SpriteSpawn spawn) => spawn.Sheet is null ? Sprite.None : new Sprite(++_nextId);
 
-    public static void Move(Sprite sprite, Vector3 position, Vector3 velocity)
-    {
-        if (Held.TryGetValue(sprite.Id, out var s)) { s.Position = position; s.Velocity = velocity; }
-    }
+    public static void Move(Sprite sprite, Vector3 position, Vector3 velocity) { }
 
-    public static void Resize(Sprite sprite, float size, float aspect)
-    {
-        if (Held.TryGetValue(sprite.Id, out var s)) { s.Size = size; s.Aspect = aspect; }
-    }
+    public static void Resize(Sprite sprite, float size, float aspect) { }
 
-    public static void Recolour(Sprite sprite, Color colour)
-    {
-        if (Held.TryGetValue(sprite.Id, out var s)) s.Colour = colour;
-    }
+    public static void Recolour(Sprite sprite, Color colour) { }
 
-    public static void Turn(Sprite sprite, float radians)
-    {
-        if (Held.TryGetValue(sprite.Id, out var s)) s.Angle = radians;
-    }
+    public static void Turn(Sprite sprite, float radians) { }
 
-    public static void Kill(Sprite sprite) => Held.Remove(sprite.Id);
+    public static void Kill(Sprite sprite) { }
 
     /// <summary>A ring of decal slots; null (reason logged) for a size outside 1..MaxDecalRing.</summary>
     public static DecalRing? CreateDecals(int size)

@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's trails and beams; plain: a trail keeps its head and ribbon points and counts its puffs, a beam keeps its ends and look.
+// Stand-in for ForgeVisual's trails and beams; plain: a trail keeps its head and ribbon points and counts its puffs, a beam keeps the end it was last shown to.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,8 +58,6 @@ public sealed partial class Trail
 
     public TrailStyle Style { get; }
     public Vector3 Head { get; private set; }
-    /// <summary>The caller's progress along its flight, 0 to 1, as of the last Move.</summary>
-    public float Progress { get; private set; }
     public bool Alive { get; private set; } = true;
     /// <summary>Puffs shed so far (emitted into the sprite pool when the style has a sheet).</summary>
     public int PuffsShed { get; private set; }
@@ -76,7 +74,7 @@ public sealed partial class Trail
         if (!Alive) return;
         float now = Time.time, dt = Mathf.Max(0f, now - _lastMoved);
         _lastMoved = now;
-        Head = to; Progress = progress;
+        Head = to;
         _ribbon.Add(to);
         int keep = System.Math.Max(1, Style.RibbonPoints);
         if (_ribbon.Count > keep) _ribbon.RemoveRange(0, _ribbon.Count - keep);
@@ -142,11 +140,7 @@ public sealed partial class BeamStyle
 /// <summary>A created beam: shown between two points each frame, until released.</summary>
 public sealed partial class Beam
 {
-    public Color Colour { get; }
-    public BeamStyle Style { get; }
-    public Vector3 From { get; private set; }
     public Vector3 To { get; private set; }
-    public bool Shown { get; private set; }
     public bool Released { get; private set; }
     public float Opacity { get; set; } = 1f;
     public float Width { get; set; } = 1f;
@@ -154,12 +148,12 @@ public sealed partial class Beam
     public float CoreScale { get; set; } = 1f;
     public float GlowWidthScale { get; set; } = 1f;
 
-    internal Beam(Color colour, BeamStyle style) { Colour = colour; Hot = colour; Style = style; }
+    internal Beam(Color colour) => Hot = colour;
 
     public void Show(Vector3 from, Vector3 to)
     {
         if (Released) return;
-        From = from; To = to; Shown = true;
+        To = to;
     }
 
     public void Release()
@@ -180,7 +174,7 @@ public static partial class Beams
     public static Beam? Create(Color colour, BeamStyle style)
     {
         if (style is null || Out.Count >= Capacity) return null;
-        var beam = new Beam(colour, style);
+        var beam = new Beam(colour);
         Out.Add(beam);
         StandIn.Trace.Write("beam created");
         return beam;
