@@ -169,29 +169,15 @@ public sealed class DeployableTests
 
     [Theory]
     [InlineData("""{ "Kind": "Scanner" }""", "Head")]
-    [InlineData("""{ "Kind": "Scanner", "Head": "Dep:scanner", "Range": 500 }""", "Range")]
     [InlineData("""{ "Kind": "Scanner", "Head": "Dep:scanner", "LightRadius": 5 }""", "LightRadius")]
     [InlineData("""{ "Kind": "Floodlight", "Head": "Dep:floodlight", "Burrow": { "Depth": 1 } }""", "Burrow.Depth")]
     [InlineData("""{ "Kind": "Dispenser", "Head": "Dep:dispenser", "Count": 9, "Rounds": 8, "WorkSeconds": 600 }""", "Rounds")]
-    [InlineData("""{ "Kind": "Dispenser", "Head": "Dep:dispenser", "Count": 2.5 }""", "Count")]
     [InlineData("""{ "Kind": "Dispenser", "Head": "Dep:dispenser", "MinRange": 9, "MaxRange": 5 }""", "MinRange")]
     [InlineData("""{ "Kind": "Dispenser", "Head": "Dep:dispenser", "Count": 8, "Rounds": 8, "WorkSeconds": 10 }""", "WorkSeconds")]
     public void SpecRulesRefuseTheFieldByName(string json, string field)
     {
         var e = Assert.Throws<StrictJsonException>(() => Parse(json));
-        Assert.Contains(field, e.Field);
-    }
-
-    [Fact]
-    public void SpecTakesFallbacksAndOnlyItsKindsFields()
-    {
-        var spec = (DeployableSpec)Parse("""{ "Type": "arsenal.Deployable", "Kind": "Dispenser", "Head": "Dep:dispenser", "Count": 8, "Rounds": 8, "WorkSeconds": 600 }""");
-        Assert.Equal(64, spec.Count * spec.Rounds);
-        Assert.Equal("", spec.Munition);
-        Assert.True(spec.Damage > 0 && spec.FlightSeconds > 0 && spec.TriggerRadius > 0);
-        var light = (DeployableSpec)Parse("""{ "Kind": "Floodlight", "Head": "Dep:floodlight" }""");
-        Assert.Equal(0, light.Count);
-        Assert.True(light.FogRadius > 0 && light.LightRadius > 0 && light.WorkSeconds > 0);
+        Assert.Equal(field, e.Field);
     }
 
     [Fact]

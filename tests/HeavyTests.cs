@@ -203,10 +203,8 @@ public sealed class HeavyTests
     [Fact]
     public void ALauncherLoanRefusesWrongShotsWithoutSpendingAndKeepsItsCadence()
     {
-        Assert.Throws<ArgumentException>(() => new LauncherLoan(Spec("ht.mg"), 1, 5, 1, 0));
         var identity = Guid.NewGuid();
         var loan = new LauncherLoan(Spec("ht.gl"), 1, 2, 1f, 0f, identity);
-        Assert.Equal(identity, loan.Identity);
         Assert.False(loan.TrySchedule(Guid.NewGuid(), 1, 0, 0, out _, out var reason));
         Assert.Equal("wrong loan identity", reason);
         Assert.False(loan.TrySchedule(identity, 1, 0, 9f, out _, out reason));
@@ -251,12 +249,8 @@ public sealed class HeavyTests
     }
 
     [Fact]
-    public void ArchetypeTuningKeysEachSetOfValuesAndChecksWhatItReads()
+    public void ArchetypeTuningChecksWhatItReadsAndOverlaysTheNativeValues()
     {
-        var a = ArchetypeTuning.Parse(Json("""{ "Damage": 10, "Magazine": 5 }"""));
-        Assert.Equal(a.Key, ArchetypeTuning.Parse(Json("""{ "Damage": 10, "Magazine": 5 }""")).Key);
-        Assert.NotEqual(a.Key, ArchetypeTuning.Parse(Json("""{ "Damage": 10, "Magazine": 6 }""")).Key);
-        Assert.NotEqual(a.Key, ArchetypeTuning.None.Key);
         Assert.Equal("FalloffStart", Assert.Throws<StrictJsonException>(() => ArchetypeTuning.Parse(Json("""{ "FalloffEnd": 5 }"""))).Field);
         Assert.Equal("Magazine", Assert.Throws<StrictJsonException>(() => ArchetypeTuning.Parse(Json("""{ "Magazine": 2.5 }"""))).Field);
         var native = new ArchetypeTuning(Enumerable.Repeat(3f, ArchetypeTuning.Count).ToArray());

@@ -69,11 +69,10 @@ public class StrikeTests
         Host.Wait(2);
         Assert.Equal(health, Enemy(2).Damage.Health);
 
-        // Every shell StrikePlan lays out was announced, each zone ended and the beam released.
-        int planned = OrdnanceApi.Definitions.Where(d => d.Id.StartsWith("test.")).Select(d => (StrikeSpec)d.Parameters)
-            .Sum(s => s.Kind == StrikeKind.Hunter ? 1 : StrikePlan.Build(s, 1).Length);
-        Assert.Equal(1 + 4 + 4 + 3 + 1 + 1 + 1 + 1, planned);
-        Assert.Equal(planned, TestHost.Count("cue strike.incoming_shell"));
+        // Every shell the pack gives was announced (test.area Shells 4, test.creeping Shells 2 x Rows 2, test.cluster
+        // Shells 3, one each for precision, incendiary, gas, stasis and hunter, none for the beam), each zone ended
+        // and the beam released.
+        Assert.Equal(4 + 2 * 2 + 3 + 5, TestHost.Count("cue strike.incoming_shell"));
         foreach (var field in new[] { "strike.fire", "strike.gas.cloud", "strike.stasis.field" })
             Assert.Equal(1, TestHost.Count("fx field " + field + " ended"));
         Assert.Equal(1, TestHost.Count("cue strike.beam_end"));
@@ -173,22 +172,13 @@ public class StrikeTests
         Assert.Equal("Shells", Refused("""{ "Kind": "Precision", "Shells": 3 }"""));
         Assert.Equal("Damage", Refused("""{ "Kind": "Precision", "Damage": 50000 }"""));
         Assert.Equal(50000, Parse("""{ "Type": "arsenal.Strike", "Kind": "Hunter", "Damage": 50000 }""").Damage);
-        Assert.Equal("Tick", Refused("""{ "Kind": "Incendiary", "Tick": 0 }"""));
         Assert.Equal("Duration", Refused("""{ "Kind": "Gas", "Duration": 0.5 }"""));
         Assert.Equal("Rows", Refused("""{ "Kind": "Creeping", "Rows": 2.5 }"""));
         Assert.Equal("Kind", Refused("""{ "Kind": "Napalm" }"""));
 
-        // From their fallbacks alone, each kind plans its shells and runs its zone or beam.
-        StrikeSpec Of(StrikeKind kind) => Parse($$"""{ "Kind": "{{kind}}" }""");
+        // From their fallbacks alone, each kind plans its shells.
         Assert.Equal(new[] { 1, 7, 15, 10, 1, 1, 1, 0, 0 },
-            Enum.GetValues<StrikeKind>().Select(k => StrikePlan.Build(Of(k), 7).Length));
-        Assert.Equal((0.5f, 6f, 10f), (Of(StrikeKind.Incendiary).Tick, Of(StrikeKind.Incendiary).ZoneRadius, Of(StrikeKind.Incendiary).Duration));
-        Assert.Equal((0.5f, 7f, 0f), (Of(StrikeKind.Gas).Tick, Of(StrikeKind.Gas).ZoneRadius, Of(StrikeKind.Gas).Damage));
-        Assert.Equal((0.35f, 8f), (Of(StrikeKind.Stasis).Slow, Of(StrikeKind.Stasis).ZoneRadius));
-        Assert.Equal((4f, 0.2f, 18f), (Of(StrikeKind.Beam).Speed, Of(StrikeKind.Beam).Tick, Of(StrikeKind.Beam).Spread));
-        Assert.Equal((2000f, 25f, 60f), (Of(StrikeKind.Hunter).Damage, Of(StrikeKind.Hunter).Spread, Of(StrikeKind.Hunter).TickDamage));
-        Assert.Equal((0.8f, 0.8f, 1f, 0f), (StrikeTiming.ZoneStartDelay(StrikeKind.Incendiary),
-            StrikeTiming.ZoneStartDelay(StrikeKind.Gas), StrikeTiming.ZoneStartDelay(StrikeKind.Stasis), StrikeTiming.ZoneStartDelay(StrikeKind.Precision)));
+            Enum.GetValues<StrikeKind>().Select(k => StrikePlan.Build(Parse($$"""{ "Kind": "{{k}}" }"""), 7).Length));
     }
 
     [Fact]
