@@ -11,11 +11,11 @@ public class LoadTests
         Assert.Equal("", ArsenalArt.Failure);
         Assert.NotNull(ArsenalFxSlots.BigBlast);
         Assert.NotNull(ArsenalKeys.Drop);
-        // The example's pack holds every payload type: each definition parsed, none refused.
+        // The example's pack holds every payload type: each definition parsed, none refused (the framework logs refusals).
         Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.Strike");
         Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.HeavyWeapon");
         Assert.Contains(ForgeOrdnance.OrdnanceApi.Definitions, d => d.Type == "arsenal.Deployable");
-        Assert.DoesNotContain(ForgeCore.Log.For(Plugin.Id).Lines, l => l.Contains("refused") || l.Contains("failed") || l.Contains("could not"));
+        Assert.Empty(TestHost.LoadLog);
     }
 
     [Theory]

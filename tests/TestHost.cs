@@ -9,6 +9,8 @@ namespace ForgeOrdnanceArsenal.Tests;
 static class TestHost
 {
     static bool _loaded;
+    /// <summary>What the framework logged while the plug-in, the game data and the pack loaded.</summary>
+    internal static string[] LoadLog = [];
     internal static readonly string Root = FindRoot();
 
     static string FindRoot()
@@ -24,12 +26,15 @@ static class TestHost
         if (!_loaded)
         {
             _loaded = true;
+            var log = ForgeCore.Log.For("EvtaNix.ForgeOrdnance").Lines;
+            int before = log.Count;
             Host.LoadPlugin();
             {
                 Host.Run("data " + Path.Combine(Root, "example", "gamedata.json"));
                 Host.Run("bundle " + Path.Combine(Root, "example", "example.bundle"));
                 Host.Run("pack " + Path.Combine(Root, "example", "pack.json"));
             }
+            LoadLog = log.Skip(before).ToArray();
         }
         Host.Run("levelend");
         Host.Run("level");
