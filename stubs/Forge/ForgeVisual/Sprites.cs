@@ -91,19 +91,10 @@ public partial struct SpriteSpawn
     }
 }
 
-/// <summary>A ring of decal slots: each placement takes the oldest slot.</summary>
+/// <summary>A ring of decal slots: each placement takes the oldest slot (the stand-in keeps no decal).</summary>
 public sealed partial class DecalRing
 {
-    readonly SpriteSpawn[] _slots;
-    int _next;
-
-    internal DecalRing(int size) => _slots = new SpriteSpawn[size];
-
-    public void Place(ref SpriteSpawn spawn)
-    {
-        _slots[_next] = spawn;
-        _next = (_next + 1) % _slots.Length;
-    }
+    public void Place(ref SpriteSpawn spawn) { }
 }
 
 /// <summary>The shared sprite pool: free sprites that live out their life, attached sprites the caller moves,
@@ -117,7 +108,6 @@ public static partial class SpritePool
     sealed class Free { public SpriteSpawn Spawn; public float Born; }
 
     static readonly List<Free> Flying = new();
-    static readonly HashSet<SpriteSheet> WarmSheets = new();
     static Random _random = new(0x5EED);
     static int _nextId;
     static bool _ending;
@@ -150,14 +140,11 @@ public static partial class SpritePool
     public static DecalRing? CreateDecals(int size)
     {
         if (size < 1 || size > MaxDecalRing) { VisualLog.Error($"a decal ring of {size} slots is refused (1 to {MaxDecalRing})"); return null; }
-        return new DecalRing(size);
+        return new DecalRing();
     }
 
     /// <summary>Makes the sheets ready ahead of their first sprite, as seen from a point.</summary>
-    public static void Warm(Vector3 at, SpriteSheet[] sheets)
-    {
-        foreach (var sheet in sheets) if (sheet is not null) WarmSheets.Add(sheet);
-    }
+    public static void Warm(Vector3 at, SpriteSheet[] sheets) { }
 
     /// <summary>Seats a point on the surface below (or just above) it; the surface's normal comes out.</summary>
     public static Vector3 Settle(Vector3 at, out Vector3 normal)

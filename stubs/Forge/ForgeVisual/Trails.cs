@@ -1,4 +1,4 @@
-// Stand-in for ForgeVisual's trails and beams; plain: a trail keeps its head and ribbon points and counts its puffs, a beam keeps the end it was last shown to.
+// Stand-in for ForgeVisual's trails and beams; plain: a trail keeps its head and counts its puffs, a beam keeps the end it was last shown to.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -52,7 +52,6 @@ public sealed partial class TrailPuff
 /// <summary>A rented trail: follows its head until ended.</summary>
 public sealed partial class Trail
 {
-    readonly List<Vector3> _ribbon = new();
     readonly float[] _owed;
     float _lastMoved;
 
@@ -66,7 +65,6 @@ public sealed partial class Trail
     {
         Style = style; Head = at; _lastMoved = Time.time;
         _owed = new float[style.Puffs?.Length ?? 0];
-        _ribbon.Add(at);
     }
 
     public void Move(Vector3 to, float progress)
@@ -75,9 +73,6 @@ public sealed partial class Trail
         float now = Time.time, dt = Mathf.Max(0f, now - _lastMoved);
         _lastMoved = now;
         Head = to;
-        _ribbon.Add(to);
-        int keep = System.Math.Max(1, Style.RibbonPoints);
-        if (_ribbon.Count > keep) _ribbon.RemoveRange(0, _ribbon.Count - keep);
         var puffs = Style.Puffs;
         if (puffs is null) return;
         for (int i = 0; i < puffs.Length; i++)
