@@ -54,12 +54,12 @@ internal static class ArsenalArt
             Emitter = cp("stasis-emitter");
             Rocket = cp("rocket");
             Grenade = cp("grenade");
-            // Set only after every model resolved, so a partial model set never counts as
-            // registered.
-            _pack = pack;
             // The turret models go through the same lookup, so a missing turret model also fails
             // the whole registration.
             ArsenalTurrets.Register(cp);
+            // Set only after every model resolved, so a partial model set never counts as
+            // registered.
+            _pack = pack;
         }
         catch (System.Exception e)
         {

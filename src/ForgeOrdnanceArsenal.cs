@@ -145,8 +145,6 @@ namespace ForgeOrdnanceArsenal
         internal static void Tick(float now)
         {
             if (!_inLevel) return;
-            // _warmed is never reset here, so warming happens at most once per game session, not
-            // per level.
             if (!_warmed) Warm(now);
             if (_priming) PrimeSounds();
         }
@@ -155,6 +153,7 @@ namespace ForgeOrdnanceArsenal
         {
             _inLevel = true;
             _priming = true;
+            _warmed = false;
         }
 
         internal static void LeaveLevel()

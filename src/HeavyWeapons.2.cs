@@ -691,9 +691,9 @@ namespace ForgeOrdnanceArsenal
                     if (!model) break;
                     if (TryMarker(public_, out _))
                     {
-                        // A heavy weapon where the original belongs: drop the
+                        // A heavy weapon where the original belongs: keep the
                         // stash and return the original.
-                        _heavyStash = null; Return(); break;
+                        Return(); break;
                     }
                     // A slot that holds neither the heavy weapon nor the saved original means the
                     // loan cannot be resumed.

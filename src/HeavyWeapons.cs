@@ -775,7 +775,7 @@ internal static class HeavyWeapons
                 else if (ready)
                 {
                     // A marker weapon showing while stashed, as after a resume, is put away again.
-                    if (TryMarker(inSlot, out _)) { _heavyStash = null; Return(); }
+                    if (TryMarker(inSlot, out _)) Return();
                     else if (item.GearIDRange.GetChecksum() != Slot.Own?.Checksum)
                     {
                         SendLoan(LoanAction.Returned); End();

@@ -183,5 +183,9 @@ static class ArcTrails
         }
     }
 
-    internal static void Clear() => Arcs.Clear();
+    internal static void Clear()
+    {
+        foreach (var flight in Arcs) flight.Trail.End();
+        Arcs.Clear();
+    }
 }

@@ -137,6 +137,18 @@ public sealed class HeavyTests
     }
 
     [Fact]
+    public void ALoanParkedWithTheGunInHandKeepsItWhenTheOtherHolderLetsGo()
+    {
+        Run("throw ht.mg 0 3", "wait 6", "use", "wait 1", "fire 2");
+        var other = ForgeCore.Gear.SpecialSlot.Take("Other", () => "other");
+        Run("wait 1");
+        other.Dispose();
+        Run("wait 2");
+        Assert.Equal(Marker("HT:mg"), InSlot());
+        Assert.True(Traced($"ammo Special: pool {World.LocalPlayer.Backpack.AmmoStorage.SpecialAmmo.AmmoMaxCap * .5f:0.##}, clip 98"));
+    }
+
+    [Fact]
     public void AHostChangeKeepsTheLoanAndACheckpointFromBeforeThePickupEndsIt()
     {
         var ownName = InSlot();
