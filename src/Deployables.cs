@@ -163,13 +163,13 @@ internal static class Deployables
             if (head > 0f && !u.Rose)
             {
                 u.Rose = true;
-                ArsenalAudio.PlayOn("turret.deploy", carrier);
-                if (spec.Kind == DeployableKind.Scanner) { ArsenalAudio.PlayOn("radar.deploy", carrier); }
+                ArsenalAudio.PlayOn(ArsenalAudio.Cue.TurretDeploy, carrier);
+                if (spec.Kind == DeployableKind.Scanner) { ArsenalAudio.PlayOn(ArsenalAudio.Cue.RadarDeploy, carrier); }
                 if (spec.Kind == DeployableKind.Floodlight)
                 {
-                    ArsenalAudio.PlayOn("floodlight.on", carrier);
+                    ArsenalAudio.PlayOn(ArsenalAudio.Cue.FloodOn, carrier);
                     // The fan loop stops when the working time ends, not when the unit is removed.
-                    ArsenalAudio.Loop("floodlight.fan", carrier, () => Time.time < u.EndsAt);
+                    ArsenalAudio.Loop(ArsenalAudio.Cue.FloodFan, carrier, () => Time.time < u.EndsAt);
                 }
             }
             Parts(u, carrier, now);
@@ -183,7 +183,7 @@ internal static class Deployables
             var head2 = u.Shell?.Head;
             if (head2 is not null)
             {
-                ArsenalAudio.PlayOn("radar.sweep", head2);
+                ArsenalAudio.PlayOn(ArsenalAudio.Cue.RadarSweep, head2);
             }
             ArsenalFxSlots.Play(ArsenalFxSlots.ScannerSweep, u.Position + Vector3.up * (0.5f * spec.Scale),
                 Vector3.up);

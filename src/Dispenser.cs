@@ -363,16 +363,16 @@ internal static class Dispenser
         {
             // A gas munition bursts as itself, not as a mine: a soft click and the glue gun's shot, over a
             // cloud the size of its blast radius.
-            ArsenalAudio.PlayAt("glue.trigger", at, 0f);
-            ArsenalAudio.PlayGameEvent("GLUEGUNFIRE1SHOT", at);
+            ArsenalAudio.PlayAt(ArsenalAudio.Cue.GlueTrigger, at, 0f);
+            ArsenalAudio.PlayGameEvent(ArsenalAudio.GlueGunShotEvent, at);
             ArsenalFxSlots.Play(ArsenalFxSlots.FoamSpray, at, Vector3.up,
                 (spec.BlastRadius > 0 ? spec.BlastRadius : 3f) * 2f);
             return;
         }
-        ArsenalAudio.PlayAt("mine.trigger", at, 0f);
+        ArsenalAudio.PlayAt(ArsenalAudio.Cue.MineTrigger, at, 0f);
         // With no spec, the mine blast is drawn at the 7 m default.
         ArsenalFxSlots.Play(ArsenalFxSlots.MineBlast, at, Vector3.up, (spec?.BlastRadius ?? 7f) * 2f);
-        ArsenalAudio.PlayAt("mine.explode", at, 0f);
+        ArsenalAudio.PlayAt(ArsenalAudio.Cue.MineExplode, at, 0f);
     }
 
     /// <summary>Poses the container and its munitions from where the unit is in its schedule, so it is
@@ -417,7 +417,7 @@ internal static class Dispenser
             // Held while the plates are open; the opening and closing sounds are played on their own.
             if (view.PlatesOpen)
             {
-                ArsenalAudio.Loop("device.toss_spin", head, () => view.PlatesOpen);
+                ArsenalAudio.Loop(ArsenalAudio.Cue.TossSpin, head, () => view.PlatesOpen);
             }
             ForgeOrdnance.OrdnanceArrivalSounds.Play(
                 view.PlatesOpen ? ForgeOrdnance.OrdnanceArrivalSound.ExitOpening
@@ -541,7 +541,7 @@ internal static class Dispenser
         if (!view.Flying[i])
         {
             view.Flying[i] = true;
-            ArsenalAudio.PlayAt("device.toss_one", tr.position, 0f);
+            ArsenalAudio.PlayAt(ArsenalAudio.Cue.TossOne, tr.position, 0f);
             ArsenalFxSlots.Play(ArsenalFxSlots.MineScatter, tr.position, Vector3.up);
             view.From[i] = tr.position;
             // Keeps its world pose, so the column's spin no longer carries it.
@@ -553,7 +553,7 @@ internal static class Dispenser
             view.Landed[i] = true;
             tr.SetPositionAndRotation(view.At[i], ArsenalArt.FrontToForward);
             tr.localScale = Vector3.one;
-            ArsenalAudio.PlayAt(spec.Damage > 0f ? "mine.land" : "glue.land", view.At[i], 0f);
+            ArsenalAudio.PlayAt(spec.Damage > 0f ? ArsenalAudio.Cue.MineLand : ArsenalAudio.Cue.GlueLand, view.At[i], 0f);
             return;
         }
         tr.SetPositionAndRotation(Thrown.Arc(view.From[i], view.At[i], Apex, e),

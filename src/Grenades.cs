@@ -206,13 +206,13 @@ internal static class Grenades
             ArsenalFxSlots.Play(ArsenalFxSlots.RocketMuzzle, flight.Position, forward);
             var backblast = flight.Position - forward * HeavyWeapons.HeldLength(flight.Shooter);
             ArsenalFxSlots.Play(ArsenalFxSlots.RocketBackblast, backblast, -forward);
-            ArsenalAudio.PlayAt("weapon.recoilless_fire", flight.Position);
-            ArsenalAudio.PlayAt("weapon.recoilless_backblast", flight.Position);
+            ArsenalAudio.PlayAt(ArsenalAudio.Cue.RecoillessFire, flight.Position);
+            ArsenalAudio.PlayAt(ArsenalAudio.Cue.RecoillessBackblast, flight.Position);
         }
         else
         {
             ArsenalFxSlots.Play(ArsenalFxSlots.GrenadeMuzzle, flight.Position, forward);
-            ArsenalAudio.PlayAt("weapon.grenade_fire", flight.Position);
+            ArsenalAudio.PlayAt(ArsenalAudio.Cue.GrenadeFire, flight.Position);
         }
     }
 
@@ -393,7 +393,7 @@ internal static class Grenades
 
     internal static void ShowBurst(Vector3 at, bool rocket = false) // a blast is the same on every client
     {
-        var sound = rocket ? "weapon.recoilless_burst" : "weapon.grenade_burst";
+        var sound = rocket ? ArsenalAudio.Cue.RecoillessBurst : ArsenalAudio.Cue.GrenadeBurst;
         if (rocket) ArsenalFxSlots.Play(ArsenalFxSlots.RocketBlast, at, Vector3.up);
         else       ForgeVisual.HeavyBlast.Play(at);
         ArsenalAudio.PlayAt(sound, at);

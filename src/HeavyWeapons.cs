@@ -412,7 +412,7 @@ internal static class HeavyWeapons
         _phase = Phase.Active;
         _loan = new HeavyLoan(Time.time);
         if (ForgeCore.Players.Local is { } agent)
-            ArsenalAudio.PlayAttached("weapon.handover", agent.gameObject, (int)agent.DimensionIndex,
+            ArsenalAudio.PlayAttached(ArsenalAudio.Cue.Handover, agent.gameObject, (int)agent.DimensionIndex,
                 agent.IsLocallyOwned);
     }
     /// <summary>Host end of the loan bookkeeping.</summary>

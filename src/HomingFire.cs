@@ -97,7 +97,7 @@ static partial class HomingFire
 
     static void Show(in HomingShot shot)
     {
-        ArsenalAudio.PlayShot("weapon.homing_fire", new Vector3(shot.OX, shot.OY, shot.OZ), shot.Shooter == SNet.LocalPlayer?.Lookup);
+        ArsenalAudio.PlayShot(ArsenalAudio.Cue.HomingFire, new Vector3(shot.OX, shot.OY, shot.OZ), shot.Shooter == SNet.LocalPlayer?.Lookup);
 
         var sheets = ArsenalArt.Sheets;
         // Built on first use and shared after. The glow sheet is read once here and kept for later

@@ -44,7 +44,7 @@ internal static class LauncherReload
             && __instance.ItemDataBlock is { inventorySlot: Player.InventorySlot.GearSpecial } && HeavyWeapons.ActiveLauncher != null
             && backpack != null && backpack.TryGetBackpackItem(Player.InventorySlot.GearSpecial, out var item)
             && item?.Instance == __instance)
-            ArsenalAudio.PlayAttached("weapon.grenade_reload", __instance.gameObject,
+            ArsenalAudio.PlayAttached(ArsenalAudio.Cue.GrenadeReload, __instance.gameObject,
                 (int)__instance.Owner.DimensionIndex, true);
     }
 }
