@@ -39,7 +39,7 @@ internal static class ArsenalArt
             if (!File.Exists(file))
                 throw new FileNotFoundException("Install forge-ordnance-arsenal.bundle next to ForgeOrdnanceArsenal.dll.", file);
 
-            var pack = ForgeVisual.Bundles.Register("EvtaNix.ForgeOrdnanceArsenal", Pack, file)
+            var pack = ForgeVisual.Bundles.Register(Plugin.Id, Pack, file)
                        ?? throw new InvalidDataException("ForgeVisual refused forge-ordnance-arsenal.bundle (see its error above).");
 
             ModelHandle cp(string name)
@@ -122,7 +122,7 @@ internal static class ArsenalArt
     static SpriteSheet Sheet(string item, string texture, int columns, int rows, FxBlend blend, bool sheddable = false)
     {
         if (!_pack.TryTexture(texture, out var art)) throw new InvalidDataException($"forge-ordnance-arsenal.bundle has no effect texture {texture}.");
-        return SpriteSheet.Register("EvtaNix.ForgeOrdnanceArsenal", "Arsenal:" + item, art, columns, rows, blend, sheddable)
+        return SpriteSheet.Register(Plugin.Id, "Arsenal:" + item, art, columns, rows, blend, sheddable)
                ?? throw new InvalidDataException($"ForgeVisual refused the sprite sheet Arsenal:{item} (see its error above).");
     }
 

@@ -27,7 +27,7 @@ internal static class ArsenalAudio
         {
             return;
         }
-        _sounds = AudioKit.Load("EvtaNix.ForgeOrdnanceArsenal");
+        _sounds = AudioKit.Load(Plugin.Id);
     }
 
     /// <summary>Unloads the set.</summary>

@@ -75,7 +75,7 @@ internal static class ArsenalFxSlots
     {
         // Set is assigned in the same statement, so it holds the loaded set before any Find runs.
         // The handles are nullable, and Play, LineBeam and FieldOf skip a null one.
-        var slots = Set = FxSlots.Load("EvtaNix.ForgeOrdnanceArsenal", "ArsenalFx", "forge-arsenal-fx.bundle", "fx-slots.forge");
+        var slots = Set = FxSlots.Load(Plugin.Id, "ArsenalFx", "forge-arsenal-fx.bundle", "fx-slots.forge");
 
         ShellTrail = slots.Find("strike.shell");
         HunterTrail = slots.Find("strike.hunter");

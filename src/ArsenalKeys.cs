@@ -15,7 +15,7 @@ internal static class ArsenalKeys
     {
         // A null from AddKeyAction becomes an exception, so Register fails instead of leaving Drop
         // null. The default key is G, in the on-foot context.
-        Drop = UIKit.Mod("EvtaNix.ForgeOrdnanceArsenal").AddKeyAction("DropHeavyWeapon", "keys.drop", "keys.group", "G",
+        Drop = UIKit.Mod(Plugin.Id).AddKeyAction("DropHeavyWeapon", "keys.drop", "keys.group", "G",
                 KeyMode.Both, "on-foot", KeyModes.TagOrLight)
             ?? throw new InvalidOperationException("ForgeUI refused the key action DropHeavyWeapon; see its error.");
     }

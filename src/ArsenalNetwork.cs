@@ -20,7 +20,7 @@ internal static class ArsenalNetwork
     {
         // This must run before ToHost or Broadcast, which go through Channel and throw while it is
         // unopened. Clear and Pump instead do nothing until then.
-        _channel = Net.Open("EvtaNix.ForgeOrdnanceArsenal", InboxLimit);
+        _channel = Net.Open(Plugin.Id, InboxLimit);
         // Each handler is bound to a message name; a sender must use the same string for the
         // message to reach it.
         _channel.On<LoanNotice>("Loan", HeavyWeapons.OnLoanNotice);

@@ -13,7 +13,7 @@ namespace ForgeOrdnanceArsenal;
 /// </summary>
 internal static class ArsenalText
 {
-    private static readonly UIKitMod Ui = UIKit.Mod("EvtaNix.ForgeOrdnanceArsenal");
+    private static readonly UIKitMod Ui = UIKit.Mod(Plugin.Id);
     private static UITexts? _definitions;
 
     private static UITexts Definitions

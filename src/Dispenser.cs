@@ -77,7 +77,7 @@ internal static class Dispenser
         u.Field.Burst = 0;
         if (Send(u, u.Field))
         {
-            OrdnanceApi.ClearState("arsenal.Deployable", u.Summoner, u.ThrowId);
+            OrdnanceApi.ClearState(DeployableSpec.TypeName, u.Summoner, u.ThrowId);
         }
         u.Field = null;
     }
@@ -85,7 +85,7 @@ internal static class Dispenser
     private static bool Send(Deployable u, HostField field)
     {
         // Tag 20 is the one OnData accepts, and the name must match the one ClearState uses.
-        return OrdnanceApi.SendState("arsenal.Deployable", u.Summoner, u.ThrowId, 20,
+        return OrdnanceApi.SendState(DeployableSpec.TypeName, u.Summoner, u.ThrowId, 20,
             MineWire.Encode(field.Positions, field.Count, field.Lying, field.Burst,
                 u.Position.x, u.Position.y, u.Position.z, u.DefinitionHash));
     }

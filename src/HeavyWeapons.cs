@@ -243,10 +243,10 @@ internal static class HeavyWeapons
                 // If any bay's state fails to send, the whole throw is withdrawn. Already-sent
                 // bays are cleared, an empty tag-10 payload tells clients to drop every rack, and
                 // the pod is reported empty.
-                if (!ForgeOrdnance.OrdnanceApi.SendState("arsenal.HeavyWeapon", summoner, id, Tag(bay), bytes))
+                if (!ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, summoner, id, Tag(bay), bytes))
                 {
-                    ForgeOrdnance.OrdnanceApi.ClearState("arsenal.HeavyWeapon", summoner, id);
-                    ForgeOrdnance.OrdnanceApi.SendData("arsenal.HeavyWeapon", summoner, id, (byte)10, []);
+                    ForgeOrdnance.OrdnanceApi.ClearState(HeavyWeaponSpec.TypeName, summoner, id);
+                    ForgeOrdnance.OrdnanceApi.SendData(HeavyWeaponSpec.TypeName, summoner, id, (byte)10, []);
                     ForgeOrdnance.OrdnanceDelivery.HostReportPodEmpty(summoner, id);
                     return;
                 }
@@ -265,12 +265,12 @@ internal static class HeavyWeapons
         // ClearState drops every bay of the throw, so the bays still unclaimed are sent again. The
         // pod counts as empty only when the last bay is gone, or when the host has no record of
         // the throw.
-        ForgeOrdnance.OrdnanceApi.ClearState("arsenal.HeavyWeapon", rack.Summoner, rack.ThrowId);
+        ForgeOrdnance.OrdnanceApi.ClearState(HeavyWeaponSpec.TypeName, rack.Summoner, rack.ThrowId);
         if (HostRacks.TryGetValue(key, out var bays))
         {
             bays.Remove(rack.Bay);
             foreach (var (tag, bytes) in bays)
-                ForgeOrdnance.OrdnanceApi.SendState("arsenal.HeavyWeapon", rack.Summoner, rack.ThrowId, Tag(tag), bytes);
+                ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, rack.Summoner, rack.ThrowId, Tag(tag), bytes);
             if (bays.Count != 0) return;
             HostRacks.Remove(key);
         }
@@ -620,7 +620,7 @@ internal static class HeavyWeapons
         var range = BorrowedRange(p);
         ForgeCore.LoanedGun.Require(range);
         var original = special.GearIDRange;
-        _lease = Slot.Take("EvtaNix.ForgeOrdnanceArsenal", () => ArsenalText.T("rack.inHand"));
+        _lease = Slot.Take(Plugin.Id, () => ArsenalText.T("rack.inHand"));
         // The original's JSON and checksum are saved before it leaves the slot; the return
         // rebuilds it from them.
         Slot.Remember(original.ToJSON(), original.GetChecksum());
@@ -1069,7 +1069,7 @@ internal static class HeavyWeapons
             bytes = Wire.Rack(record);
             // The new host re-sends each remaining rack's state and opens its claim once the claim
             // is ready.
-            if (ForgeOrdnance.OrdnanceApi.SendState("arsenal.HeavyWeapon", r.Summoner, r.ThrowId, Tag(r.Bay), bytes))
+            if (ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, r.Summoner, r.ThrowId, Tag(r.Bay), bytes))
             {
                 bays[r.Bay] = bytes;
                 HostOpenPending.Add(r);
@@ -1108,14 +1108,14 @@ internal static class HeavyWeapons
         {
             // Reconcile when a loan was running, or when the checkpoint saved this plugin as the
             // slot holder.
-            var reconcile = _phase != Phase.None || Slot.CheckpointHolder == "EvtaNix.ForgeOrdnanceArsenal";
+            var reconcile = _phase != Phase.None || Slot.CheckpointHolder == Plugin.Id;
             var held = _lease;
             Reset();
             if (!reconcile) return;
             // A lease still held survives the reload; otherwise a new one is taken so the restored
             // slot can be checked.
             _lease = held is { Held: true } ? held
-                : Slot.Take("EvtaNix.ForgeOrdnanceArsenal", () => ArsenalText.T("rack.inHand"));
+                : Slot.Take(Plugin.Id, () => ArsenalText.T("rack.inHand"));
             _lease.Parked = false;
             _phase = Phase.Reconciling;
             _phaseStarted = Time.time;

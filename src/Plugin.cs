@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ForgeOrdnanceArsenal;
 
-[BepInPlugin("EvtaNix.ForgeOrdnanceArsenal", "Forge Ordnance Arsenal", "1.0.1")]
+[BepInPlugin(Id, "Forge Ordnance Arsenal", Version)]
 [BepInDependency("dev.gtfomodding.gtfo-api", ">=0.6.1")]
 [BepInDependency("EvtaNix.ForgeCore", ">=1.0.0")]
 [BepInDependency("EvtaNix.ForgeOrdnance", ">=1.0.1")]
@@ -35,15 +35,15 @@ sealed class Plugin : BasePlugin
             "Point lights on strike areas and beams, and shell impact flashes.");
         // Record each refusal before deciding whether there is anything left to
         // run. Types that were accepted are unaffected.
-        var registeredStrike = OrdnanceApi.RegisterPayload("arsenal.Strike", new StrikePayload());
-        var registeredWeapon = OrdnanceApi.RegisterPayload("arsenal.HeavyWeapon",
+        var registeredStrike = OrdnanceApi.RegisterPayload(StrikeSpec.TypeName, new StrikePayload());
+        var registeredWeapon = OrdnanceApi.RegisterPayload(HeavyWeaponSpec.TypeName,
             new HeavyWeaponPayload());
         // Strike and heavy weapon are reported together; the deployable gets its own message.
         if (!registeredStrike || !registeredWeapon)
             Logger.ErrorOnce("Forge Ordnance refused Arsenal payload type(s): " +
                 (!registeredStrike ? "arsenal.Strike " : "") + (!registeredWeapon ? "arsenal.HeavyWeapon" : "") +
                 "; see its registration error. Accepted types remain available.");
-        var registeredDeployable = OrdnanceApi.RegisterPayload("arsenal.Deployable", new DeployablePayload());
+        var registeredDeployable = OrdnanceApi.RegisterPayload(DeployableSpec.TypeName, new DeployablePayload());
         if (!registeredDeployable)
             Logger.ErrorOnce("Forge Ordnance refused Arsenal payload type arsenal.Deployable; see its registration error. The standing devices are not available.");
         // Setup stops only when all three types were refused; any accepted type keeps the rest of

@@ -420,13 +420,13 @@ internal static class Strikes
 
     // If the host refuses to retain state, the effect is cancelled and closed.
     private static void Send(Call call, DataTag tag, byte[] data)
-        => OrdnanceApi.SendData("arsenal.Strike", call.Summoner, call.ThrowId, (byte)tag, data);
+        => OrdnanceApi.SendData(StrikeSpec.TypeName, call.Summoner, call.ThrowId, (byte)tag, data);
 
     private static void State(Call call, DataTag tag, byte[] data)
     {
         // State that must reach late joiners has to be retained by the host. If it cannot be, this
         // throws, and the caller's catch then ends the effect.
-        if (OrdnanceApi.SendState("arsenal.Strike", call.Summoner, call.ThrowId, (byte)tag, data)) return;
+        if (OrdnanceApi.SendState(StrikeSpec.TypeName, call.Summoner, call.ThrowId, (byte)tag, data)) return;
         throw new InvalidOperationException(
             "The host could not retain " + tag + " state for late joiners; effect cancelled.");
     }
@@ -436,7 +436,7 @@ internal static class Strikes
         // The beam end carries its generation, so clients can ignore an end that belongs to a beam
         // from before a Clear.
         Send(call, tag, tag == DataTag.BeamEnd ? call.Generation.ToByteArray() : Array.Empty<byte>());
-        OrdnanceApi.ClearState("arsenal.Strike", call.Summoner, call.ThrowId);
+        OrdnanceApi.ClearState(StrikeSpec.TypeName, call.Summoner, call.ThrowId);
     }
 
     private static EnemyAgent LargestNear(Vector3 centre, float radius)
