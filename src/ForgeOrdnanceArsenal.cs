@@ -186,7 +186,7 @@ namespace ForgeOrdnanceArsenal
         private static readonly ForgeVisual.TrailStyle[] TrailStyles =
             new ForgeVisual.TrailStyle[3];
         // The x and z offsets of a cluster burst's shells.
-        private static readonly float[] Scatter = new float[6];
+        private static readonly float[] Scatter = new float[ClusterScatter.Sparklets * 2];
 
         // Returns the trail slot, or -1 when the look draws no trail or no slot is free.
         internal static int BeginTrail(ShellLook look, StrikeKind kind, Vector3 from,
@@ -274,8 +274,8 @@ namespace ForgeOrdnanceArsenal
             if (!Ready()) return;
             // Seeded from the throw and the impact, so every peer scatters the shells alike.
             ClusterScatter.Offsets(ClusterScatter.Seed(summoner, throwId, impact.x, impact.z),
-                                   3, blast * 0.9f, Scatter);
-            StrikeFx.ClusterBurst(burst, impact, Scatter, 3, flight, 1f);
+                                   ClusterScatter.Sparklets, blast * 0.9f, Scatter);
+            StrikeFx.ClusterBurst(burst, impact, Scatter, ClusterScatter.Sparklets, flight, 1f);
         }
 
         internal static void GasBurst(Vector3 at, float now)
@@ -312,11 +312,6 @@ namespace ForgeOrdnanceArsenal
     // Aiming beams with their reticles, and the lingering clouds of strikes.
     internal static class StrikeEffects
     {
-        /// <summary>
-        /// Degrees to radians, about pi over 180.
-        /// </summary>
-        private const float Deg = 0.01745329f;
-
         private const float ReticleRadius = 0.75f;
         internal static readonly Color BeamColour = new Color(1f, 0.22f, 0.12f, 1f);
 
@@ -548,7 +543,7 @@ namespace ForgeOrdnanceArsenal
                 Vector3 spot = to + Vector3.up * 0.15f;
                 ForgeVisual.SpritePool.Move(_flare, spot, Vector3.zero);
                 ForgeVisual.SpritePool.Resize(_flare, 1.1f * grow * flicker, 1f);
-                ForgeVisual.SpritePool.Turn(_flare, age * 140f * Deg);
+                ForgeVisual.SpritePool.Turn(_flare, age * 140f * Mathf.Deg2Rad);
 
                 // The spark changes at 12 frames a second; the golden-ratio steps give each frame
                 // a different spread of size, turn and alpha without a random source.
@@ -556,7 +551,7 @@ namespace ForgeOrdnanceArsenal
                 float jitter = frame * 0.61803f % 1f;
                 ForgeVisual.SpritePool.Move(_spark, spot, Vector3.zero);
                 ForgeVisual.SpritePool.Resize(_spark, grow * (0.9f + 0.6f * jitter), 1f);
-                ForgeVisual.SpritePool.Turn(_spark, jitter * 360f * Deg);
+                ForgeVisual.SpritePool.Turn(_spark, jitter * 360f * Mathf.Deg2Rad);
                 ForgeVisual.SpritePool.Recolour(_spark, new Color(tint.r, tint.g, tint.b,
                                                 0.65f + 0.35f * (frame * 0.3819f % 1f)));
             }
@@ -633,7 +628,7 @@ namespace ForgeOrdnanceArsenal
                     ForgeVisual.SpritePool.Move(p.Sprite, point, Vector3.zero);
                     ForgeVisual.SpritePool.Resize(p.Sprite, p.Size * grow * swell * flicker, 1f);
                     ForgeVisual.SpritePool.Recolour(p.Sprite, new Color(p.Colour.r, p.Colour.g, p.Colour.b, a));
-                    ForgeVisual.SpritePool.Turn(p.Sprite, (p.Phase * 57f + age * p.Spin) * StrikeEffects.Deg);
+                    ForgeVisual.SpritePool.Turn(p.Sprite, (p.Phase * 57f + age * p.Spin) * Mathf.Deg2Rad);
                 }
                 if (Mark != null && Mark.Alive)
                     Mark.Opacity = Mathf.Clamp01(age / 0.4f) * Mathf.Clamp01((Ends - now) / 1.5f);

@@ -40,7 +40,7 @@ public static class MineWire
         if (n < 1 || n > DeployableSpec.MaxMunitions || b.Length != HeaderBytes + n * 12) return false;
         ulong l = BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(5, 8));
         ulong s = BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(13, 8));
-        ulong outside = n == 64 ? 0UL : ~0UL << n;
+        ulong outside = n == DeployableSpec.MaxMunitions ? 0UL : ~0UL << n;
         if (((l | s) & outside) != 0 || (l & s) != 0) return false;
         var p = new float[n * 3];
         for (int i = -3; i < p.Length; i++)

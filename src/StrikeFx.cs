@@ -10,8 +10,6 @@ static class StrikeFx
 {
     // ----- Spawn arguments ---------------------------------------------------------------------------
 
-    const float Deg = 0.01745329f;     // one degree, radians
-
     // Alpha multiplier applied to emitted smoke.
     const float SmokeGain = 2.4f;
 
@@ -227,9 +225,9 @@ static class StrikeFx
         Flipbook(_sheets!.Flash, pos + Vector3.up * r * 0.35f, Vector3.zero, 0.4f, r * 1.6f, r * 3.4f,
             White, new Color(1f, 0.8f, 0.5f, 0f), 0f, 0f, 0f, 0);
         Flipbook(_sheets.Blast, pos + Vector3.up * r * 0.9f, Vector3.up * 0.4f, 0.9f, r * 2.6f, r * 3.2f, White,
-            new Color(1f, 0.75f, 0.5f, 0f), drag: 0.5f, spin: Range(-6f, 6f) * Deg, frames: 7);
+            new Color(1f, 0.75f, 0.5f, 0f), drag: 0.5f, spin: Range(-6f, 6f) * Mathf.Deg2Rad, frames: 7);
         Flipbook(_sheets.Fireball, pos + Vector3.up * r * 0.55f, Vector3.up * 0.8f, 1.1f, r * 1.5f, r * 2.6f,
-            new Color(1f, 0.85f, 0.6f, 1f), new Color(1f, 0.55f, 0.25f, 0f), drag: 0.8f, spin: Range(-20f, 20f) * Deg);
+            new Color(1f, 0.85f, 0.6f, 1f), new Color(1f, 0.55f, 0.25f, 0f), drag: 0.8f, spin: Range(-20f, 20f) * Mathf.Deg2Rad);
         Ring(pos, normal, 0.6f, 0.8f, r * 4.4f, new Color(1f, 0.97f, 0.9f, 0.95f), new Color(1f, 0.93f, 0.85f, 0f));
         for (int i = 0; i < 8; i++)
         {
@@ -238,7 +236,7 @@ static class StrikeFx
             float a = i * 0.7854f + Range(-0.2f, 0.2f);
             Smoke(pos + Radial(a) * (0.35f * r) + Vector3.up * 0.5f,
                 Radial(a) * (r * Range(1.4f, 2f)) + Vector3.up * 0.4f,
-                Range(1.2f, 1.7f), 0.8f * r, 1.9f * r, Dust0, Dust1, drag: 1.9f, spin: Range(-20f, 20f) * Deg);
+                Range(1.2f, 1.7f), 0.8f * r, 1.9f * r, Dust0, Dust1, drag: 1.9f, spin: Range(-20f, 20f) * Mathf.Deg2Rad);
         }
 
         // The rising column: narrow and low at first, spreading outward as it climbs.
@@ -256,7 +254,7 @@ static class StrikeFx
             // second after the blast.
             Smoke(pos + Radial(Rnd() * 6.2832f) * Range(0f, 0.4f) + Vector3.up * 0.4f, vel,
                 Range(3.4f, 4.2f), r * 0.65f, r * (1.15f + 0.9f * h), Soot0, Soot1,
-                delay: 0.3f + 0.04f * i, drag: 0.9f, spin: Range(-12f, 12f) * Deg);
+                delay: 0.3f + 0.04f * i, drag: 0.9f, spin: Range(-12f, 12f) * Mathf.Deg2Rad);
         }
 
         Decal(false, pos, normal, 24f, r * 1.7f, Scorch0, Scorch1, hold: 0.65f);
@@ -280,7 +278,7 @@ static class StrikeFx
             Flipbook(_sheets!.Flash, pos + Vector3.up * 0.7f * s, Vector3.zero, 0.25f,
                 1.2f * s, 3f * s, White, new Color(1f, 0.8f, 0.5f, 0f));
         Flipbook(_sheets!.Fireball, pos + Vector3.up * 1.2f * s, Vector3.up * 0.5f, 0.8f, 2.6f * s, 4.2f * s,
-            new Color(1f, 0.85f, 0.6f, 1f), new Color(1f, 0.5f, 0.2f, 0f), drag: 0.5f, spin: Range(-30f, 30f) * Deg);
+            new Color(1f, 0.85f, 0.6f, 1f), new Color(1f, 0.5f, 0.2f, 0f), drag: 0.5f, spin: Range(-30f, 30f) * Mathf.Deg2Rad);
 
         for (int i = 0; i < nPuff; i++)
         {
@@ -288,7 +286,7 @@ static class StrikeFx
             // and the full count.
             float a = i * 6.2832f / nPuff + Range(-0.25f, 0.25f);
             Smoke(pos + Radial(a) * (0.3f * s) + Vector3.up * 0.25f, Radial(a) * (3.4f * s * Range(0.8f, 1.2f)),
-                Range(0.9f, 1.2f), 0.5f * s, 1.5f * s, Dust0, Dust1, drag: 2.3f, spin: Range(-20f, 20f) * Deg);
+                Range(0.9f, 1.2f), 0.5f * s, 1.5f * s, Dust0, Dust1, drag: 2.3f, spin: Range(-20f, 20f) * Mathf.Deg2Rad);
         }
 
         for (int i = 0; i < nSpark; i++)
@@ -378,7 +376,7 @@ static class StrikeFx
         for (int i = 0; i < 3; i++)
             Flipbook(_sheets.Fireball, pos + new Vector3(Range(-0.4f, 0.4f), Range(0.5f, 0.9f), Range(-0.4f, 0.4f)),
                 Vector3.up * Range(1.5f, 3f), Range(0.9f, 1.2f), 1.2f, Range(3.2f, 4.2f), new Color(1f, 0.8f, 0.55f, 1f),
-                new Color(1f, 0.5f, 0.2f, 0f), drag: 1.4f, spin: Range(-40f, 40f) * Deg);
+                new Color(1f, 0.5f, 0.2f, 0f), drag: 1.4f, spin: Range(-40f, 40f) * Mathf.Deg2Rad);
         // Warm outer fireballs, thrown outward.
         float k = 2f;
         for (int i = 0; i < 10; i++)
@@ -389,7 +387,7 @@ static class StrikeFx
             float d = k * R * Range(0.55f, 1f) * 1.15f;
             Flipbook(_sheets.Fireball, pos + Radial(a) * 0.4f + Vector3.up * 0.3f,
                 Radial(a) * d + Vector3.up * Range(0.5f, 1.5f), Range(1.5f, 2f), 0.9f, Range(1.8f, 2.6f),
-                new Color(1f, 0.7f, 0.4f, 0.9f), new Color(0.9f, 0.35f, 0.1f, 0f), drag: k, spin: Range(-30f, 30f) * Deg);
+                new Color(1f, 0.7f, 0.4f, 0.9f), new Color(0.9f, 0.35f, 0.1f, 0f), drag: k, spin: Range(-30f, 30f) * Mathf.Deg2Rad);
         }
         for (int i = 0; i < 8; i++)
         {
@@ -423,7 +421,7 @@ static class StrikeFx
             float a = i * 0.41888f + Range(-0.12f, 0.12f);
             Smoke(pos + Radial(a) * 0.3f + Vector3.up * Range(0.2f, 0.5f), Radial(a) * Range(6f, 9f),
                 Range(0.9f, 1.1f), 0.8f, Range(2.2f, 2.8f), new Color(0.52f, 0.95f, 0.28f, 0.75f),
-                new Color(0.38f, 0.72f, 0.20f, 0f), drag: 3.3f, spin: Range(-30f, 30f) * Deg);
+                new Color(0.38f, 0.72f, 0.20f, 0f), drag: 3.3f, spin: Range(-30f, 30f) * Mathf.Deg2Rad);
         }
     }
 
@@ -442,7 +440,7 @@ static class StrikeFx
             Smoke(pos + Radial(a) * 0.5f + Vector3.up * Range(0.3f, 0.9f),
                 Radial(a) * (r * Range(1.05f, 1.2f)), Range(1.3f, 1.6f),
                 1.2f, 0.28f * r, new Color(0.55f, 0.82f, 1f, 0.45f), new Color(0.5f, 0.8f, 1f, 0f),
-                drag: 1f, spin: Range(-15f, 15f) * Deg);
+                drag: 1f, spin: Range(-15f, 15f) * Mathf.Deg2Rad);
         }
     }
 

@@ -51,9 +51,8 @@ internal static class Strikes
             case StrikeKind.Beam:
             {
                 Vector3 top = Top(e.Position);
-                // The beam's warm-up reuses BeamHitRadius as a number of seconds. With 1.5, it
-                // starts cutting 1.5 s after the call, and its duration counts from then.
-                float active = now + BeamHitRadius;
+                // The beam starts cutting when its charge ends, and its duration counts from then.
+                float active = now + StrikeTiming.BeamChargeSeconds;
                 Beams.Add(new Beam
                 {
                     Call = call, Top = top, Route = new BeamRoute(e.Position.x, e.Position.y, e.Position.z),
@@ -70,7 +69,7 @@ internal static class Strikes
                 EnemyAgent victim = LargestNear(e.Position, spec.Spread);
                 Vector3 impact = victim != null ? Ground(victim.Position) : e.Position;
                 Shells.Add(new Shell { Call = call, Impact = impact, LaunchAt = now,
-                    ImpactAt = now + 1.8f, Target = victim });
+                    ImpactAt = now + StrikeTiming.FallSeconds, Target = victim });
                 break;
             }
             default:
@@ -86,7 +85,7 @@ internal static class Strikes
                     Vector3 impact = p.Right == 0 && p.Forward == 0
                         ? e.Position : Ground(e.Position + e.Rotation * local);
                     Shells.Add(new Shell { Call = call, Impact = impact, LaunchAt = now + p.Time,
-                        ImpactAt = now + p.Time + 1.8f });
+                        ImpactAt = now + p.Time + StrikeTiming.FallSeconds });
                 }
                 break;
             }
@@ -209,7 +208,7 @@ internal static class Strikes
     private static readonly float[] DistanceBuffer = new float[256];
     private static readonly float[] ScratchBuffer = new float[256];
     private static readonly EnemyAgent[] Candidates = new EnemyAgent[256];
-    private static readonly Vector3[] RouteCorners = new Vector3[48];
+    private static readonly Vector3[] RouteCorners = new Vector3[BeamRoute.Capacity];
     private static void Impact(Shell s, float now)
     {
         StrikeSpec spec = s.Call.Spec;

@@ -155,7 +155,7 @@ public static class Wire
         Put(b.AsSpan(8), 2, r.Spec.Grenade?.Radius ?? 0f);
         Put(b.AsSpan(8), 3, r.Spec.Grenade?.Speed ?? 0f);
         Put(b.AsSpan(8), 4, r.X); Put(b.AsSpan(8), 5, r.Y); Put(b.AsSpan(8), 6, r.Z); Put(b.AsSpan(8), 7, r.Yaw);
-        for (var i = 0; i < 12; i++)
+        for (var i = 0; i < ArchetypeTuning.Count; i++)
             Put(b.AsSpan(8), 8 + i, r.Spec.Tuning[i]);
         // No homing is written as a zero angle and range, like a missing grenade.
         Put(b.AsSpan(8), 20, r.Spec.RecoilScale);
@@ -220,7 +220,7 @@ public static class Wire
 
     static float[] Tuned(ReadOnlySpan<byte> s)
     {
-        var t = new float[12];
+        var t = new float[ArchetypeTuning.Count];
         for (var i = 0; i < t.Length; i++) t[i] = F(s, 8 + i);
         return t;
     }
