@@ -96,7 +96,7 @@ internal static class Deployables
             Spec = spec, Summoner = p.SummonerLookup, ThrowId = p.ThrowId, Position = p.Position,
             Rotation = p.Rotation, OpenAt = ready - spec.Burrow.HeadSeconds, ReadyAt = ready,
             EndsAt = ready + spec.WorkSeconds, FieldEndsAt = ready + spec.WorkSeconds + spec.FieldSeconds,
-            Seed = unchecked((int)p.ThrowId * unchecked((int)0x9E3779B1) ^ (int)p.SummonerLookup),
+            Seed = unchecked((int)p.ThrowId * (int)0x9E3779B1 ^ (int)p.SummonerLookup),
             DefinitionHash = Fnv.Hash32(p.Definition.Id),
             Shell = OrdnanceDelivery.StartShell(p)
         };
@@ -180,10 +180,9 @@ internal static class Deployables
             && now < u.EndsAt - spec.WorkDelay && now >= u.NextSweepFx)
         {
             u.NextSweepFx = now + System.Math.Max(0.5f, spec.Scan);
-            var head2 = u.Shell?.Head;
-            if (head2 is not null)
+            if (carrier is not null)
             {
-                ArsenalAudio.PlayOn(ArsenalAudio.Cue.RadarSweep, head2);
+                ArsenalAudio.PlayOn(ArsenalAudio.Cue.RadarSweep, carrier);
             }
             ArsenalFxSlots.Play(ArsenalFxSlots.ScannerSweep, u.Position + Vector3.up * (0.5f * spec.Scale),
                 Vector3.up);

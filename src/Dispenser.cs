@@ -102,7 +102,6 @@ internal static class Dispenser
         float heading = u.Rotation.eulerAngles.y;
         // Sightline checks start 1.2 m, scaled, above the base.
         var from = u.Position + Vector3.up * (1.2f * spec.Scale);
-        int layer = LayerManager.MASK_WORLD;
         float minRange2 = spec.MinRange * spec.MinRange;
         float maxRange2 = spec.MaxRange * spec.MaxRange;
         var floor = default(RaycastHit);
@@ -132,7 +131,7 @@ internal static class Dispenser
                 }
                 // A candidate the launch point cannot see is dropped, so no munition flies through
                 // world geometry.
-                if (Physics.Linecast(from, floor.point + Vector3.up * 0.4f, layer, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(from, floor.point + Vector3.up * 0.4f, LayerManager.MASK_WORLD, QueryTriggerInteraction.Ignore))
                 {
                     continue;
                 }

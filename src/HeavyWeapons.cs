@@ -227,10 +227,7 @@ internal static class HeavyWeapons
                     e.Overrides.TryGetValue("Magazine", out var m) ? (float)m : null,
                     e.Overrides.TryGetValue("AmmoCost", out var cost) ? (float)cost : null)
             };
-        var spec = p.Spec;
-        var gearId = p.GearId;
-        var rot = e.Rotation;
-        var record = new RackRecord(spec, gearId, e.Position.x, e.Position.y, e.Position.z, rot.eulerAngles.y,
+        var record = new RackRecord(p.Spec, p.GearId, e.Position.x, e.Position.y, e.Position.z, e.Rotation.eulerAngles.y,
             e.Definition.Id);
         var bytes = Wire.Rack(record);
         // State goes out after the pod's contents delay, so it lines up with the bay opening on
@@ -246,7 +243,7 @@ internal static class HeavyWeapons
                 if (!ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, summoner, id, Tag(bay), bytes))
                 {
                     ForgeOrdnance.OrdnanceApi.ClearState(HeavyWeaponSpec.TypeName, summoner, id);
-                    ForgeOrdnance.OrdnanceApi.SendData(HeavyWeaponSpec.TypeName, summoner, id, (byte)10, []);
+                    ForgeOrdnance.OrdnanceApi.SendData(HeavyWeaponSpec.TypeName, summoner, id, 10, []);
                     ForgeOrdnance.OrdnanceDelivery.HostReportPodEmpty(summoner, id);
                     return;
                 }
@@ -269,8 +266,8 @@ internal static class HeavyWeapons
         if (HostRacks.TryGetValue(key, out var bays))
         {
             bays.Remove(rack.Bay);
-            foreach (var (tag, bytes) in bays)
-                ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, rack.Summoner, rack.ThrowId, Tag(tag), bytes);
+            foreach (var (bay, bytes) in bays)
+                ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, rack.Summoner, rack.ThrowId, Tag(bay), bytes);
             if (bays.Count != 0) return;
             HostRacks.Remove(key);
         }
@@ -449,10 +446,9 @@ internal static class HeavyWeapons
             if (unseen) UnavailableRacks.Add((d.SummonerLookup, d.ThrowId));
             return;
         }
-        var tag = BayOf(d.Tag);
-        // Only bays 0 and 1 are read; other tags are ignored.
-        if (tag < 0 || tag >= 2) return;
         var bay = BayOf(d.Tag);
+        // Only bays 0 and 1 are read; other tags are ignored.
+        if (bay < 0 || bay >= 2) return;
         if (!Wire.TryRack(d.Data, out var record))
         {
             if (Wire.UnknownRackModel(d.Data, out var hash))
@@ -1064,9 +1060,7 @@ internal static class HeavyWeapons
         {
             var pod = (r.Summoner, r.ThrowId);
             if (!HostRacks.TryGetValue(pod, out var bays)) HostRacks[pod] = bays = [];
-            byte[] bytes;
-            var record = new RackRecord(r.P.Spec, r.P.GearId, r.Landing.x, r.Landing.y, r.Landing.z, r.Yaw, r.Id);
-            bytes = Wire.Rack(record);
+            var bytes = Wire.Rack(new RackRecord(r.P.Spec, r.P.GearId, r.Landing.x, r.Landing.y, r.Landing.z, r.Yaw, r.Id));
             // The new host re-sends each remaining rack's state and opens its claim once the claim
             // is ready.
             if (ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, r.Summoner, r.ThrowId, Tag(r.Bay), bytes))

@@ -103,18 +103,14 @@ internal static class Strikes
                 if (!s.Launched && now >= s.LaunchAt)
                 {
                     s.Launched = true;
-                    Call c = s.Call;
-                    ShellLook look = StrikePlan.Look(s.Call.Spec.Kind);
                     StrikeKind kind = s.Call.Spec.Kind;
-                    float ix = s.Impact.x, iy = s.Impact.y, iz = s.Impact.z, tf = Top(s.Impact).y;
                     // This is the flight time left at the moment of sending. It is clamped at
                     // zero, so a late launch never reports a negative time.
-                    float sec = Math.Max(0f, s.ImpactAt - now);
-                    StrikeKind k = s.Call.Spec.Kind;
-                    bool area = k == StrikeKind.Gas || k == StrikeKind.Stasis;
-                    ShellRecord shell = new(look, kind, ix, iy, iz, tf, sec,
-                        area ? s.Call.Spec.ZoneRadius : s.Call.Spec.BlastRadius);
-                    Send(c, DataTag.Shell, Wire.Shell(in shell));
+                    float fall = Math.Max(0f, s.ImpactAt - now);
+                    bool area = kind == StrikeKind.Gas || kind == StrikeKind.Stasis;
+                    ShellRecord shell = new(StrikePlan.Look(kind), kind, s.Impact.x, s.Impact.y, s.Impact.z,
+                        Top(s.Impact).y, fall, area ? s.Call.Spec.ZoneRadius : s.Call.Spec.BlastRadius);
+                    Send(s.Call, DataTag.Shell, Wire.Shell(in shell));
                 }
                 // The launch and the impact can fall on the same frame, so the shell is announced
                 // before it explodes.
@@ -320,8 +316,7 @@ internal static class Strikes
                     switch (target == null || gone || !TryRoute(here, target, spec.Spread, b.Route))
                     {
                         case true:
-                            EnemyAgent pick = PickReachable(b, here, now);
-                            target = b.Target = pick;
+                            target = b.Target = PickReachable(b, here, now);
                             b.NextSend = now;
                             break;
                     }
