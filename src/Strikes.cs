@@ -304,62 +304,46 @@ internal static class Strikes
         EnemyAgent target = b.Target;
         bool gone = target != null &&
                     (target.WasCollected || !target.Alive);
-        switch (cutting)
+        // Not cutting yet: the fuse line holds still until lit. A pack under a shaft must
+        // not bleed before the beam exists to cut anything.
+        if (cutting && (gone || now >= b.NextScan))
         {
-            case true when gone || now >= b.NextScan:
-                {
-                    // Target choice is rerouting work, so it sits on a slower
-                    // cadence instead of running every server frame.
-                    b.NextScan = now + BeamScanSeconds;
-                    // A live target is re-routed every scan. A new target is picked only when the
-                    // current one is gone, missing, or can no longer be reached within Spread.
-                    switch (target == null || gone || !TryRoute(here, target, spec.Spread, b.Route))
-                    {
-                        case true:
-                            target = b.Target = PickReachable(b, here, now);
-                            b.NextSend = now;
-                            break;
-                    }
-
-                    break;
-                }
-            case false:
-                // Fuse line: hold still until lit. A pack under a shaft must
-                // not bleed before the beam exists to cut anything.
-                break;
+            // Target choice is rerouting work, so it sits on a slower
+            // cadence instead of running every server frame.
+            b.NextScan = now + BeamScanSeconds;
+            // A live target is re-routed every scan. A new target is picked only when the
+            // current one is gone, missing, or can no longer be reached within Spread.
+            if (target == null || gone || !TryRoute(here, target, spec.Spread, b.Route))
+            {
+                target = b.Target = PickReachable(b, here, now);
+                b.NextSend = now;
+            }
         }
 
-        switch (cutting && target != null)
+        if (cutting && target != null)
         {
-            case true:
-                BeamBlocker blocker = default;
-                switch (b.Route.Step(spec.Speed * dt, ref blocker))
-                {
-                    case RouteStep.Blocked:
-                        // Stop dead at the wall, stand here, and treat that
-                        // target as unreachable for a beat so the step after
-                        // picks among the remaining reachable enemies rather
-                        // than colliding with it again.
-                        b.Blocked = target;
-                        b.BlockedUntil = now + BeamBlockedSeconds;
-                        b.Target = target = null;
-                        b.Route.Begin();
-                        b.NextScan = now;
-                        b.NextSend = now;
-                        break;
-                }
-                break;
-            default:
-                // Not cutting, or nothing reachable: not moving.
-                b.Route.Moved = 0f;
-                break;
+            BeamBlocker blocker = default;
+            if (b.Route.Step(spec.Speed * dt, ref blocker) == RouteStep.Blocked)
+            {
+                // Stop dead at the wall, stand here, and treat that
+                // target as unreachable for a beat so the step after
+                // picks among the remaining reachable enemies rather
+                // than colliding with it again.
+                b.Blocked = target;
+                b.BlockedUntil = now + BeamBlockedSeconds;
+                b.Target = target = null;
+                b.Route.Begin();
+                b.NextScan = now;
+                b.NextSend = now;
+            }
+        }
+        else
+        {
+            // Not cutting, or nothing reachable: not moving.
+            b.Route.Moved = 0f;
         }
 
-        switch (now >= b.NextSend)
-        {
-            case false:
-                return;
-        }
+        if (now < b.NextSend) return;
 
         // State goes out at most once per NextSend interval. Re-grounding happens only here, so
         // the floor the beam cuts from is refreshed at the send cadence and not every frame.
@@ -388,20 +372,12 @@ internal static class Strikes
     private static void BeamTick(Beam b)
     {
         EnemyAgent target = b.Target;
-        switch (target == null || target.WasCollected || !target.Alive)
-        {
-            case true:
-                return;
-        }
+        if (target == null || target.WasCollected || !target.Alive) return;
 
         Vector3 base_ = new(b.Route.X, b.Floor, b.Route.Z);
         // Damage lands only when the enemy is within 1.5 m horizontally of the beam's base and is
         // visible from it. Height differences are ignored.
-        switch (Flat(target.Position, base_) <= BeamHitRadius && Level.HasSight(base_, AimPoint(target)))
-        {
-            case false:
-                return;
-        }
+        if (Flat(target.Position, base_) > BeamHitRadius || !Level.HasSight(base_, AimPoint(target))) return;
 
         Vector3 aim = AimPoint(target);
         Vector3 dir = (aim - b.Top).normalized;
