@@ -42,21 +42,21 @@ internal static class ArsenalArt
             var pack = ForgeVisual.Bundles.Register(Plugin.Id, Pack, file)
                        ?? throw new InvalidDataException("ForgeVisual refused forge-ordnance-arsenal.bundle (see its error above).");
 
-            ModelHandle cp(string name)
+            ModelHandle Model(string name)
             {
                 if (!pack.TryModel(name, out var handle)) throw new InvalidDataException($"forge-ordnance-arsenal.bundle has no model {name}.");
                 return handle;
             }
 
-            Shell = cp("shell");
-            Bomblet = cp("bomblet");
-            Canister = cp("gas-canister");
-            Emitter = cp("stasis-emitter");
-            Rocket = cp("rocket");
-            Grenade = cp("grenade");
+            Shell = Model("shell");
+            Bomblet = Model("bomblet");
+            Canister = Model("gas-canister");
+            Emitter = Model("stasis-emitter");
+            Rocket = Model("rocket");
+            Grenade = Model("grenade");
             // The turret models go through the same lookup, so a missing turret model also fails
             // the whole registration.
-            ArsenalTurrets.Register(cp);
+            ArsenalTurrets.Register(Model);
             // Set only after every model resolved, so a partial model set never counts as
             // registered.
             _pack = pack;

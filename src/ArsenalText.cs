@@ -45,7 +45,7 @@ internal static class ArsenalText
     /// <summary>
     /// An id's display name: the table's "{id}.Name" when it carries one, the id otherwise.
     /// </summary>
-    internal static string CallIn(string id) => Definitions.TryText(id + ".Name", out var v) ? v : id;
+    internal static string DisplayName(string id) => Definitions.TryText(id + ".Name", out var v) ? v : id;
 
     /// <summary>
     /// Names every heavy definition's gear marker: its .Name key when the table carries

@@ -9,7 +9,7 @@ namespace ForgeOrdnanceArsenal;
 /// </summary>
 public static class ClusterScatter
 {
-    public const int Sparklets = 3;
+    public const int Fragments = 3;
 
     /// <summary>The draw's seed for one shell, and its place.</summary>
     public static uint Seed(ulong summoner, uint throwId, float x, float z) =>

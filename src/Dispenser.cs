@@ -114,12 +114,12 @@ internal static class Dispenser
             var best = -1f; var landed = Vector3.zero; bool found = false;
             for (int attempt = 0; attempt < LayAttempts && best < LaySpacing; attempt++)
             {
-                float heading2 = baseline + (attempt == 0 ? 0f : (float)(u.Rng.NextDouble() * 40.0 - 20.0));
+                float bearing = baseline + (attempt == 0 ? 0f : (float)(u.Rng.NextDouble() * 40.0 - 20.0));
                 // Square root of a uniform mix of squared ranges spreads landings evenly over the
                 // ring's area. With ranges 2 and 6 and a draw of 0.5, the range is √20 ≈ 4.47, not
                 // 4.
                 float range = Mathf.Sqrt(minRange2 + (maxRange2 - minRange2) * (float)u.Rng.NextDouble());
-                var here = u.Position + Quaternion.Euler(0f, heading2, 0f) * Vector3.forward * range;
+                var here = u.Position + Quaternion.Euler(0f, bearing, 0f) * Vector3.forward * range;
                 if (!Level.FloorBelow(here + Vector3.up * 1.5f, 4f, out floor))
                 {
                     continue;

@@ -186,7 +186,7 @@ namespace ForgeOrdnanceArsenal
         private static readonly ForgeVisual.TrailStyle[] TrailStyles =
             new ForgeVisual.TrailStyle[3];
         // The x and z offsets of a cluster burst's shells.
-        private static readonly float[] Scatter = new float[ClusterScatter.Sparklets * 2];
+        private static readonly float[] Scatter = new float[ClusterScatter.Fragments * 2];
 
         // Returns the trail slot, or -1 when the look draws no trail or no slot is free.
         internal static int BeginTrail(ShellLook look, StrikeKind kind, Vector3 from,
@@ -274,8 +274,8 @@ namespace ForgeOrdnanceArsenal
             if (!Ready()) return;
             // Seeded from the throw and the impact, so every peer scatters the shells alike.
             ClusterScatter.Offsets(ClusterScatter.Seed(summoner, throwId, impact.x, impact.z),
-                                   ClusterScatter.Sparklets, blast * 0.9f, Scatter);
-            StrikeFx.ClusterBurst(burst, impact, Scatter, ClusterScatter.Sparklets, flight, 1f);
+                                   ClusterScatter.Fragments, blast * 0.9f, Scatter);
+            StrikeFx.ClusterBurst(burst, impact, Scatter, ClusterScatter.Fragments, flight, 1f);
         }
 
         internal static void GasBurst(Vector3 at, float now)

@@ -26,10 +26,10 @@ namespace ForgeOrdnanceArsenal
             HeavyWeaponSpec spec = HeavyWeaponSpec.Parse(payload);
 
             // A non-null result rejects the model and becomes the error message.
-            string modelLabel = ArsenalArt.CheckWeaponModel(spec.Model);
-            if (modelLabel != null)
+            string modelRefusal = ArsenalArt.CheckWeaponModel(spec.Model);
+            if (modelRefusal != null)
             {
-                throw new PayloadParameterException("Model", modelLabel);
+                throw new PayloadParameterException("Model", modelRefusal);
             }
 
             // The gear must be an offline gear block whose base item is a special-slot part.

@@ -70,7 +70,7 @@ internal static class HeavyWeapons
     {
         public ulong Summoner;
         public uint ThrowId;
-        public HeavyParameters P = null!;
+        public HeavyParameters Parameters = null!;
         public string Id = "";
         public ForgeOrdnance.OrdnanceDefinition? Definition;
         public ForgeOrdnance.OrdnancePod? Pod;
@@ -146,14 +146,14 @@ internal static class HeavyWeapons
         // A withdrawal that arrived before presentation left a mark here; removing it consumes the
         // mark, so it cancels exactly one showing.
         if (UnavailableRacks.Remove((p.SummonerLookup, p.ThrowId))) return;
-        var par = (HeavyParameters)p.Parameters!;
+        var parameters = (HeavyParameters)p.Parameters!;
         var pod = ForgeOrdnance.OrdnanceDelivery.StartPod(p);
         // A pod with fewer bays than the spec's count shows only as many weapons as it has bays.
-        int bayCount = pod is null ? par.Spec.Count : Math.Min(par.Spec.Count, pod.WeaponBayCount);
+        int bayCount = pod is null ? parameters.Spec.Count : Math.Min(parameters.Spec.Count, pod.WeaponBayCount);
         for (var i = 0; i < bayCount; i++)
         {
             var spawn = p.Position + p.Rotation * Vector3.right * Spread(i, bayCount);
-            var rack = new Rack { Summoner = p.SummonerLookup, ThrowId = p.ThrowId, P = par,
+            var rack = new Rack { Summoner = p.SummonerLookup, ThrowId = p.ThrowId, Parameters = parameters,
                 Id = p.Definition.Id, Definition = p.Definition, Fallback = spawn, Landing = p.Position,
                 Yaw = p.Rotation.eulerAngles.y, Presented = true, Bay = i };
             Racks.Add(rack);
@@ -167,7 +167,7 @@ internal static class HeavyWeapons
 
     internal static string Describe() => Racks.Count == 0 ? "no racks"
         : string.Join("\n", Racks.Select(r =>
-            $"rack {r.Id} throw {r.ThrowId} bay {r.Bay} ammoRatio={r.P.Spec.AmmoRatio:0.##} magazine={(float.IsNaN(r.P.Spec.Tuning.Magazine)? "default" : r.P.Spec.Tuning.Magazine.ToString("0"))} ammoCost={(float.IsNaN(r.P.Spec.Tuning.AmmoCost)? "default" : r.P.Spec.Tuning.AmmoCost.ToString("0.##"))}" +
+            $"rack {r.Id} throw {r.ThrowId} bay {r.Bay} ammoRatio={r.Parameters.Spec.AmmoRatio:0.##} magazine={(float.IsNaN(r.Parameters.Spec.Tuning.Magazine)? "default" : r.Parameters.Spec.Tuning.Magazine.ToString("0"))} ammoCost={(float.IsNaN(r.Parameters.Spec.Tuning.AmmoCost)? "default" : r.Parameters.Spec.Tuning.AmmoCost.ToString("0.##"))}" +
             (r.Taken ? " taken" : "")));
     /// <summary>One rack may hold several of a belt-fed weapon; bay keeps each one's pickup and its record distinct.</summary>
     static byte Tag(int bay) => (byte)(7 + bay);
@@ -196,7 +196,7 @@ internal static class HeavyWeapons
     static void OpenRack(Rack rack)
     {
         if (rack.Taken || rack.Look is not null) return;
-        var model = ArsenalArt.Weapon(rack.P.Spec.Model);
+        var model = ArsenalArt.Weapon(rack.Parameters.Spec.Model);
         if (model is null) return;
         var bay = rack.Pod?.WeaponBayAt(rack.Bay);
         if (bay is { } weaponBay)
@@ -281,7 +281,7 @@ internal static class HeavyWeapons
             return "the requester is already borrowing a heavy weapon";
         // Require throws when the borrowed gear cannot be built here; the exception becomes a
         // refusal text.
-        try { ForgeCore.LoanedGun.Require(BorrowedRange(rack.P)); }
+        try { ForgeCore.LoanedGun.Require(BorrowedRange(rack.Parameters)); }
         catch (Exception e)
         {
             Plugin.Logger.ErrorOnce($"Host refused unloaded heavy weapon effects: {e}");
@@ -302,7 +302,7 @@ internal static class HeavyWeapons
         if (_phase != Phase.None) { claim.Failed(); return; }
         // Set before BeginLoan so Abort can fail this claim if installation throws.
         _claim = claim;
-        try { BeginLoan(rack.P); }
+        try { BeginLoan(rack.Parameters); }
         catch (Exception e)
         {
             Plugin.Logger.ErrorOnce($"Heavy weapon installation refused: {e}");
@@ -314,21 +314,21 @@ internal static class HeavyWeapons
     {
         if (!Player.PlayerBackpackManager.TryGetBackpack(agent.Owner, out var b) || b is null ||
             !b.TryGetBackpackItem(InventorySlot.GearSpecial, out var item) || item is null || !item.IsLoaded ||
-            item.Instance is null || item.Instance.WasCollected || item.GearIDRange?.PublicGearName != Marker(rack.P.Spec))
+            item.Instance is null || item.Instance.WasCollected || item.GearIDRange?.PublicGearName != Marker(rack.Parameters.Spec))
             return ForgeOrdnance.ClaimVerdict.Wait;
-        var gear = BorrowedRange(rack.P);
+        var gear = BorrowedRange(rack.Parameters);
         if (item.GearIDRange.GetChecksum() != gear.GetChecksum()) return ForgeOrdnance.ClaimVerdict.Wait;
         LauncherLoan? loan = null;
-        if (rack.P.Spec.Grenade is not null)
+        if (rack.Parameters.Spec.Grenade is not null)
         {
             var ammo = b.AmmoStorage.SpecialAmmo;
-            var shaped = EffectiveNumbers(rack.P, gear);
-            var rounds = shaped is null ? 0.0 : shaped.Rounds(rack.P.Spec.AmmoRatio, ammo.AmmoMaxCap);
+            var shaped = EffectiveNumbers(rack.Parameters, gear);
+            var rounds = shaped is null ? 0.0 : shaped.Rounds(rack.Parameters.Spec.AmmoRatio, ammo.AmmoMaxCap);
             // Written as !(x > 0) so a NaN round count is refused as well; the count must also fit
             // an int.
             if (shaped is null || !(rounds > 0.0) || !(rounds <= int.MaxValue))
                 return ForgeOrdnance.ClaimVerdict.Refuse("host gear has invalid ammunition or cadence");
-            loan = new LauncherLoan(rack.P.Spec, gear.GetChecksum(), (int)rounds, shaped.ShotDelay, Time.time);
+            loan = new LauncherLoan(rack.Parameters.Spec, gear.GetChecksum(), (int)rounds, shaped.ShotDelay, Time.time);
         }
         rack.PendingLauncher = loan;
         // Weapons without a grenade accept with an empty identity, and that empty token later
@@ -459,7 +459,7 @@ internal static class HeavyWeapons
         // An unknown rack is built from state, as for a joiner; a known rack only takes the host's
         // updated parameters.
         if (rack is null) RackFromState(d, record, bay);
-        else rack.P = new HeavyParameters(record.Spec, record.GearId);
+        else rack.Parameters = new HeavyParameters(record.Spec, record.GearId);
     }
     static void RemoveRack(Rack rack)
     {
@@ -475,7 +475,7 @@ internal static class HeavyWeapons
         var pod = ForgeOrdnance.OrdnanceDelivery.FindPod(d.SummonerLookup, d.ThrowId);
         int bayCount = pod is null ? r.Spec.Count : Math.Min(r.Spec.Count, pod.WeaponBayCount);
         var fallback = landing + Quaternion.Euler(0, r.Yaw, 0) * Vector3.right * Spread(bay, bayCount);
-        var rack = new Rack { Summoner = d.SummonerLookup, ThrowId = d.ThrowId, P = new HeavyParameters(r.Spec, r.GearId),
+        var rack = new Rack { Summoner = d.SummonerLookup, ThrowId = d.ThrowId, Parameters = new HeavyParameters(r.Spec, r.GearId),
             Id = r.Id, Fallback = fallback, Landing = landing, Yaw = r.Yaw, Bay = bay };
         Racks.Add(rack);
         rack.Pod = pod;
@@ -518,7 +518,7 @@ internal static class HeavyWeapons
             _promptRefusal = refusal;
             _promptText = refusal is not null ? ArsenalText.T("rack.slotTaken", refusal.Refusal) :
                 _phase == Phase.None ? ArsenalText.T("rack.pickUp",
-                    rack.Definition is { } definition ? ForgeOrdnance.OrdnanceApi.DisplayName(definition) : ArsenalText.CallIn(rack.Id)) : ArsenalText.T("rack.inHand");
+                    rack.Definition is { } definition ? ForgeOrdnance.OrdnanceApi.DisplayName(definition) : ArsenalText.DisplayName(rack.Id)) : ArsenalText.T("rack.inHand");
             _promptKey = refusal is null && _phase == Phase.None
                 ? $"[{ForgeUI.UIKitKeys.Binding(InputAction.Use, "E")}]" : "";
         }
@@ -1060,7 +1060,7 @@ internal static class HeavyWeapons
         {
             var pod = (r.Summoner, r.ThrowId);
             if (!HostRacks.TryGetValue(pod, out var bays)) HostRacks[pod] = bays = [];
-            var bytes = Wire.Rack(new RackRecord(r.P.Spec, r.P.GearId, r.Landing.x, r.Landing.y, r.Landing.z, r.Yaw, r.Id));
+            var bytes = Wire.Rack(new RackRecord(r.Parameters.Spec, r.Parameters.GearId, r.Landing.x, r.Landing.y, r.Landing.z, r.Yaw, r.Id));
             // The new host re-sends each remaining rack's state and opens its claim once the claim
             // is ready.
             if (ForgeOrdnance.OrdnanceApi.SendState(HeavyWeaponSpec.TypeName, r.Summoner, r.ThrowId, Tag(r.Bay), bytes))

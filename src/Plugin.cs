@@ -71,8 +71,8 @@ sealed class Plugin : BasePlugin
             Frame.OnQuit(Id, ArsenalAudio.Dispose);
             LevelAPI.OnBuildDone += ArsenalArt.Load;
             LevelAPI.OnEnterLevel += StrikeBursts.EnterLevel;
-            GameEvents.LevelEnded += () => { StrikeBursts.LeaveLevel(); Void("level cleanup"); };
-            GameEvents.CheckpointReloaded += () => { StrikeVisuals.CloseReplay(); Void("checkpoint reload"); };
+            GameEvents.LevelEnded += () => { StrikeBursts.LeaveLevel(); ClearAll("level cleanup"); };
+            GameEvents.CheckpointReloaded += () => { StrikeVisuals.CloseReplay(); ClearAll("checkpoint reload"); };
             GameEvents.MasterChanged += HostChanged;
             GameEvents.MasterMigrated += HostChanged;
         }
@@ -89,7 +89,7 @@ sealed class Plugin : BasePlugin
 
     public override bool Unload() => false;
 
-    static void Void(string why)
+    static void ClearAll(string why)
     {
         // One throw stops the clears after it. It is logged, not rethrown.
         try
@@ -102,7 +102,7 @@ sealed class Plugin : BasePlugin
     }
 
     // On a host change all Arsenal state is cleared.
-    internal static void HostChanged() => Void("host change");
+    internal static void HostChanged() => ClearAll("host change");
 
     internal static void Tick()
     {

@@ -374,10 +374,10 @@ internal static class Strikes
         EnemyAgent target = b.Target;
         if (target == null || target.WasCollected || !target.Alive) return;
 
-        Vector3 base_ = new(b.Route.X, b.Floor, b.Route.Z);
+        Vector3 beamBase = new(b.Route.X, b.Floor, b.Route.Z);
         // Damage lands only when the enemy is within 1.5 m horizontally of the beam's base and is
         // visible from it. Height differences are ignored.
-        if (Flat(target.Position, base_) > BeamHitRadius || !Level.HasSight(base_, AimPoint(target))) return;
+        if (Flat(target.Position, beamBase) > BeamHitRadius || !Level.HasSight(beamBase, AimPoint(target))) return;
 
         Vector3 aim = AimPoint(target);
         Vector3 dir = (aim - b.Top).normalized;

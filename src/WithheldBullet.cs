@@ -32,20 +32,20 @@ internal static class LauncherReload
     {
         GameHooks.ReloadTriggered.Around(
             item => item.IsReloading,
-            static (item, wasReloading, ran) => Postfix(item, ran, wasReloading));
+            static (item, wasReloading, ran) => AfterReload(item, ran, wasReloading));
     }
 
-    private static void Postfix(ItemEquippable __instance, bool __runOriginal, bool __state)
+    private static void AfterReload(ItemEquippable weapon, bool ran, bool wasReloading)
     {
         var backpack = Player.PlayerBackpackManager.LocalBackpack;
         // The sound plays once, when a reload starts, for the local player's active launcher, and
         // only if the special-slot item is this exact instance.
-        if (__runOriginal && !__state && __instance.IsReloading && __instance.Owner != null && __instance.Owner == ForgeCore.Players.Local
-            && __instance.ItemDataBlock is { inventorySlot: Player.InventorySlot.GearSpecial } && HeavyWeapons.ActiveLauncher != null
+        if (ran && !wasReloading && weapon.IsReloading && weapon.Owner != null && weapon.Owner == ForgeCore.Players.Local
+            && weapon.ItemDataBlock is { inventorySlot: Player.InventorySlot.GearSpecial } && HeavyWeapons.ActiveLauncher != null
             && backpack != null && backpack.TryGetBackpackItem(Player.InventorySlot.GearSpecial, out var item)
-            && item?.Instance == __instance)
-            ArsenalAudio.PlayAttached(ArsenalAudio.Cue.GrenadeReload, __instance.gameObject,
-                (int)__instance.Owner.DimensionIndex, true);
+            && item?.Instance == weapon)
+            ArsenalAudio.PlayAttached(ArsenalAudio.Cue.GrenadeReload, weapon.gameObject,
+                (int)weapon.Owner.DimensionIndex, true);
     }
 }
 
