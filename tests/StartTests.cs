@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ForgeOrdnanceArsenal.Tests;
 
-/// <summary>The jobs only the start reaches: sentry looks, and the clears at level end, checkpoint and host change.</summary>
+/// <summary>What only the start reaches: sentry looks, and the clears at level end, checkpoint and host change.</summary>
 public class StartTests
 {
     [Fact]
