@@ -21,6 +21,8 @@ internal static class Grenades
     private const float MuzzleReach = 2f;
     private const float RoundRadius = 0.15f;
     private const float PredictionWindow = 1.5f;
+    /// <summary>The upward speed the host adds to every round's launch velocity.</summary>
+    internal const float Lift = 1.5f;
 
     private sealed class Flight
     {
@@ -98,9 +100,9 @@ internal static class Grenades
         var speed = grenade.Speed;
         var predicted = shot;
         predicted.VX *= speed;
-        // VY also gets the upward PredictionWindow term. With speed 40 and forward.y 0.5, VY = 0.5
+        // VY also gets the upward Lift. With speed 40 and forward.y 0.5, VY = 0.5
         // * 40 + 1.5 = 21.5.
-        predicted.VY = predicted.VY * speed + PredictionWindow;
+        predicted.VY = predicted.VY * speed + Lift;
         predicted.VZ *= speed;
         predicted.TrueEdge = grenade.TrueDamage ? grenade.EdgeShare : -1f;
         // The prediction lives 1.5 s unless the host's echo replaces it first.
@@ -168,9 +170,9 @@ internal static class Grenades
             PredictedUntil = predictedUntil
         };
         if (!float.IsFinite(g.Position.x + g.Position.y + g.Position.z + g.Velocity.x + g.Velocity.y + g.Velocity.z)) return;
-        // For a predicted round, this removes the upward term added to VY in AfterFire, so effects
-        // point along the aim.
-        var forward = (g.Velocity - Vector3.up * PredictionWindow).normalized;
+        // This removes the upward Lift that every launch velocity carries, so effects point along
+        // the aim.
+        var forward = (g.Velocity - Vector3.up * Lift).normalized;
         Flights.Add(g);
         // Only a client's own confirmed echo gets no flash, because its prediction already showed
         // one.

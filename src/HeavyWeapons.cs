@@ -133,7 +133,7 @@ internal static class HeavyWeapons
         var g = loan.Spec.Grenade!;
         // Only the client's aim direction is kept. Speed comes from the host's spec, plus 1.5
         // upward lift: with speed 20 and aim (1,0,0), the velocity becomes (20, 1.5, 0).
-        var velocity = aim.normalized * g.Speed + Vector3.up * 1.5f;
+        var velocity = aim.normalized * g.Speed + Vector3.up * Grenades.Lift;
         shot.VX = velocity.x; shot.VY = velocity.y; shot.VZ = velocity.z;
         shot.Damage = g.Damage; shot.Radius = g.Radius;
         // -1 marks a shot without true damage; otherwise this is the edge share.
