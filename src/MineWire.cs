@@ -45,7 +45,7 @@ public static class MineWire
         var p = new float[n * 3];
         for (int i = -3; i < p.Length; i++)
         {
-            float v = F(b, 3 + i);
+            float v = Get(b, 3 + i);
             if (!float.IsFinite(v)) return false;
             if (i >= 0) p[i] = v;
         }
@@ -56,5 +56,5 @@ public static class MineWire
     static void Put(byte[] b, int index, float value) =>
         BinaryPrimitives.WriteSingleLittleEndian(b.AsSpan(21 + index * 4, 4), value);
 
-    static float F(byte[] b, int index) => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(21 + index * 4, 4));
+    static float Get(byte[] b, int index) => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(21 + index * 4, 4));
 }

@@ -91,7 +91,7 @@ public static class Wire
         if (b.Length != ShellBytes || !Enum.IsDefined(typeof(ShellLook), b[0]) || !Enum.IsDefined(typeof(StrikeKind), b[1]))
             return false;
         var s = b.AsSpan(2);
-        r = new ShellRecord((ShellLook)b[0], (StrikeKind)b[1], F(s, 0), F(s, 1), F(s, 2), F(s, 3), F(s, 4), F(s, 5));
+        r = new ShellRecord((ShellLook)b[0], (StrikeKind)b[1], Get(s, 0), Get(s, 1), Get(s, 2), Get(s, 3), Get(s, 4), Get(s, 5));
         return float.IsFinite(r.X) && float.IsFinite(r.Y) && float.IsFinite(r.Z)
                && float.IsFinite(r.Top) && float.IsFinite(r.Fall) && float.IsFinite(r.Blast)
                && r.Fall >= 0 && r.Fall < 30;
@@ -111,7 +111,7 @@ public static class Wire
         r = default;
         if (b.Length != ZoneBytes || !Enum.IsDefined(typeof(StrikeKind), b[0])) return false;
         var s = b.AsSpan(1);
-        r = new ZoneRecord((StrikeKind)b[0], F(s, 0), F(s, 1), F(s, 2), F(s, 3), F(s, 4), F(s, 5));
+        r = new ZoneRecord((StrikeKind)b[0], Get(s, 0), Get(s, 1), Get(s, 2), Get(s, 3), Get(s, 4), Get(s, 5));
         return float.IsFinite(r.X) && float.IsFinite(r.Y) && float.IsFinite(r.Z)
                && float.IsFinite(r.Radius) && float.IsFinite(r.Seconds)
                && r.Radius > 0 && r.Seconds > 0 && r.Seconds <= 600 && r.Slow is > 0 and <= 1;
@@ -133,7 +133,7 @@ public static class Wire
         // The flag byte must be exactly 0 or 1; the guid sits after the six floats, at offset 25.
         if (b.Length != BeamBytes || b[0] > 1) return false;
         var s = b.AsSpan(1);
-        r = new BeamRecord(new Guid(b.AsSpan(1 + 6 * 4)), F(s, 0), F(s, 1), F(s, 2), F(s, 3), F(s, 4), F(s, 5), b[0] == 1);
+        r = new BeamRecord(new Guid(b.AsSpan(1 + 6 * 4)), Get(s, 0), Get(s, 1), Get(s, 2), Get(s, 3), Get(s, 4), Get(s, 5), b[0] == 1);
         // An empty generation is refused, so every accepted beam carries a nonzero generation.
         return r.Generation != Guid.Empty
                && float.IsFinite(r.OX) && float.IsFinite(r.OY) && float.IsFinite(r.OZ)
@@ -176,19 +176,19 @@ public static class Wire
         // cannot run past the array.
         if (b.Length < RackBytes || b.Length > MaxDataBytes) return false;
         var s = b.AsSpan(8);
-        var x = F(s, 4); var y = F(s, 5); var z = F(s, 6); var yaw = F(s, 7);
+        var x = Get(s, 4); var y = Get(s, 5); var z = Get(s, 6); var yaw = Get(s, 7);
         if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z) || !float.IsFinite(yaw)) return false;
         if (!HeavyModels.TryId(BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(0, 4)), out var model)) return false;
         var gear = BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(4, 4));
-        var grenadeDamage = F(s, 1); var grenadeRadius = F(s, 2); var grenadeSpeed = F(s, 3);
+        var grenadeDamage = Get(s, 1); var grenadeRadius = Get(s, 2); var grenadeSpeed = Get(s, 3);
         if (b[RackBytes - 1] > 1) return false;
         // All three grenade values at zero is how Rack encodes a spec with no grenade, so this
         // restores null rather than a zero grenade.
         GrenadeSpec grenade = grenadeDamage == 0 && grenadeRadius == 0 && grenadeSpeed == 0
-            ? null : new GrenadeSpec(grenadeDamage, grenadeRadius, grenadeSpeed, b[RackBytes - 1] == 1, F(s, 23));
-        var homing = F(s, 21) == 0 && F(s, 22) == 0 ? null : new HomingSpec(F(s, 21), F(s, 22));
-        var spec = HeavyWeaponSpec.Restore(model, gear, F(s, 0), grenade, ArchetypeTuning.FromWire(Tuned(s)),
-            b[RackBytes - 2], F(s, 20), homing);
+            ? null : new GrenadeSpec(grenadeDamage, grenadeRadius, grenadeSpeed, b[RackBytes - 1] == 1, Get(s, 23));
+        var homing = Get(s, 21) == 0 && Get(s, 22) == 0 ? null : new HomingSpec(Get(s, 21), Get(s, 22));
+        var spec = HeavyWeaponSpec.Restore(model, gear, Get(s, 0), grenade, ArchetypeTuning.FromWire(Tuned(s)),
+            b[RackBytes - 2], Get(s, 20), homing);
         if (spec is null) return false;
         string id;
         // The strict decoder throws on malformed UTF-8, turning a bad id into a rejected record
@@ -221,12 +221,12 @@ public static class Wire
     static float[] Tuned(ReadOnlySpan<byte> s)
     {
         var t = new float[ArchetypeTuning.Count];
-        for (var i = 0; i < t.Length; i++) t[i] = F(s, 8 + i);
+        for (var i = 0; i < t.Length; i++) t[i] = Get(s, 8 + i);
         return t;
     }
 
     static void Put(Span<byte> into, int index, float value) =>
         BinaryPrimitives.WriteSingleLittleEndian(into.Slice(index * 4, 4), value);
 
-    static float F(ReadOnlySpan<byte> s, int index) => BinaryPrimitives.ReadSingleLittleEndian(s.Slice(index * 4, 4));
+    static float Get(ReadOnlySpan<byte> s, int index) => BinaryPrimitives.ReadSingleLittleEndian(s.Slice(index * 4, 4));
 }
